@@ -102,5 +102,23 @@ namespace TabWeaver.Properties {
                 this["CheckUpdatesOnStartup"] = value;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://licensing.tabweaver.example/api/v1/validate")]
+        public string LicenseServiceUrl {
+            get {
+                return ((string)(this["LicenseServiceUrl"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://updates.tabweaver.example/manifest.json")]
+        public string UpdateManifestUrl {
+            get {
+                return ((string)(this["UpdateManifestUrl"]));
+            }
+        }
     }
 }
