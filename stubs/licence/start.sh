@@ -1,0 +1,26 @@
+#!/bin/sh
+# Starts the licence service stand-in (server.py, which refuses every key) in the background.
+# Address for the add-in's LicenseServiceUrl setting: http://127.0.0.1:${LICENCE_PORT:-8471}/api/v1/validate
+# Stop it with: kill "$(cat "${TMPDIR:-/tmp}/tabweaver-licence.pid")"
+dir=$(cd "$(dirname "$0")" && pwd)
+port=${LICENCE_PORT:-8471}
+log=${TMPDIR:-/tmp}/tabweaver-licence.log
+pidfile=${TMPDIR:-/tmp}/tabweaver-licence.pid
+if [ -f "$pidfile" ] && kill -0 "$(cat "$pidfile")" 2>/dev/null; then
+    echo "licence stand-in already running (pid $(cat "$pidfile"))"
+    exit 0
+fi
+nohup python3 "$dir/server.py" --host 127.0.0.1 --port "$port" >"$log" 2>&1 &
+echo $! >"$pidfile"
+# Wait until it listens, so a caller can use it straight away.
+i=0
+while [ $i -lt 50 ]; do
+    if python3 -c "import socket,sys; s=socket.socket(); s.settimeout(0.2); sys.exit(s.connect_ex(('127.0.0.1', $port)))" 2>/dev/null; then
+        echo "licence stand-in on http://127.0.0.1:$port/api/v1/validate (pid $(cat "$pidfile"), log $log)"
+        exit 0
+    fi
+    i=$((i + 1))
+    sleep 0.1
+done
+echo "licence stand-in did not start; see $log" >&2
+exit 1
