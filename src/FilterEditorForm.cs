@@ -123,7 +123,7 @@ namespace TabWeaver
                             _originalField.FieldCaption,
                             _workingField.FilterListSelected,
                             _workingField.FilterListExclude,
-                            embedded: true);
+                            embedMode: true);
                         AttachFormToContainer(host, _listForm);
                         break;
 
@@ -245,7 +245,7 @@ namespace TabWeaver
                             _originalField.FieldCaption,
                             _topBottomFieldItems,
                             BuildTopBottomPrefill(),
-                            embedded: true);
+                            embedMode: true);
                         AttachFormToContainer(host, _topBottomForm);
                         break;
                 }
