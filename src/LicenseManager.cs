@@ -1,6 +1,8 @@
 using System;
 using System.Configuration;
 using System.Globalization;
+using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
@@ -216,8 +218,8 @@ namespace TabWeaver
                 answer = await PostValidationAsync(licenseKey.Trim()).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException ||
-                                       ex is JsonException || ex is InvalidOperationException ||
-                                       ex is UriFormatException)
+                                       ex is WebException || ex is IOException || ex is JsonException ||
+                                       ex is InvalidOperationException || ex is UriFormatException)
             {
                 return Unreachable(settings, now);
             }

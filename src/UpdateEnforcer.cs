@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -98,8 +100,9 @@ namespace TabWeaver
                 }
             }
             catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException ||
-                                       ex is JsonException || ex is InvalidOperationException ||
-                                       ex is UriFormatException || ex is InvalidCastException)
+                                       ex is WebException || ex is IOException || ex is JsonException ||
+                                       ex is InvalidOperationException || ex is UriFormatException ||
+                                       ex is InvalidCastException)
             {
                 return null;
             }

@@ -65,6 +65,7 @@ namespace TabWeaver.Tests
 
                 Assert.False(status.AllowUsage);
                 Assert.Contains("was refused", status.StatusMessage);
+                Assert.Same(status, raised);
                 Assert.Same(status, LicenseManager.GetCachedStatus());
                 Assert.Equal("", Settings.Default.LastKnownLicenseExpiresUtc);
                 Assert.False(LicenseManager.GetCachedCapabilities().AllowNewQueries);
