@@ -195,7 +195,7 @@ namespace TabWeaver
             // colProject
             // 
             colProject.Text = "Project";
-            colProject.Width = 130;
+            colProject.Width = 110;
             // 
             // btnCancel
             // 

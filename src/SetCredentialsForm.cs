@@ -72,7 +72,6 @@ namespace TabWeaver
             };
 
             this.btnContinue.Click += BtnContinue_Click;
-            this.btnCancel.Click += btnCancel_Click;
         }
 
         private void BtnContinue_Click(object sender, EventArgs e)
@@ -270,7 +269,8 @@ namespace TabWeaver
 
         private void btnCancel_Click(object sender, EventArgs e)
         {
-            this.Close();
+            // The designer wires this handler; in the task pane, Close would leave an empty pane.
+            TaskPaneController.Instance?.NavigateBack();
         }
     }
 }
