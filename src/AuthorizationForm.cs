@@ -53,7 +53,6 @@ namespace TabWeaver
             if (IsDisposed) return;
             if (!result.Success)
             {
-                lblStatus.Text = "Unable to sign in.";
                 TaskPaneController.Instance?.NavigateTo(() => new SetCredentialsForm(true, _queryType));
                 return;
             }

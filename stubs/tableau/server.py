@@ -319,7 +319,8 @@ def main():
     server = ThreadingHTTPServer(("127.0.0.1", a.port), Handler)
     ctx = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     ctx.load_cert_chain(a.cert, a.key)
-    server.socket = ctx.wrap_socket(server.socket, server_side=True)
+    # The handshake runs on first read, in the request's own thread, so one slow client blocks no other.
+    server.socket = ctx.wrap_socket(server.socket, server_side=True, do_handshake_on_connect=False)
     print("serving https on port %d" % a.port, flush=True)
     server.serve_forever()
 
