@@ -503,7 +503,7 @@ namespace TabWeaver
             SelectedAction = ManageAction.Edit;
             // Navigate to the builder pane
             TaskPaneController.Instance?.NavigateTo(() =>
-                new QueryBuilderForm(initialQueryName: string.Empty, existingQueryId: def.Id, in_type: QueryType.Table));
+                new QueryBuilderForm(dataSourceId: string.Empty, editingQueryId: def.Id, queryType: QueryType.Table));
         }
 
         private void RenameSelected()

@@ -47,15 +47,17 @@ namespace TabWeaver
         {
             try
             {
-                string accessToken = Globals.ThisAddIn.SessionAccessToken;
-                string siteLuid = Globals.ThisAddIn.SessionSiteLUID;
+                string accessToken = AuthContext.AuthToken;
+                string siteLuid = AuthContext.SiteId;
 
-                // With no session token the connect dialog is shown and loading stops. The field
-                // list stays empty until the form loads again, and tryCt is never read.
+                // With no session token the saved credentials sign in first; a failed sign-in ends
+                // in the error message below with the field list empty. tryCt is never read.
                 if (string.IsNullOrWhiteSpace(accessToken))
                 {
-                    Globals.ThisAddIn.ConnectDialog(Globals.ThisAddIn.LastConnectionParameters);
-                    return;
+                    var signIn = await AuthorizationService.EnsureSignedInAsync();
+                    if (!signIn.Success) throw new InvalidOperationException(signIn.ErrorMessage);
+                    accessToken = AuthContext.AuthToken;
+                    siteLuid = AuthContext.SiteId;
                 }
 
                 var fields = await DataSourceMetadataFetcher
@@ -64,19 +66,14 @@ namespace TabWeaver
                 // The saved definition is read before the grid is filled so fields it names that
                 // the server no longer lists can be appended. Without that, the saved selections
                 // and filters would have no row to match. The check on _loadedDefinition keeps a
-                // retry from reading the file again.
+                // retry from reading the workbook again.
                 if (!string.IsNullOrWhiteSpace(_editingQueryId) && _loadedDefinition == null)
                 {
-                    var doc = XDocument.Load(GetQueryFilePath(datasourceLuid));
-                    var queryElement = doc.Descendants("Query")
-                        .FirstOrDefault(q => string.Equals((string)q.Element("QueryId"), _editingQueryId, StringComparison.OrdinalIgnoreCase));
-
-                    if (queryElement != null)
-                        _loadedDefinition = LoadSpecificQueryFromXml(queryElement);
+                    _loadedDefinition = GetQueryById_FromXml(_editingQueryId);
                 }
 
                 if (_loadedDefinition != null)
-                    DataSourceMetadataFetcher.AddMissingFieldsFromXml(fields, _loadedDefinition.Fields);
+                    DataSourceMetadataFetcher.AddMissingFieldsFromXml(fields, _loadedDefinition.SelectedFields);
 
                 allFields = fields;
 
@@ -92,14 +89,14 @@ namespace TabWeaver
                     {
                         // Find the FieldRecord for this filter in currentFields
                         var fieldRec = currentFields?.FirstOrDefault(fr =>
-                            fr.FieldName.Equals(f.FieldName, StringComparison.OrdinalIgnoreCase));
+                            fr.FieldName.Equals(MetaString(f.meta, "FieldName"), StringComparison.OrdinalIgnoreCase));
 
                         // Fallback: try match by Alias or Caption if needed
                         if (fieldRec == null)
                         {
                             fieldRec = currentFields?.FirstOrDefault(fr =>
-                                (fr.FieldCaption ?? "").Equals(f.FieldName, StringComparison.OrdinalIgnoreCase) ||
-                                (fr.Alias ?? "").Equals(f.FieldName, StringComparison.OrdinalIgnoreCase));
+                                (fr.FieldCaption ?? "").Equals(MetaString(f.meta, "FieldName"), StringComparison.OrdinalIgnoreCase) ||
+                                (fr.Alias ?? "").Equals(MetaString(f.meta, "FieldName"), StringComparison.OrdinalIgnoreCase));
                         }
 
                         if (fieldRec != null)
@@ -111,7 +108,7 @@ namespace TabWeaver
                                 // The saved type and summary overwrite the defaults that
                                 // AddFieldToFilters writes, so the row shows the stored filter
                                 // rather than a new one.
-                                row.Cells[2].Value = f.FilterType;
+                                row.Cells[2].Value = f.filterType;
                                 row.Cells[3].Value = BuildFilterSummary(f);
                                 UpdateFilterRowDisplay(row);
                             }

@@ -609,7 +609,7 @@ namespace TabWeaver
         // Filter summaries
         // ----------------------------
 
-        private static string SummaryForMatch(QueryFilter f)
+        internal static string SummaryForMatch(QueryFilter f)
         {
             var parts = new List<string>();
 
@@ -628,7 +628,7 @@ namespace TabWeaver
             return prefix + string.Join(", ", parts);
         }
 
-        private static string SummaryForQuantNum(QueryFilter f, FieldRecord fr)
+        internal static string SummaryForQuantNum(QueryFilter f, FieldRecord fr)
         {
             var parts = new List<string>();
 
@@ -658,7 +658,7 @@ namespace TabWeaver
             return string.Join(", ", parts);
         }
 
-        private static string SummaryForQuantDate(QueryFilter f)
+        internal static string SummaryForQuantDate(QueryFilter f)
         {
             var parts = new List<string>();
 

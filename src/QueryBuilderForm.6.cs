@@ -9,7 +9,7 @@ namespace TabWeaver
     {
         #region Summary Helpers
 
-        private static string SummaryForRelativeDate(QueryFilter f)
+        internal static string SummaryForRelativeDate(QueryFilter f)
         {
             string span = "";
             if (!string.IsNullOrWhiteSpace(f.periodType))
@@ -66,7 +66,7 @@ namespace TabWeaver
                 return "Relative Date Filter NOT Set";
         }
 
-        private static string SummaryForTopBottom(QueryFilter f)
+        internal static string SummaryForTopBottom(QueryFilter f)
         {
             string caption = DictString(f.fieldToMeasure, "fieldCaption");
             string func = DictString(f.fieldToMeasure, "function");

@@ -61,7 +61,7 @@ namespace TabWeaver
                     return;
                 }
 
-                if (!TryNormalizeSingleValueCellInput(showValidationError: true, showSuccessMessage: true))
+                if (!TryNormalizeSingleValueCellInput(showErrors: true, interactive: true))
                 {
                     return;
                 }
@@ -158,7 +158,7 @@ namespace TabWeaver
                     rdoLoadToTable.Checked ? PowerQuery.LoadToOption.Table :
                     rdoLoadToPivotTable.Checked ? PowerQuery.LoadToOption.PivotTable :
                     rdoLoadToPivotChart.Checked ? PowerQuery.LoadToOption.PivotChart :
-                    PowerQuery.LoadToOption.DataOnly;
+                    PowerQuery.LoadToOption.ConnectionOnly;
 
                 if (_queryType == QueryType.SingleValue)
                 {
@@ -235,8 +235,7 @@ namespace TabWeaver
                         pivotChartType,
                         pivotChartWorksheetName: activeWorksheetName,
                         pivotChartName: pivotChartName,
-                        tableLoadSettings: tableLoadSettings,
-                        useHiddenSheetForTable: _queryType == QueryType.SingleValue);
+                        tableSettings: tableLoadSettings);
                 }
                 else
                 {

@@ -200,7 +200,7 @@ namespace TabWeaver
             dgvSelectedFields.MouseMove += dgvSelectedFields_MouseMove;
             dgvSelectedFields.MouseUp += dgvSelectedFields_MouseUp;
             btnPickSingleValueCell.Click += btnPickSingleValueCell_Click;
-            txtSingleValueCell.Leave += (s, e) => TryNormalizeSingleValueCellInput(false);
+            txtSingleValueCell.Leave += (s, e) => TryNormalizeSingleValueCellInput(false, false);
             txtSingleValueCell.TextChanged += (s, e) => ValidateContinueButtonEnabled();
             dgvFilters.AllowDrop = true;
             dgvFilters.DragEnter += dgvFilters_DragEnter;
@@ -224,7 +224,7 @@ namespace TabWeaver
                 Interval = SystemInformation.DoubleClickTime
             };
             filterContextTimer.Tick += FilterContextTimer_Tick;
-            btnContinue.Click += btnContinue_Click;
+            btnContinue.Click += HandleSaveClick;
             // If no task pane controller instance exists, Cancel does nothing.
             btnCancel.Click += (s, e) => TaskPaneController.Instance?.NavigateBack();
 
@@ -565,7 +565,7 @@ namespace TabWeaver
         /// Calls from a non-UI thread are re-posted to the UI thread with the same arguments, and
         /// the current call then returns.
         /// </summary>
-        private void ApplyLicenseCapabilities(LicenseCapabilities capabilities, QueryDefinition definition = null)
+        private void ApplyLicenseCapabilities(LicenseCapabilities capabilities = null, QueryDefinition definition = null)
         {
             if (InvokeRequired)
             {
@@ -709,7 +709,7 @@ namespace TabWeaver
             }
         }
 
-        private void RemoveSelectedFieldRow(DataGridViewRow row, bool updateCheckbox = true)
+        private void RemoveSelectedFieldRow(DataGridViewRow row, bool updateCheckbox = true, bool removeFromGrid = true)
         {
             if (row == null)
             {
@@ -722,7 +722,7 @@ namespace TabWeaver
                 SetFieldCheckbox(field, false);
             }
 
-            dgvSelectedFields.Rows.Remove(row);
+            if (removeFromGrid) dgvSelectedFields.Rows.Remove(row);
             UpdateSelectedFieldsVisibility();
 
             ValidateContinueButtonEnabled();

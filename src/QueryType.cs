@@ -7,6 +7,12 @@ namespace TabWeaver
     {
         Table,
         List,
-        SingleValue
+        SingleValue,
+
+        /// <summary>
+        /// Older definitions let the field count decide; read as List in single-field mode, else Table.
+        /// </summary>
+        [System.Obsolete("Resolve to Table or List by SingleFieldMode.")]
+        Auto
     }
 }
