@@ -1,0 +1,824 @@
+// Stand-in for Excel's object model (Microsoft.Office.Interop.Excel), not Excel itself.
+// Written from the add-in's calls: workbook queries, connections, the data model, tables, query
+// tables, pivot caches and tables, and chart objects. They keep what the add-in sets on them.
+// Excel's query engine is not rebuilt: a refresh loads no data and only records that it ran
+// (RefreshCount and LastRefreshed on the refreshed object).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace Microsoft.Office.Interop.Excel
+{
+    /// <summary>Shared list plumbing for the 1-based, name-or-index collections below.</summary>
+    public abstract class ExcelCollection<T> : IEnumerable where T : class
+    {
+        internal ExcelCollection() { }
+
+        internal readonly List<T> List = new List<T>();
+
+        public int Count => List.Count;
+
+        internal abstract string NameOf(T item);
+
+        internal T Find(string name)
+        {
+            foreach (var item in List)
+                if (string.Equals(NameOf(item), name, StringComparison.OrdinalIgnoreCase)) return item;
+            return null;
+        }
+
+        internal T Get(object index)
+        {
+            if (index is string name)
+                return Find(name) ?? throw new COMException("No item named " + name + ".");
+            int i = Convert.ToInt32(index);
+            if (i < 1 || i > List.Count) throw new COMException("Index out of range.");
+            return List[i - 1];
+        }
+
+        internal IEnumerable<object> Items() => List.ToArray();
+
+        internal void Attach(T item) => List.Add(item);
+
+        internal void Remove(T item) => List.Remove(item);
+
+        public IEnumerator GetEnumerator() => List.ToArray().GetEnumerator();
+    }
+
+    // ───────────── Power Query queries ─────────────
+
+    /// <summary>Workbook.Queries: Add(name, formula, description), Item, Count, enumeration.</summary>
+    public class Queries : ExcelCollection<WorkbookQuery>
+    {
+        private readonly Workbook _wb;
+
+        internal Queries(Workbook wb) { _wb = wb; }
+
+        internal override string NameOf(WorkbookQuery item) => item.Name;
+
+        public dynamic Parent => _wb;
+
+        [System.Runtime.CompilerServices.IndexerName("_Default")]
+        public WorkbookQuery this[object Index] => Get(Index);
+
+        public WorkbookQuery Item(object Index) => Get(Index);
+
+
+        /// <summary>Adds a query; a name already used by another query is refused, as Excel does.</summary>
+        public WorkbookQuery Add(string Name, string Formula, object Description = null)
+        {
+            if (string.IsNullOrWhiteSpace(Name)) throw new COMException("A query needs a name.");
+            if (Find(Name) != null) throw new COMException("A query with the name '" + Name + "' already exists.");
+            var q = new WorkbookQuery(this, Name, Formula, Description as string);
+            List.Add(q);
+            return q;
+        }
+    }
+
+    public class WorkbookQuery
+    {
+        private readonly Queries _owner;
+        private string _name;
+
+        internal WorkbookQuery(Queries owner, string name, string formula, string description)
+        {
+            _owner = owner;
+            _name = name;
+            Formula = formula;
+            Description = description ?? string.Empty;
+        }
+
+        /// <summary>The query name; renaming to a name another query holds is refused.</summary>
+        public string Name
+        {
+            get => _name;
+            set
+            {
+                if (string.IsNullOrWhiteSpace(value)) throw new COMException("A query needs a name.");
+                var other = _owner.Find(value);
+                if (other != null && !ReferenceEquals(other, this))
+                    throw new COMException("A query with the name '" + value + "' already exists.");
+                _name = value;
+            }
+        }
+
+        /// <summary>The M script.</summary>
+        public string Formula { get; set; }
+
+        public string Description { get; set; }
+
+        public dynamic Parent => _owner.Parent;
+
+        public void Delete() => _owner.Remove(this);
+    }
+
+    // ───────────── Connections ─────────────
+
+    public class Connections : ExcelCollection<WorkbookConnection>
+    {
+        private readonly Workbook _wb;
+
+        internal Connections(Workbook wb) { _wb = wb; }
+
+        internal override string NameOf(WorkbookConnection item) => item.Name;
+
+        public dynamic Parent => _wb;
+
+        public WorkbookConnection this[object Index] => Get(Index);
+
+
+        public WorkbookConnection Add(string Name, string Description, object ConnectionString, object CommandText,
+            object lCmdtype = null, object CreateModelConnection = null, object ImportRelationships = null)
+        {
+            return Add2(Name, Description, ConnectionString, CommandText, lCmdtype, CreateModelConnection, ImportRelationships);
+        }
+
+        /// <summary>Adds a connection; its type comes from the connection string's prefix (OLEDB;, ODBC;, TEXT;, URL;).</summary>
+        public WorkbookConnection Add2(string Name, string Description, object ConnectionString, object CommandText,
+            object lCmdtype = null, object CreateModelConnection = null, object ImportRelationships = null)
+        {
+            string cs = Convert.ToString(ConnectionString) ?? string.Empty;
+            XlConnectionType type;
+            if (cs.StartsWith("OLEDB;", StringComparison.OrdinalIgnoreCase) || cs.StartsWith("Provider=", StringComparison.OrdinalIgnoreCase))
+                type = XlConnectionType.xlConnectionTypeOLEDB;
+            else if (cs.StartsWith("ODBC;", StringComparison.OrdinalIgnoreCase)) type = XlConnectionType.xlConnectionTypeODBC;
+            else if (cs.StartsWith("TEXT;", StringComparison.OrdinalIgnoreCase)) type = XlConnectionType.xlConnectionTypeTEXT;
+            else if (cs.StartsWith("URL;", StringComparison.OrdinalIgnoreCase)) type = XlConnectionType.xlConnectionTypeWEB;
+            else throw new COMException("The connection string is not one the stand-in knows.");
+
+            var conn = new WorkbookConnection(_wb, Name, Description, type);
+            if (type == XlConnectionType.xlConnectionTypeOLEDB)
+            {
+                conn.OLEDBConnection.Connection = cs;
+                conn.OLEDBConnection.CommandText = Range.IsMissing(CommandText) ? null : CommandText;
+                if (!Range.IsMissing(lCmdtype)) conn.OLEDBConnection.CommandType = (XlCmdType)Convert.ToInt32(lCmdtype);
+            }
+            else
+            {
+                conn.OtherConnectionString = cs;
+            }
+            List.Add(conn);
+            if (CreateModelConnection is bool toModel && toModel) _wb.Model.AddConnection(conn);
+            return conn;
+        }
+    }
+
+    public class WorkbookConnection
+    {
+        private readonly Workbook _wb;
+
+        internal WorkbookConnection(Workbook wb, string name, string description, XlConnectionType type)
+        {
+            _wb = wb;
+            Name = name;
+            Description = description ?? string.Empty;
+            Type = type;
+            if (type == XlConnectionType.xlConnectionTypeOLEDB) OLEDBConnection = new OLEDBConnection(this);
+        }
+
+        public string Name { get; set; }
+
+        public string Description { get; set; }
+
+        public XlConnectionType Type { get; }
+
+        /// <summary>Set for OLE DB connections only.</summary>
+        public OLEDBConnection OLEDBConnection { get; }
+
+        internal string OtherConnectionString { get; set; }
+
+        public bool InModel { get; internal set; }
+
+        public dynamic Parent => _wb;
+
+        /// <summary>How many times Refresh ran (the stand-in loads no data).</summary>
+        public int RefreshCount { get; private set; }
+
+        public DateTime? LastRefreshed { get; private set; }
+
+        public void Refresh()
+        {
+            RefreshCount++;
+            LastRefreshed = DateTime.Now;
+        }
+
+        public void Delete() => _wb.Connections.Remove(this);
+    }
+
+    public class OLEDBConnection
+    {
+        private readonly WorkbookConnection _parent;
+
+        internal OLEDBConnection(WorkbookConnection parent) { _parent = parent; }
+
+        public dynamic Parent => _parent;
+
+        public dynamic Connection { get; set; }
+
+        public dynamic CommandText { get; set; }
+
+        public XlCmdType CommandType { get; set; } = XlCmdType.xlCmdSql;
+
+        public bool BackgroundQuery { get; set; } = true;
+
+        public bool RefreshOnFileOpen { get; set; }
+
+        public bool SavePassword { get; set; }
+
+        /// <summary>Refreshes (records a refresh of) the owning workbook connection.</summary>
+        public void Refresh() => _parent.Refresh();
+    }
+
+    // ───────────── Data model ─────────────
+
+    public class Model
+    {
+        private readonly Workbook _wb;
+
+        internal Model(Workbook wb)
+        {
+            _wb = wb;
+            ModelTables = new ModelTables();
+        }
+
+        public dynamic Parent => _wb;
+
+        public ModelTables ModelTables { get; }
+
+        public int RefreshCount { get; private set; }
+
+        public DateTime? LastRefreshed { get; private set; }
+
+        public void Refresh()
+        {
+            RefreshCount++;
+            LastRefreshed = DateTime.Now;
+        }
+
+        /// <summary>Adds a model table fed by the connection and marks the connection as in the model.</summary>
+        public WorkbookConnection AddConnection(WorkbookConnection ConnectionToDataSource)
+        {
+            if (ConnectionToDataSource == null) throw new COMException("AddConnection needs a connection.");
+            ModelTables.Attach(new ModelTable(ConnectionToDataSource.Name, ConnectionToDataSource));
+            ConnectionToDataSource.InModel = true;
+            return ConnectionToDataSource;
+        }
+    }
+
+    public class ModelTables : ExcelCollection<ModelTable>
+    {
+        internal override string NameOf(ModelTable item) => item.Name;
+
+        public ModelTable this[object Index] => Get(Index);
+
+    }
+
+    public class ModelTable
+    {
+        internal ModelTable(string name, WorkbookConnection source)
+        {
+            Name = name;
+            SourceWorkbookConnection = source;
+        }
+
+        public string Name { get; }
+
+        public WorkbookConnection SourceWorkbookConnection { get; }
+    }
+
+    // ───────────── Tables (ListObjects) and query tables ─────────────
+
+    public class ListObjects : ExcelCollection<ListObject>
+    {
+        private readonly Worksheet _ws;
+
+        internal ListObjects(Worksheet ws) { _ws = ws; }
+
+        internal override string NameOf(ListObject item) => item.Name;
+
+        public dynamic Parent => _ws;
+
+        public ListObject this[object Index] => Get(Index);
+
+
+        /// <summary>
+        /// Adds a table. xlSrcExternal: Source is the connection string, the table (one empty data row,
+        /// one column) starts at Destination and gets a QueryTable. xlSrcRange: Source is the range.
+        /// XlListObjectHasHeaders xlNo shows no header row; otherwise the first row is the header.
+        /// </summary>
+        public ListObject Add(XlListObjectSourceType SourceType = XlListObjectSourceType.xlSrcRange, object Source = null,
+            object LinkSource = null, XlYesNoGuess XlListObjectHasHeaders = XlYesNoGuess.xlGuess, object Destination = null,
+            object TableStyleName = null)
+        {
+            bool headers = XlListObjectHasHeaders != XlYesNoGuess.xlNo;
+            ListObject lo;
+            if (SourceType == XlListObjectSourceType.xlSrcExternal)
+            {
+                var dest = Destination as Range ?? throw new COMException("An external table needs a destination cell.");
+                if (!ReferenceEquals(dest.Sheet, _ws)) throw new COMException("The destination is on another sheet.");
+                string cs = Source as string ?? (Source as object[])?[0] as string;
+                if (string.IsNullOrEmpty(cs)) throw new COMException("An external table needs a connection string.");
+                lo = new ListObject(_ws, SourceType, dest.R1, dest.C1, 1, 1, headers);
+                lo.QueryTable = new QueryTable(_ws, dest.R1, dest.C1) { ListObject = lo, Connection = cs };
+                if (Source is object[] parts && parts.Length > 1) lo.QueryTable.CommandText = parts[1];
+            }
+            else if (SourceType == XlListObjectSourceType.xlSrcRange)
+            {
+                var src = Source as Range ?? _ws.SelectionRange ?? throw new COMException("A range table needs a source range.");
+                if (!ReferenceEquals(src.Sheet, _ws)) throw new COMException("The source is on another sheet.");
+                int height = src.R2 - src.R1 + 1;
+                int dataRows = headers ? Math.Max(1, height - 1) : height;
+                lo = new ListObject(_ws, SourceType, src.R1, src.C1, dataRows, src.C2 - src.C1 + 1, headers);
+            }
+            else
+            {
+                throw new COMException("The stand-in makes tables from a range or an external source only.");
+            }
+
+            foreach (ListObject other in List)
+                if (Range.IntersectOf(other.Range, lo.Range) != null)
+                    throw new COMException("A table cannot overlap another table.");
+
+            lo.SetDefaultName();
+            if (TableStyleName is string style) lo.TableStyle = style;
+            List.Add(lo);
+            return lo;
+        }
+    }
+
+    public class ListObject
+    {
+        private int _row, _col, _dataRows, _cols;
+        private bool _showHeaders;
+        private string _name;
+
+        internal ListObject(Worksheet ws, XlListObjectSourceType sourceType, int row, int col, int dataRows, int cols, bool showHeaders)
+        {
+            Sheet = ws;
+            SourceType = sourceType;
+            _row = row; _col = col; _dataRows = dataRows; _cols = cols;
+            _showHeaders = showHeaders;
+        }
+
+        internal Worksheet Sheet { get; set; }
+
+        internal int TopRow => _row;
+        internal int LeftColumn => _col;
+        internal int DataRows => _dataRows;
+        internal int ColumnCount => _cols;
+
+        public dynamic Parent => Sheet;
+
+        public XlListObjectSourceType SourceType { get; }
+
+        /// <summary>Table names are unique in the workbook.</summary>
+        public string Name
+        {
+            get => _name;
+            set
+            {
+                if (string.IsNullOrWhiteSpace(value) || value.IndexOf(' ') >= 0)
+                    throw new COMException("The table name '" + value + "' is not valid.");
+                foreach (var lo in Sheet.Workbook.AllListObjects())
+                    if (!ReferenceEquals(lo, this) && string.Equals(lo.Name, value, StringComparison.OrdinalIgnoreCase))
+                        throw new COMException("A table named '" + value + "' already exists.");
+                _name = value;
+            }
+        }
+
+        /// <summary>The whole table: the header row (when shown) and the data rows.</summary>
+        public Range Range => new Range(Sheet, _row, _col, _row + (_showHeaders ? 1 : 0) + _dataRows - 1, _col + _cols - 1);
+
+        public Range DataBodyRange
+        {
+            get
+            {
+                int top = _row + (_showHeaders ? 1 : 0);
+                return new Range(Sheet, top, _col, top + _dataRows - 1, _col + _cols - 1);
+            }
+        }
+
+        public Range HeaderRowRange => _showHeaders ? new Range(Sheet, _row, _col, _row, _col + _cols - 1) : null;
+
+        /// <summary>Set for tables made from an external source.</summary>
+        public QueryTable QueryTable { get; internal set; }
+
+        /// <summary>Hiding the header row leaves the data rows where they are.</summary>
+        public bool ShowHeaders
+        {
+            get => _showHeaders;
+            set
+            {
+                if (value == _showHeaders) return;
+                if (value)
+                {
+                    if (_row == 1) throw new COMException("There is no room for a header row above the table.");
+                    _row--;
+                }
+                else
+                {
+                    Sheet.ClearCells(new Range(Sheet, _row, _col, _row, _col + _cols - 1));
+                    _row++;
+                }
+                _showHeaders = value;
+            }
+        }
+
+        public bool ShowTableStyleRowStripes { get; set; } = true;
+
+        public bool ShowTableStyleColumnStripes { get; set; }
+
+        public bool ShowTableStyleFirstColumn { get; set; }
+
+        public bool ShowTableStyleLastColumn { get; set; }
+
+        /// <summary>The table style name ("" for none).</summary>
+        public dynamic TableStyle { get; set; } = "TableStyleMedium2";
+
+        public int RefreshCount { get; private set; }
+
+        public DateTime? LastRefreshed { get; private set; }
+
+        /// <summary>Refreshes the table's query table, if any, and records the refresh.</summary>
+        public void Refresh()
+        {
+            QueryTable?.Refresh(false);
+            RefreshCount++;
+            LastRefreshed = DateTime.Now;
+        }
+
+        /// <summary>Removes the table and clears its cells.</summary>
+        public void Delete()
+        {
+            Sheet.ClearCells(Range);
+            Sheet.ListObjects.Remove(this);
+        }
+
+        internal void SetDefaultName()
+        {
+            int n = 1;
+            var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var lo in Sheet.Workbook.AllListObjects()) if (lo.Name != null) used.Add(lo.Name);
+            while (used.Contains("Table" + n)) n++;
+            _name = "Table" + n;
+        }
+
+        internal void MoveBy(int dr, int dc)
+        {
+            _row += dr;
+            _col += dc;
+        }
+
+        internal void Restore(string name, bool showHeaders)
+        {
+            _name = name;
+            _showHeaders = showHeaders;
+        }
+    }
+
+    public class QueryTables : ExcelCollection<QueryTable>
+    {
+        private readonly Worksheet _ws;
+
+        internal QueryTables(Worksheet ws) { _ws = ws; }
+
+        internal override string NameOf(QueryTable item) => item.Name;
+
+        public dynamic Parent => _ws;
+
+        public QueryTable this[object Index] => Get(Index);
+
+
+        /// <summary>Adds a query table whose results go to Destination.</summary>
+        public QueryTable Add(object Connection, Range Destination, object Sql = null)
+        {
+            if (Destination == null || !ReferenceEquals(Destination.Sheet, _ws)) throw new COMException("The destination must be a cell of this sheet.");
+            var qt = new QueryTable(_ws, Destination.R1, Destination.C1) { Connection = Connection };
+            if (!Range.IsMissing(Sql)) qt.CommandText = Sql;
+            qt.Name = "ExternalData_" + (List.Count + 1);
+            List.Add(qt);
+            return qt;
+        }
+    }
+
+    public class QueryTable
+    {
+        private Worksheet _sheet;
+        private int _row, _col;
+
+        internal QueryTable(Worksheet ws, int row, int col)
+        {
+            _sheet = ws;
+            _row = row;
+            _col = col;
+        }
+
+        internal int DestRow => _row;
+        internal int DestColumn => _col;
+
+        public string Name { get; set; }
+
+        public dynamic Parent => _sheet;
+
+        public dynamic Connection { get; set; }
+
+        public dynamic CommandText { get; set; }
+
+        public XlCmdType CommandType { get; set; } = XlCmdType.xlCmdSql;
+
+        public bool AdjustColumnWidth { get; set; } = true;
+
+        public XlCellInsertionMode RefreshStyle { get; set; } = XlCellInsertionMode.xlInsertDeleteCells;
+
+        public bool RowNumbers { get; set; }
+
+        public bool PreserveFormatting { get; set; } = true;
+
+        public bool EnableEditing { get; set; } = true;
+
+        public bool BackgroundQuery { get; set; } = true;
+
+        /// <summary>Set when the query table belongs to a table.</summary>
+        public ListObject ListObject { get; internal set; }
+
+        /// <summary>Where the results are: the table's data rows, or the destination cell.</summary>
+        public Range ResultRange => ListObject != null ? ListObject.DataBodyRange : new Range(_sheet, _row, _col, _row, _col);
+
+        public Range Destination => new Range(_sheet, _row, _col, _row, _col);
+
+        /// <summary>How many times Refresh ran (the stand-in loads no data).</summary>
+        public int RefreshCount { get; private set; }
+
+        public DateTime? LastRefreshed { get; private set; }
+
+        public bool Refresh(object BackgroundQuery = null)
+        {
+            RefreshCount++;
+            LastRefreshed = DateTime.Now;
+            return true;
+        }
+
+        public void Delete()
+        {
+            _sheet.QueryTables.Remove(this);
+        }
+
+        internal void MoveTo(Worksheet target, int dr, int dc)
+        {
+            _sheet = target;
+            _row += dr;
+            _col += dc;
+        }
+    }
+
+    // ───────────── Pivot caches and tables ─────────────
+
+    public class PivotCaches : ExcelCollection<PivotCache>
+    {
+        internal override string NameOf(PivotCache item) => null;
+
+        public PivotCache this[object Index] => Get(Index);
+
+
+        /// <summary>A cache over a workbook connection (xlExternal), a connection string or a range.</summary>
+        public PivotCache Create(XlPivotTableSourceType SourceType, object SourceData = null, object Version = null)
+        {
+            var cache = new PivotCache(SourceType, SourceData);
+            List.Add(cache);
+            return cache;
+        }
+    }
+
+    public class PivotCache
+    {
+        private object _connection, _commandText;
+
+        internal PivotCache(XlPivotTableSourceType sourceType, object sourceData)
+        {
+            SourceType = sourceType;
+            WorkbookConnection = sourceData as WorkbookConnection;
+            if (WorkbookConnection == null && sourceData is string s) _connection = s;
+            if (sourceData is Range r) SourceData = r.Address.ToString();
+        }
+
+        public XlPivotTableSourceType SourceType { get; }
+
+        public dynamic SourceData { get; set; }
+
+        /// <summary>The workbook connection the cache reads, when made from one.</summary>
+        public WorkbookConnection WorkbookConnection { get; internal set; }
+
+        /// <summary>The connection string: what was set, else that of the workbook connection.</summary>
+        public dynamic Connection
+        {
+            get => _connection ?? WorkbookConnection?.OLEDBConnection?.Connection;
+            set => _connection = value;
+        }
+
+        public dynamic CommandText
+        {
+            get => _commandText ?? WorkbookConnection?.OLEDBConnection?.CommandText;
+            set => _commandText = value;
+        }
+
+        internal object OwnConnection => _connection;
+        internal object OwnCommandText => _commandText;
+
+        public int RefreshCount { get; private set; }
+
+        public DateTime? LastRefreshed { get; private set; }
+
+        public void Refresh()
+        {
+            RefreshCount++;
+            LastRefreshed = DateTime.Now;
+        }
+
+        /// <summary>Places a pivot table on the destination's sheet.</summary>
+        public PivotTable CreatePivotTable(object TableDestination, object TableName = null, object ReadData = null, object DefaultVersion = null)
+        {
+            Range dest = TableDestination as Range;
+            if (dest == null && TableDestination is string s)
+                throw new COMException("The stand-in needs a Range as the pivot table destination.");
+            if (dest == null) throw new COMException("A pivot table needs a destination.");
+            var pts = dest.Sheet.PivotTableList;
+            string name = TableName as string;
+            if (string.IsNullOrEmpty(name))
+            {
+                int n = 1;
+                while (pts.Find("PivotTable" + n) != null) n++;
+                name = "PivotTable" + n;
+            }
+            else if (pts.Find(name) != null)
+            {
+                throw new COMException("A pivot table named '" + name + "' already exists on the sheet.");
+            }
+            var pt = new PivotTable(dest.Sheet, this, name, dest.R1, dest.C1);
+            pts.Attach(pt);
+            if (ReadData is bool read && read) Refresh();
+            return pt;
+        }
+    }
+
+    public class PivotTables : ExcelCollection<PivotTable>
+    {
+        private readonly Worksheet _ws;
+
+        internal PivotTables(Worksheet ws) { _ws = ws; }
+
+        internal override string NameOf(PivotTable item) => item.Name;
+
+        public dynamic Parent => _ws;
+
+        public PivotTable this[object Index] => Get(Index);
+
+    }
+
+    public class PivotTable
+    {
+        private readonly PivotCache _cache;
+        private string _name;
+
+        internal PivotTable(Worksheet ws, PivotCache cache, string name, int row, int col)
+        {
+            Sheet = ws;
+            _cache = cache;
+            _name = name;
+            Row = row;
+            Column = col;
+        }
+
+        internal Worksheet Sheet { get; }
+        internal int Row { get; }
+        internal int Column { get; }
+
+        public dynamic Parent => Sheet;
+
+        /// <summary>Pivot table names are unique on their sheet.</summary>
+        public string Name
+        {
+            get => _name;
+            set
+            {
+                var other = Sheet.PivotTableList.Find(value);
+                if (string.IsNullOrWhiteSpace(value) || (other != null && !ReferenceEquals(other, this)))
+                    throw new COMException("The pivot table name '" + value + "' is not valid or already used.");
+                _name = value;
+            }
+        }
+
+        public PivotCache PivotCache() => _cache;
+
+        public string NullString { get; set; } = string.Empty;
+
+        public bool HasAutoFormat { get; set; } = true;
+
+        /// <summary>The pivot table's cells: its top-left cell, since the stand-in loads no data.</summary>
+        public Range TableRange1 => new Range(Sheet, Row, Column, Row, Column);
+
+        public Range TableRange2 => TableRange1;
+
+        public int RefreshCount { get; private set; }
+
+        public DateTime? LastRefreshed { get; private set; }
+
+        public bool RefreshTable()
+        {
+            RefreshCount++;
+            LastRefreshed = DateTime.Now;
+            return true;
+        }
+    }
+
+    // ───────────── Charts ─────────────
+
+    public class ChartObjects : ExcelCollection<ChartObject>
+    {
+        private readonly Worksheet _ws;
+        private int _counter;
+
+        internal ChartObjects(Worksheet ws) { _ws = ws; }
+
+        internal override string NameOf(ChartObject item) => item.Name;
+
+        public dynamic Parent => _ws;
+
+        public ChartObject this[object Index] => Get(Index);
+
+
+        public ChartObject Add(double Left, double Top, double Width, double Height)
+        {
+            var co = new ChartObject(_ws) { Name = "Chart " + (++_counter), Left = Left, Top = Top, Width = Width, Height = Height };
+            List.Add(co);
+            return co;
+        }
+    }
+
+    public class ChartObject
+    {
+        internal ChartObject(Worksheet ws)
+        {
+            Sheet = ws;
+            Chart = new Chart(this);
+        }
+
+        internal Worksheet Sheet { get; }
+
+        public dynamic Parent => Sheet;
+
+        public string Name { get; set; }
+
+        public double Left { get; set; }
+
+        public double Top { get; set; }
+
+        public double Width { get; set; }
+
+        public double Height { get; set; }
+
+        public Chart Chart { get; }
+
+        public void Delete() => Sheet.ChartObjectList.Remove(this);
+    }
+
+    public class Chart
+    {
+        private readonly ChartObject _owner;
+
+        internal Chart(ChartObject owner) { _owner = owner; }
+
+        public dynamic Parent => _owner;
+
+        public XlChartType ChartType { get; set; } = XlChartType.xlColumnClustered;
+
+        public bool HasPivotFields { get; set; }
+
+        public bool ShowAllFieldButtons { get; set; } = true;
+
+        /// <summary>The source range given to SetSourceData.</summary>
+        public Range SourceRange { get; private set; }
+
+        /// <summary>Set when the source range is a pivot table's: the chart is then a pivot chart.</summary>
+        public PivotLayout PivotLayout { get; private set; }
+
+        public void SetSourceData(Range Source, object PlotBy = null)
+        {
+            SourceRange = Source ?? throw new COMException("SetSourceData needs a range.");
+            PivotLayout = null;
+            foreach (PivotTable pt in Source.Sheet.PivotTableList)
+                if (Range.IntersectOf(pt.TableRange2, Source) != null)
+                {
+                    PivotLayout = new PivotLayout(pt);
+                    break;
+                }
+        }
+    }
+
+    public class PivotLayout
+    {
+        internal PivotLayout(PivotTable pt) { PivotTable = pt; }
+
+        public PivotTable PivotTable { get; }
+    }
+}

@@ -1,0 +1,424 @@
+// Stand-in for Excel's object model (Microsoft.Office.Interop.Excel), not Excel itself.
+// Written from the add-in's calls: workbooks, their sheets (add, delete, name, index, visibility)
+// and the cells a sheet stores.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using Microsoft.Office.Core;
+
+namespace Microsoft.Office.Interop.Excel
+{
+    /// <summary>A workbook: sheets, custom XML parts, connections, queries, pivot caches and the data model.</summary>
+    public class Workbook
+    {
+        internal Workbook(Application app, string name)
+        {
+            Application = app;
+            Name = name;
+            Worksheets = new Sheets(this);
+            Connections = new Connections(this);
+            Queries = new Queries(this);
+            Model = new Model(this);
+        }
+
+        public Application Application { get; }
+
+        public dynamic Parent => Application;
+
+        public string Name { get; internal set; }
+
+        /// <summary>The file path; for a workbook never saved, its name.</summary>
+        public string FullName { get => _fullName ?? Name; internal set => _fullName = value; }
+
+        private string _fullName;
+
+        public string Path => _fullName == null ? string.Empty : System.IO.Path.GetDirectoryName(_fullName);
+
+        public Sheets Worksheets { get; }
+
+        public Sheets Sheets => Worksheets;
+
+        public dynamic ActiveSheet => ActiveWorksheet;
+
+        internal Worksheet ActiveWorksheet { get; set; }
+
+        public CustomXMLParts CustomXMLParts { get; } = new CustomXMLParts();
+
+        public Connections Connections { get; }
+
+        /// <summary>The workbook's Power Query queries (the add-in reaches them through dynamic).</summary>
+        public Queries Queries { get; }
+
+        public Model Model { get; }
+
+        internal PivotCaches PivotCacheList { get; } = new PivotCaches();
+
+        public PivotCaches PivotCaches() => PivotCacheList;
+
+        public bool ProtectStructure { get; set; }
+
+        /// <summary>True after Save/SaveAs/Open until nothing else is known; the stand-in does not track edits.</summary>
+        public bool Saved { get; set; }
+
+        /// <summary>Writes the workbook to its file (the stand-in's own XML format). A workbook never saved needs SaveAs.</summary>
+        public void Save()
+        {
+            if (_fullName == null)
+                throw new COMException("The workbook has no file yet: use SaveAs(path).");
+            WorkbookFile.Save(this, FullName);
+            Saved = true;
+        }
+
+        public void SaveAs(object Filename = null, object FileFormat = null)
+        {
+            string path = System.IO.Path.GetFullPath(Convert.ToString(Filename));
+            WorkbookFile.Save(this, path);
+            FullName = path;
+            Name = System.IO.Path.GetFileName(path);
+            Saved = true;
+        }
+
+        /// <summary>Raises WorkbookBeforeClose, optionally saves, and removes the workbook from Workbooks.</summary>
+        public void Close(object SaveChanges = null, object Filename = null)
+        {
+            if (Application.OnWorkbookBeforeClose(this)) return;
+            if (SaveChanges is bool save && save)
+            {
+                if (Filename is string path && path.Length > 0) SaveAs(path);
+                else Save();
+            }
+            Application.Workbooks.Remove(this);
+            Application.OnWorkbookClosed(this);
+        }
+
+        /// <summary>Makes this the active workbook (raises WorkbookActivate when it was not).</summary>
+        public void Activate() => Application.SetActiveWorkbook(this);
+
+        internal void AddFirstSheet()
+        {
+            var ws = Worksheets.Create("Sheet1", 0);
+            ActiveWorksheet = ws;
+        }
+
+        internal Worksheet FindSheet(string name)
+        {
+            foreach (Worksheet ws in Worksheets)
+                if (string.Equals(ws.Name, name, StringComparison.OrdinalIgnoreCase)) return ws;
+            return null;
+        }
+
+        internal IEnumerable<ListObject> AllListObjects()
+        {
+            foreach (Worksheet ws in Worksheets)
+                foreach (ListObject lo in ws.ListObjects)
+                    yield return lo;
+        }
+    }
+
+    /// <summary>The worksheets of a workbook, 1-based, in tab order.</summary>
+    public class Sheets : IEnumerable
+    {
+        private readonly Workbook _wb;
+        private readonly List<Worksheet> _sheets = new List<Worksheet>();
+        private int _counter;
+
+        internal Sheets(Workbook wb) { _wb = wb; }
+
+        public Application Application => _wb.Application;
+
+        public dynamic Parent => _wb;
+
+        public int Count => _sheets.Count;
+
+        /// <summary>A sheet by 1-based index or by name.</summary>
+        public dynamic this[object Index]
+        {
+            get
+            {
+                if (Index is string name)
+                {
+                    var ws = _wb.FindSheet(name);
+                    if (ws == null) throw new COMException("No sheet named " + name + ".");
+                    return ws;
+                }
+                int i = Convert.ToInt32(Index);
+                if (i < 1 || i > _sheets.Count) throw new COMException("Sheet index out of range.");
+                return _sheets[i - 1];
+            }
+        }
+
+        /// <summary>Adds a sheet named SheetN before the active sheet (or before/after the given one) and activates it.</summary>
+        public dynamic Add(object Before = null, object After = null, object Count = null, object Type = null)
+        {
+            int pos;
+            if (Before is Worksheet b) pos = _sheets.IndexOf(b);
+            else if (After is Worksheet a) pos = _sheets.IndexOf(a) + 1;
+            else pos = _wb.ActiveWorksheet != null ? _sheets.IndexOf(_wb.ActiveWorksheet) : _sheets.Count;
+            if (pos < 0) pos = _sheets.Count;
+
+            string name;
+            do { name = "Sheet" + (++_counter); } while (_wb.FindSheet(name) != null);
+            var ws = Create(name, pos);
+            ws.Activate();
+            return ws;
+        }
+
+        internal Worksheet Create(string name, int position)
+        {
+            var ws = new Worksheet(_wb, name);
+            _sheets.Insert(position, ws);
+            if (name.StartsWith("Sheet", StringComparison.OrdinalIgnoreCase)
+                && int.TryParse(name.Substring(5), out int n) && n > _counter) _counter = n;
+            return ws;
+        }
+
+        internal int IndexOf(Worksheet ws) => _sheets.IndexOf(ws) + 1;
+
+        internal void Remove(Worksheet ws) => _sheets.Remove(ws);
+
+        public IEnumerator GetEnumerator() => new List<Worksheet>(_sheets).GetEnumerator();
+    }
+
+    /// <summary>A worksheet: cells, tables, query tables, pivot tables and charts.</summary>
+    public class Worksheet
+    {
+        private readonly Dictionary<long, Cell> _cells = new Dictionary<long, Cell>();
+        private readonly Dictionary<int, double> _columnWidths = new Dictionary<int, double>();
+        private string _name;
+        private XlSheetVisibility _visible = XlSheetVisibility.xlSheetVisible;
+
+        internal Worksheet(Workbook wb, string name)
+        {
+            Workbook = wb;
+            _name = name;
+            Range = new RangeAccessor(ResolveRange);
+            ListObjects = new ListObjects(this);
+            QueryTables = new QueryTables(this);
+            PivotTableList = new PivotTables(this);
+            ChartObjectList = new ChartObjects(this);
+        }
+
+        internal Workbook Workbook { get; private set; }
+
+        public Application Application => Workbook.Application;
+
+        public dynamic Parent => Workbook;
+
+        /// <summary>The sheet name; Excel's rules apply (1-31 characters, none of : \ / ? * [ ], unique).</summary>
+        public string Name
+        {
+            get => _name;
+            set
+            {
+                if (string.IsNullOrEmpty(value) || value.Length > 31 || value.IndexOfAny(new[] { ':', '\\', '/', '?', '*', '[', ']' }) >= 0
+                    || value.StartsWith("'") || value.EndsWith("'"))
+                    throw new COMException("The sheet name '" + value + "' is not valid.");
+                var other = Workbook.FindSheet(value);
+                if (other != null && !ReferenceEquals(other, this))
+                    throw new COMException("A sheet named '" + value + "' already exists.");
+                _name = value;
+            }
+        }
+
+        public int Index => Workbook.Worksheets.IndexOf(this);
+
+        /// <summary>Visibility; the last visible sheet cannot be hidden.</summary>
+        public XlSheetVisibility Visible
+        {
+            get => _visible;
+            set
+            {
+                if (value != XlSheetVisibility.xlSheetVisible && _visible == XlSheetVisibility.xlSheetVisible && VisibleSheetCount() <= 1)
+                    throw new COMException("A workbook must contain at least one visible worksheet.");
+                _visible = value;
+                if (value != XlSheetVisibility.xlSheetVisible && ReferenceEquals(Workbook.ActiveWorksheet, this))
+                    Workbook.ActiveWorksheet = FirstVisibleSheet();
+            }
+        }
+
+        public bool ProtectContents { get; set; }
+
+        public RangeAccessor Range { get; }
+
+        public Range Cells => new Range(this, 1, 1, Interop.Excel.Range.MaxRows, Interop.Excel.Range.MaxColumns);
+
+        public ListObjects ListObjects { get; }
+
+        public QueryTables QueryTables { get; }
+
+        internal PivotTables PivotTableList { get; }
+
+        internal ChartObjects ChartObjectList { get; }
+
+        /// <summary>The PivotTables collection, or one pivot table by index or name.</summary>
+        public dynamic PivotTables(object Index = null) =>
+            Interop.Excel.Range.IsMissing(Index) ? (object)PivotTableList : PivotTableList[Index];
+
+        /// <summary>The ChartObjects collection, or one chart object by index or name.</summary>
+        public dynamic ChartObjects(object Index = null) =>
+            Interop.Excel.Range.IsMissing(Index) ? (object)ChartObjectList : ChartObjectList[Index];
+
+        internal Range ActiveCell { get; set; }
+
+        internal Range SelectionRange { get; set; }
+
+        /// <summary>Makes this the active sheet of its workbook and its workbook the active one.</summary>
+        public void Activate()
+        {
+            if (_visible != XlSheetVisibility.xlSheetVisible)
+                throw new COMException("A hidden sheet cannot be activated.");
+            Workbook.ActiveWorksheet = this;
+            Workbook.Activate();
+        }
+
+        /// <summary>Removes the sheet with everything on it; the last visible sheet cannot be deleted.</summary>
+        public bool Delete()
+        {
+            if (_visible == XlSheetVisibility.xlSheetVisible && VisibleSheetCount() <= 1)
+                throw new COMException("A workbook must contain at least one visible worksheet.");
+            var wb = Workbook;
+            wb.Worksheets.Remove(this);
+            if (ReferenceEquals(wb.ActiveWorksheet, this)) wb.ActiveWorksheet = FirstVisibleSheet(wb);
+            return true;
+        }
+
+        private int VisibleSheetCount()
+        {
+            int n = 0;
+            foreach (Worksheet ws in Workbook.Worksheets)
+                if (ws._visible == XlSheetVisibility.xlSheetVisible) n++;
+            return n;
+        }
+
+        private Worksheet FirstVisibleSheet() => FirstVisibleSheet(Workbook);
+
+        private static Worksheet FirstVisibleSheet(Workbook wb)
+        {
+            foreach (Worksheet ws in wb.Worksheets)
+                if (ws._visible == XlSheetVisibility.xlSheetVisible) return ws;
+            return null;
+        }
+
+        private Range ResolveRange(object cell1, object cell2)
+        {
+            Range a = ToRange(cell1);
+            if (cell2 == null) return a;
+            Range b = ToRange(cell2);
+            return new Range(this, Math.Min(a.R1, b.R1), Math.Min(a.C1, b.C1), Math.Max(a.R2, b.R2), Math.Max(a.C2, b.C2));
+        }
+
+        private Range ToRange(object cell)
+        {
+            if (cell is Range r)
+            {
+                if (!ReferenceEquals(r.Sheet, this)) throw new COMException("The range is on another sheet.");
+                return r;
+            }
+            string text = Convert.ToString(cell) ?? string.Empty;
+            int bang = text.LastIndexOf('!');
+            if (bang >= 0)
+            {
+                string sheet = text.Substring(0, bang).Trim();
+                if (sheet.Length >= 2 && sheet.StartsWith("'") && sheet.EndsWith("'"))
+                    sheet = sheet.Substring(1, sheet.Length - 2).Replace("''", "'");
+                if (!string.Equals(sheet, _name, StringComparison.OrdinalIgnoreCase))
+                    throw new COMException("The reference is on another sheet.");
+                text = text.Substring(bang + 1);
+            }
+            if (!Interop.Excel.Range.TryParseA1(text, out int r1, out int c1, out int r2, out int c2))
+                throw new COMException("'" + text + "' is not a valid cell reference.");
+            return new Range(this, r1, c1, r2, c2);
+        }
+
+        // ---- cell store ----
+
+        internal static long Key(int row, int col) => (long)row * (Interop.Excel.Range.MaxColumns + 1) + col;
+
+        internal static void SplitKey(long key, out int row, out int col)
+        {
+            row = (int)(key / (Interop.Excel.Range.MaxColumns + 1));
+            col = (int)(key % (Interop.Excel.Range.MaxColumns + 1));
+        }
+
+        internal object GetValue(int row, int col) => _cells.TryGetValue(Key(row, col), out var c) ? c.Value : null;
+
+        internal void SetValue(int row, int col, object value)
+        {
+            if (value is string s && s.Length == 0) value = null;
+            var cell = GetOrAddCell(row, col);
+            cell.Value = value;
+        }
+
+        internal object GetFormat(int row, int col, string key) =>
+            _cells.TryGetValue(Key(row, col), out var c) && c.Format != null && c.Format.TryGetValue(key, out var v) ? v : null;
+
+        internal void SetFormat(int row, int col, string key, object value)
+        {
+            var cell = GetOrAddCell(row, col);
+            if (cell.Format == null) cell.Format = new Dictionary<string, object>();
+            cell.Format[key] = value;
+        }
+
+        private Cell GetOrAddCell(int row, int col)
+        {
+            long k = Key(row, col);
+            if (!_cells.TryGetValue(k, out var cell)) _cells[k] = cell = new Cell();
+            return cell;
+        }
+
+        internal IEnumerable<KeyValuePair<long, Cell>> CellsIn(Range r)
+        {
+            var list = new List<KeyValuePair<long, Cell>>();
+            foreach (var kv in _cells)
+            {
+                SplitKey(kv.Key, out int row, out int col);
+                if (row >= r.R1 && row <= r.R2 && col >= r.C1 && col <= r.C2) list.Add(kv);
+            }
+            return list;
+        }
+
+        internal IEnumerable<KeyValuePair<long, Cell>> AllCells() => _cells;
+
+        internal void RemoveCell(long key) => _cells.Remove(key);
+
+        internal void PutCell(int row, int col, Cell cell) => _cells[Key(row, col)] = cell;
+
+        internal void ClearCells(Range r)
+        {
+            foreach (var kv in CellsIn(r)) _cells.Remove(kv.Key);
+        }
+
+        internal double GetColumnWidth(int col) => _columnWidths.TryGetValue(col, out var w) ? w : 8.43;
+
+        internal void SetColumnWidth(int col, double width) => _columnWidths[col] = width;
+
+        internal IEnumerable<KeyValuePair<int, double>> ColumnWidths() => _columnWidths;
+
+        /// <summary>Moves the tables and sheet query tables that lie inside 'block' by (dr, dc), onto 'target'.</summary>
+        internal void MoveObjectsInside(Range block, Worksheet target, int dr, int dc)
+        {
+            foreach (ListObject lo in new List<object>(ListObjects.Items()).ConvertAll(o => (ListObject)o))
+            {
+                if (!block.Contains(lo.Range)) continue;
+                lo.MoveBy(dr, dc);
+                if (!ReferenceEquals(target, this))
+                {
+                    ListObjects.Remove(lo);
+                    target.ListObjects.Attach(lo);
+                }
+            }
+            foreach (QueryTable qt in new List<object>(QueryTables.Items()).ConvertAll(o => (QueryTable)o))
+            {
+                var rr = qt.ResultRange;
+                if (rr == null || !block.Contains(rr)) continue;
+                qt.MoveTo(target, dr, dc);
+                if (!ReferenceEquals(target, this))
+                {
+                    QueryTables.Remove(qt);
+                    target.QueryTables.Attach(qt);
+                }
+            }
+        }
+    }
+}
