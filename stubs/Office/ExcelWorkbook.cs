@@ -402,9 +402,11 @@ namespace Microsoft.Office.Interop.Excel
             {
                 if (!block.Contains(lo.Range)) continue;
                 lo.MoveBy(dr, dc);
+                lo.QueryTable?.MoveTo(target, dr, dc);
                 if (!ReferenceEquals(target, this))
                 {
                     ListObjects.Remove(lo);
+                    lo.Sheet = target;
                     target.ListObjects.Attach(lo);
                 }
             }
