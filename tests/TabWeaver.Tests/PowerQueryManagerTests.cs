@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TabWeaver;
+using Xunit;
+using Def = TabWeaver.QueryBuilderForm.QueryDefinition;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace TabWeaver.Tests
+{
+    [Collection("ActiveWorkbook")]
+    public class PowerQueryManagerTests
+    {
+        private static List<dynamic> Queries(Excel.Workbook workbook)
+        {
+            var list = new List<dynamic>();
+            foreach (dynamic q in ((dynamic)workbook).Queries) list.Add(q);
+            return list;
+        }
+
+        private static string Name(dynamic q) => (string)q.Name;
+
+        private static Def NewDef(string name) => new Def { Id = Guid.NewGuid().ToString("D"), QueryName = name };
+
+        [Fact]
+        public void Refresh_rebuilds_the_workbook_query_from_the_stored_definition_with_the_current_token()
+        {
+            var workbook = StandIn.NewActiveWorkbook();
+            var def = StandIn.NewDefinition("Sales");
+            def.TableauCloudPod = "10ax";
+            def.TableauVQAPIVersion = "v1";
+            StandIn.Save(def);
+            AuthContext.AuthToken = "token-after-sign-in";
+
+            var query = PowerQueryManager.UpsertPowerQueryFromStoredId(workbook, def.Id);
+
+            Assert.Equal("TW Sales", Name(query));
+            string formula = query.Formula;
+            Assert.StartsWith("// TabWeaver-Id: " + def.Id + "\r\nlet", formula);
+            Assert.Contains("#\"X-Tableau-Auth\" = \"token-after-sign-in\"", formula);
+            Assert.Throws<InvalidOperationException>(() => PowerQueryManager.UpsertPowerQueryFromStoredId(workbook, Guid.NewGuid().ToString("D")));
+        }
+
+        [Fact]
+        public void Upsert_creates_a_prefixed_sanitised_query_carrying_the_id_marker()
+        {
+            var workbook = StandIn.NewActiveWorkbook();
+            var def = NewDef("  Sales/West:  [Q1]  ");
+
+            PowerQueryManager.UpsertPowerQuery(workbook, def, "let x = 1 in x");
+
+            var query = Queries(workbook).Single();
+            Assert.Equal("TW Sales_West_ _Q1_", Name(query));
+            Assert.Equal("// TabWeaver-Id: " + def.Id + "\r\nlet x = 1 in x", (string)query.Formula);
+            Assert.Equal("TW TabWeaver Query", PowerQueryManager.ApplyExcelQueryPrefix(" "));
+            Assert.Equal("tw Sales", PowerQueryManager.ApplyExcelQueryPrefix("tw Sales"));
+        }
+
+        [Fact]
+        public void Upsert_finds_its_query_by_id_after_an_excel_rename_then_by_name_and_numbers_a_clash()
+        {
+            var workbook = StandIn.NewActiveWorkbook();
+            var sales = NewDef("Sales");
+            PowerQueryManager.UpsertPowerQuery(workbook, sales, "m1");
+            Queries(workbook).Single().Name = "Renamed in Excel";
+            PowerQueryManager.UpsertPowerQuery(workbook, NewDef("Revenue"), "m2");
+
+            sales.QueryName = "Revenue";
+            PowerQueryManager.UpsertPowerQuery(workbook, sales, "m3");
+            var untagged = NewDef("Revenue");
+            PowerQueryManager.UpsertPowerQuery(workbook, untagged, "m4");
+
+            var queries = Queries(workbook);
+            Assert.Equal(new[] { "TW Revenue (2)", "TW Revenue" }, queries.Select(q => Name(q)));
+            Assert.Equal("// TabWeaver-Id: " + sales.Id + "\r\nm3", (string)queries[0].Formula);
+            Assert.Equal("// TabWeaver-Id: " + untagged.Id + "\r\nm4", (string)queries[1].Formula);
+        }
+
+        [Fact]
+        public void Rename_targets_the_id_and_marks_an_unmarked_query_found_by_its_previous_name()
+        {
+            var workbook = StandIn.NewActiveWorkbook();
+            var def = NewDef("Sales");
+            PowerQueryManager.UpsertPowerQuery(workbook, def, "m1");
+            ((dynamic)workbook).Queries.Add("TW Legacy", "let a = 1 in a");
+            ((dynamic)workbook).Queries.Add("TW Taken", "");
+
+            PowerQueryManager.RenamePowerQuery(workbook, def.Id, "Taken");
+            string legacyId = Guid.NewGuid().ToString("D");
+            dynamic legacy = PowerQueryManager.RenamePowerQuery(workbook, legacyId, "Modern", "Legacy");
+
+            Assert.Equal(new[] { "TW Taken (2)", "TW Modern", "TW Taken" }, Queries(workbook).Select(q => Name(q)));
+            Assert.Equal("// TabWeaver-Id: " + legacyId + "\r\nlet a = 1 in a", (string)legacy.Formula);
+            Assert.Null(PowerQueryManager.RenamePowerQuery(workbook, Guid.NewGuid().ToString("D"), "Nothing"));
+        }
+
+        [Fact]
+        public void Delete_removes_by_id_then_by_name_and_reports_what_it_found()
+        {
+            var workbook = StandIn.NewActiveWorkbook();
+            var byId = NewDef("One");
+            PowerQueryManager.UpsertPowerQuery(workbook, byId, "m1");
+            PowerQueryManager.UpsertPowerQuery(workbook, NewDef("Two"), "m2");
+
+            Assert.True(PowerQueryManager.DeletePowerQuery(workbook, byId.Id, "Two", out bool found));
+            Assert.True(found);
+            Assert.True(PowerQueryManager.DeletePowerQuery(workbook, Guid.NewGuid().ToString("D"), "Two", out found));
+            Assert.True(found);
+            Assert.Empty(Queries(workbook));
+            Assert.True(PowerQueryManager.DeletePowerQuery(workbook, null, "Two", out found));
+            Assert.False(found);
+        }
+    }
+}
