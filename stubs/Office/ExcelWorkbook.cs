@@ -197,6 +197,7 @@ namespace Microsoft.Office.Interop.Excel
             QueryTables = new QueryTables(this);
             PivotTableList = new PivotTables(this);
             ChartObjectList = new ChartObjects(this);
+            ActiveCell = SelectionRange = new Range(this, 1, 1, 1, 1);
         }
 
         internal Workbook Workbook { get; private set; }
