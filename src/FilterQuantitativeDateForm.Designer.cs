@@ -1,0 +1,254 @@
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace TabWeaver
+{
+    partial class FilterQuantitativeDateForm
+    {
+        /// <summary>
+        /// Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Windows Form Designer generated code
+
+        private void InitializeComponent()
+        {
+            lblFieldCaption = new Label();
+            grpQFilterType = new GroupBox();
+            rdoRange = new RadioButton();
+            rdoAtLeast = new RadioButton();
+            rdoAtMost = new RadioButton();
+            rdoOnlyNull = new RadioButton();
+            rdoOnlyNonNull = new RadioButton();
+            lblMin = new Label();
+            dtpMin = new DateTimePicker();
+            lblMax = new Label();
+            dtpMax = new DateTimePicker();
+            chkIncludeNulls = new CheckBox();
+            lblError = new Label();
+            btnSave = new Button();
+            btnCancel = new Button();
+            grpQFilterType.SuspendLayout();
+            SuspendLayout();
+            // 
+            // lblFieldCaption
+            // 
+            lblFieldCaption.Font = new Font("Open Sans", 14.1F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            lblFieldCaption.Location = new Point(0, 0);
+            lblFieldCaption.Name = "lblFieldCaption";
+            lblFieldCaption.Size = new Size(10, 10);
+            lblFieldCaption.TabIndex = 20;
+            lblFieldCaption.Text = "Quantitative Date Filter";
+            lblFieldCaption.Visible = false;
+            // 
+            // grpQFilterType
+            // 
+            grpQFilterType.Controls.Add(rdoRange);
+            grpQFilterType.Controls.Add(rdoAtLeast);
+            grpQFilterType.Controls.Add(rdoAtMost);
+            grpQFilterType.Controls.Add(rdoOnlyNull);
+            grpQFilterType.Controls.Add(rdoOnlyNonNull);
+            grpQFilterType.Location = new Point(12, 14);
+            grpQFilterType.Name = "grpQFilterType";
+            grpQFilterType.Size = new Size(473, 112);
+            grpQFilterType.TabIndex = 2;
+            grpQFilterType.TabStop = false;
+            // 
+            // rdoRange
+            // 
+            rdoRange.Font = new Font("Open Sans", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            rdoRange.Location = new Point(12, 18);
+            rdoRange.Name = "rdoRange";
+            rdoRange.Size = new Size(210, 26);
+            rdoRange.TabIndex = 1;
+            rdoRange.Text = "Range of dates";
+            rdoRange.UseVisualStyleBackColor = true;
+            // 
+            // rdoAtLeast
+            // 
+            rdoAtLeast.Font = new Font("Open Sans", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            rdoAtLeast.Location = new Point(12, 48);
+            rdoAtLeast.Name = "rdoAtLeast";
+            rdoAtLeast.Size = new Size(210, 26);
+            rdoAtLeast.TabIndex = 2;
+            rdoAtLeast.Text = "Starting date";
+            rdoAtLeast.UseVisualStyleBackColor = true;
+            // 
+            // rdoAtMost
+            // 
+            rdoAtMost.Font = new Font("Open Sans", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            rdoAtMost.Location = new Point(12, 78);
+            rdoAtMost.Name = "rdoAtMost";
+            rdoAtMost.Size = new Size(210, 26);
+            rdoAtMost.TabIndex = 3;
+            rdoAtMost.Text = "Ending date";
+            rdoAtMost.UseVisualStyleBackColor = true;
+            // 
+            // rdoOnlyNull
+            // 
+            rdoOnlyNull.Font = new Font("Open Sans", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            rdoOnlyNull.Location = new Point(240, 18);
+            rdoOnlyNull.Name = "rdoOnlyNull";
+            rdoOnlyNull.Size = new Size(220, 26);
+            rdoOnlyNull.TabIndex = 4;
+            rdoOnlyNull.Text = "Only null values";
+            rdoOnlyNull.UseVisualStyleBackColor = true;
+            // 
+            // rdoOnlyNonNull
+            // 
+            rdoOnlyNonNull.Font = new Font("Open Sans", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            rdoOnlyNonNull.Location = new Point(240, 48);
+            rdoOnlyNonNull.Name = "rdoOnlyNonNull";
+            rdoOnlyNonNull.Size = new Size(220, 26);
+            rdoOnlyNonNull.TabIndex = 5;
+            rdoOnlyNonNull.Text = "Only non-null values";
+            rdoOnlyNonNull.UseVisualStyleBackColor = true;
+            // 
+            // lblMin
+            // 
+            lblMin.Font = new Font("Open Sans", 9.75F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            lblMin.Location = new Point(10, 138);
+            lblMin.Name = "lblMin";
+            lblMin.Size = new Size(105, 23);
+            lblMin.TabIndex = 13;
+            lblMin.Text = "Start date";
+            lblMin.TextAlign = ContentAlignment.MiddleLeft;
+            // 
+            // dtpMin
+            // 
+            dtpMin.Font = new Font("Open Sans", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            dtpMin.Format = DateTimePickerFormat.Short;
+            dtpMin.Location = new Point(120, 138);
+            dtpMin.Name = "dtpMin";
+            dtpMin.Size = new Size(150, 24);
+            dtpMin.TabIndex = 3;
+            // 
+            // lblMax
+            // 
+            lblMax.Font = new Font("Open Sans", 9.75F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            lblMax.Location = new Point(10, 172);
+            lblMax.Name = "lblMax";
+            lblMax.Size = new Size(105, 23);
+            lblMax.TabIndex = 14;
+            lblMax.Text = "End date";
+            lblMax.TextAlign = ContentAlignment.MiddleLeft;
+            // 
+            // dtpMax
+            // 
+            dtpMax.Font = new Font("Open Sans", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            dtpMax.Format = DateTimePickerFormat.Short;
+            dtpMax.Location = new Point(120, 172);
+            dtpMax.Name = "dtpMax";
+            dtpMax.Size = new Size(150, 24);
+            dtpMax.TabIndex = 4;
+            // 
+            // chkIncludeNulls
+            // 
+            chkIncludeNulls.AutoSize = true;
+            chkIncludeNulls.Font = new Font("Open Sans", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            chkIncludeNulls.Location = new Point(12, 208);
+            chkIncludeNulls.Name = "chkIncludeNulls";
+            chkIncludeNulls.Size = new Size(140, 21);
+            chkIncludeNulls.TabIndex = 5;
+            chkIncludeNulls.Text = "Include null values";
+            chkIncludeNulls.UseVisualStyleBackColor = true;
+            // 
+            // lblError
+            // 
+            lblError.Font = new Font("Open Sans", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            lblError.ForeColor = Color.Firebrick;
+            lblError.Location = new Point(120, 236);
+            lblError.Name = "lblError";
+            lblError.Size = new Size(365, 37);
+            lblError.TabIndex = 15;
+            // 
+            // btnSave
+            // 
+            btnSave.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+            btnSave.BackColor = SystemColors.MenuHighlight;
+            btnSave.Cursor = Cursors.Hand;
+            btnSave.FlatStyle = FlatStyle.System;
+            btnSave.Font = new Font("Open Sans", 9.900001F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            btnSave.Location = new Point(415, 277);
+            btnSave.Name = "btnSave";
+            btnSave.Size = new Size(70, 30);
+            btnSave.TabIndex = 6;
+            btnSave.Text = "Save";
+            btnSave.UseVisualStyleBackColor = false;
+            btnSave.Visible = false;
+            // 
+            // btnCancel
+            // 
+            btnCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            btnCancel.Cursor = Cursors.Hand;
+            btnCancel.FlatStyle = FlatStyle.System;
+            btnCancel.Font = new Font("Open Sans", 9.900001F, FontStyle.Regular, GraphicsUnit.Point, 0);
+            btnCancel.Location = new Point(12, 277);
+            btnCancel.Name = "btnCancel";
+            btnCancel.Size = new Size(70, 30);
+            btnCancel.TabIndex = 7;
+            btnCancel.Text = "Cancel";
+            btnCancel.UseVisualStyleBackColor = true;
+            btnCancel.Visible = false;
+            // 
+            // FilterQuantitativeDateForm
+            // 
+            AutoScaleDimensions = new SizeF(96F, 96F);
+            AutoScaleMode = AutoScaleMode.Dpi;
+            BackColor = SystemColors.Menu;
+            ClientSize = new Size(496, 315);
+            Controls.Add(btnCancel);
+            Controls.Add(btnSave);
+            Controls.Add(lblError);
+            Controls.Add(chkIncludeNulls);
+            Controls.Add(dtpMax);
+            Controls.Add(lblMax);
+            Controls.Add(dtpMin);
+            Controls.Add(lblMin);
+            Controls.Add(grpQFilterType);
+            Controls.Add(lblFieldCaption);
+            FormBorderStyle = FormBorderStyle.None;
+            MaximizeBox = false;
+            MinimizeBox = false;
+            Name = "FilterQuantitativeDateForm";
+            Padding = new Padding(8);
+            ShowIcon = false;
+            StartPosition = FormStartPosition.CenterParent;
+            Text = "Filter - Quantitative Date";
+            grpQFilterType.ResumeLayout(false);
+            ResumeLayout(false);
+            PerformLayout();
+        }
+
+        #endregion
+
+        private Label lblFieldCaption;
+        private GroupBox grpQFilterType;
+        private RadioButton rdoRange;
+        private RadioButton rdoAtLeast;
+        private RadioButton rdoAtMost;
+        private RadioButton rdoOnlyNull;
+        private RadioButton rdoOnlyNonNull;
+        private Label lblMin;
+        private DateTimePicker dtpMin;
+        private Label lblMax;
+        private DateTimePicker dtpMax;
+        private CheckBox chkIncludeNulls;
+        private Label lblError;
+        private Button btnSave;
+        private Button btnCancel;
+    }
+}
