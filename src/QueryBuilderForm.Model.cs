@@ -40,7 +40,8 @@ namespace TabWeaver
         /// <summary>
         /// What the values stored from the builder and the filter forms become in the
         /// query-datasource request, by key. A value mapped to null drops its key (an empty
-        /// aggregation means none); a value not listed is sent as stored.
+        /// aggregation means none); a value not listed, such as an aggregation the forms already
+        /// name as the service does, is sent as stored.
         /// </summary>
         private static readonly Dictionary<string, Dictionary<string, string>> ValueMapByKey =
             new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal)
@@ -60,11 +61,8 @@ namespace TabWeaver
                     "quantitativeFilterType", new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                     {
                         { "Range", "RANGE" },
-                        { "Range of Values", "RANGE" },
                         { "At Least", "MIN" },
-                        { "Min", "MIN" },
                         { "At Most", "MAX" },
-                        { "Max", "MAX" },
                         { "Only Null", "ONLY_NULL" },
                         { "Only Non-Null", "ONLY_NON_NULL" }
                     }
@@ -72,8 +70,6 @@ namespace TabWeaver
                 {
                     "periodType", new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                     {
-                        { "Minutes", "MINUTES" },
-                        { "Hours", "HOURS" },
                         { "Days", "DAYS" },
                         { "Weeks", "WEEKS" },
                         { "Months", "MONTHS" },
@@ -103,23 +99,7 @@ namespace TabWeaver
                 {
                     "function", new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                     {
-                        { "", null },
-                        { "(None)", null },
-                        { "Sum", "SUM" },
-                        { "Average", "AVG" },
-                        { "Avg", "AVG" },
-                        { "Median", "MEDIAN" },
-                        { "Count", "COUNT" },
-                        { "Count Distinct", "COUNTD" },
-                        { "CountD", "COUNTD" },
-                        { "Minimum", "MIN" },
-                        { "Min", "MIN" },
-                        { "Maximum", "MAX" },
-                        { "Max", "MAX" },
-                        { "Std. Dev.", "STDEV" },
-                        { "StDev", "STDEV" },
-                        { "Variance", "VAR" },
-                        { "Var", "VAR" }
+                        { "", null }
                     }
                 }
             };
