@@ -176,5 +176,12 @@ namespace TabWeaver
         internal Microsoft.Office.Tools.Ribbon.RibbonTab TabWeaverTab;
         internal Microsoft.Office.Tools.Ribbon.RibbonGroup grpGetDataTableau;
         internal Microsoft.Office.Tools.Ribbon.RibbonGroup grpTabWeaver;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton btnNewQuerySingle;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton btnNewQueryList;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton btnNewQueryTable;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton btnRefreshAll;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton btnManageQueries;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton btnSetCreds;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton btnAbout;
     }
 }

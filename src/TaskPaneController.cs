@@ -11,6 +11,7 @@ namespace TabWeaver
         /// </summary>
         public static TaskPaneController Instance { get; private set; }
 
+        private readonly Microsoft.Office.Tools.CustomTaskPane _taskPane;
         private readonly TaskPaneHostControl _host;
         private Excel.Workbook _workbook;
 

@@ -50,10 +50,13 @@ namespace TabWeaver
             var headerLayout = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
-                ColumnCount = 1
+                ColumnCount = 2
             };
+            headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-            headerLayout.Controls.Add(_lblTitle, 0, 0);
+            headerLayout.Controls.Add(_btnBack, 0, 0);
+            headerLayout.Controls.Add(_lblTitle, 1, 0);
+            _headerPanel.Controls.Add(headerLayout);
 
             _contentPanel = new Panel
             {
