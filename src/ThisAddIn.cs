@@ -11,7 +11,7 @@ namespace TabWeaver
     public partial class ThisAddIn
     {
         // Wide enough for the 318-pixel pages plus a vertical scrollbar.
-        private const int TaskPaneWidth = 340;
+        private const int TaskPaneWidth = 360;
 
         private void ThisAddIn_Startup(object sender, EventArgs e)
         {
