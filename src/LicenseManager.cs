@@ -90,11 +90,13 @@ namespace TabWeaver
 
             if (!status.AllowUsage)
             {
+                // New queries and Refresh All stay enabled so their clicks reach the usage check,
+                // which tells why and opens About for a key.
                 return new LicenseCapabilities
                 {
                     LicenseType = status.LicenseType,
-                    AllowNewQueries = false,
-                    AllowRefreshAll = false,
+                    AllowNewQueries = true,
+                    AllowRefreshAll = true,
                     AllowRefreshOnOpen = false,
                     AllowManageEdits = false,
                     RestrictToOwnedQueries = true,

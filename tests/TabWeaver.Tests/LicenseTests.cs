@@ -109,11 +109,12 @@ namespace TabWeaver.Tests
         }
 
         [Fact]
-        public void RefusedStatus_AllowsNothingThatNeedsALicence()
+        public void RefusedStatus_LeavesOnlyTheUsageCheckedCommandsEnabled()
         {
             var caps = LicenseManager.GetCapabilities(new LicenseStatus { AllowUsage = false, StatusMessage = "refused" });
 
-            Assert.False(caps.AllowNewQueries || caps.AllowRefreshAll || caps.AllowRefreshOnOpen || caps.AllowManageEdits);
+            Assert.True(caps.AllowNewQueries && caps.AllowRefreshAll);
+            Assert.False(caps.AllowRefreshOnOpen || caps.AllowManageEdits);
             Assert.True(caps.RestrictToOwnedQueries && caps.LoadQueriesAsReadOnly);
         }
 
