@@ -273,9 +273,9 @@ namespace TabWeaver
                         break;
                 }
 
-                // Any alias set while loading selected fields is cleared before the record goes
-                // into the filter grid.
-                rec.Alias = null;
+                // An alias is cleared before the record goes into the filter grid, unless the
+                // record is also a selected field's: that alias is the one the query saves.
+                if (!IsFieldSelected(rec)) rec.Alias = null;
 
                 DataGridViewRow row = AddFieldToFilters(rec, false);
                 if (row != null)
