@@ -68,11 +68,21 @@ namespace TabWeaver.Tests
             return def;
         }
 
-        private static JArray MLiteral(string script, string name)
+        private static string MString(string literal) => literal.Substring(1, literal.Length - 2).Replace("\"\"", "\"");
+
+        /// <summary>
+        /// The request body the script posts: the M text expression webContentCompiled, joined with
+        /// &amp; from string literals and the script's dsLUID, selectedFields and filters.
+        /// </summary>
+        private static JObject Body(string script)
         {
-            var m = Regex.Match(script, "^    ," + name + " = \"(.*)\"\\r?$", RegexOptions.Multiline);
-            Assert.True(m.Success, name + " not found in\n" + script);
-            return JArray.Parse(m.Groups[1].Value.Replace("\"\"", "\""));
+            var vars = Regex.Matches(script, @"^    ,?(dsLUID|selectedFields|filters) = ("".*"")\r?$", RegexOptions.Multiline)
+                .Cast<Match>().ToDictionary(m => m.Groups[1].Value, m => MString(m.Groups[2].Value));
+            var expression = Regex.Match(script, @",webContentCompiled = (.*?""),\r?\n\s*\r?\n\s*response", RegexOptions.Singleline);
+            Assert.True(expression.Success && vars.Count == 3, script);
+            string body = string.Concat(expression.Groups[1].Value.Split(new[] { " & " }, StringSplitOptions.None)
+                .Select(part => part.StartsWith("\"") ? MString(part) : vars[part]));
+            return JObject.Parse(body);
         }
 
         [Fact]
@@ -83,11 +93,13 @@ namespace TabWeaver.Tests
             StandIn.Save(def);
 
             string script = QueryBuilderForm.BuildPowerQueryMScript(def, "tok");
+            JObject body = Body(script);
 
+            Assert.Equal("ds-1", (string)body["datasource"]["datasourceLuid"]);
             Assert.Equal(JArray.Parse(@"[
                 {""fieldCaption"":""Region""},
                 {""fieldCaption"":""Sales"",""fieldAlias"":""Total Sales"",""function"":""SUM""}]").ToString(),
-                MLiteral(script, "selectedFields").ToString());
+                body["query"]["fields"].ToString());
             Assert.Equal(JArray.Parse(@"[
                 {""filterType"":""SET"",""field"":{""fieldCaption"":""Region""},""values"":[""East"",""West""],""exclude"":true},
                 {""filterType"":""MATCH"",""field"":{""fieldCaption"":""Customer""},""startsWith"":""A"",""contains"":""co""},
@@ -95,10 +107,10 @@ namespace TabWeaver.Tests
                 {""filterType"":""QUANTITATIVE_DATE"",""field"":{""fieldCaption"":""Ship Date""},""quantitativeFilterType"":""ONLY_NON_NULL"",""includeNulls"":false},
                 {""filterType"":""DATE"",""field"":{""fieldCaption"":""Order Date""},""periodType"":""MONTHS"",""dateRangeType"":""LASTN"",""rangeN"":3,""anchorDate"":""2024-01-31""},
                 {""filterType"":""TOP"",""field"":{""fieldCaption"":""Product""},""fieldToMeasure"":{""fieldCaption"":""Sales"",""function"":""SUM""},""howMany"":5,""direction"":""BOTTOM""}]").ToString(),
-                MLiteral(script, "filters").ToString());
-            Assert.Contains("dsLUID = \"ds-1\"", script);
+                body["query"]["filters"].ToString());
+            Assert.True((bool)body["options"]["disaggregate"]);
             Assert.Contains(",url = \"https://10ax.online.tableau.com/api/v1/vizql-data-service/query-datasource\"", script);
-            Assert.Contains("\"\"disaggregate\"\": true}}", script);
+            Assert.Contains("#\"X-Tableau-Auth\" = \"tok\",", script);
         }
 
         [Fact]
@@ -112,8 +124,8 @@ namespace TabWeaver.Tests
 
             string script = QueryBuilderForm.BuildPowerQueryMScript(def, null);
 
-            Assert.Equal(2, MLiteral(script, "selectedFields").Count);
-            Assert.Contains("dsLUID = \"ds-1\"", script);
+            Assert.Equal(2, Body(script)["query"]["fields"].Count());
+            Assert.Equal("ds-1", (string)Body(script)["datasource"]["datasourceLuid"]);
             Assert.Contains("#\"X-Tableau-Auth\" = \"\",", script);
         }
 
