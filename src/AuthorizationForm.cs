@@ -172,7 +172,7 @@ namespace TabWeaver
             // 
             // lvDataSources
             // 
-            lvDataSources.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            lvDataSources.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             lvDataSources.Columns.AddRange(new ColumnHeader[] { colName, colProject });
             lvDataSources.Font = new Font("Open Sans", 9F, FontStyle.Regular, GraphicsUnit.Point, 0);
             lvDataSources.FullRowSelect = true;
@@ -181,7 +181,7 @@ namespace TabWeaver
             lvDataSources.Margin = new Padding(8, 7, 8, 7);
             lvDataSources.MultiSelect = false;
             lvDataSources.Name = "lvDataSources";
-            lvDataSources.Size = new Size(334, 663);
+            lvDataSources.Size = new Size(334, 480);
             lvDataSources.TabIndex = 1;
             lvDataSources.UseCompatibleStateImageBehavior = false;
             lvDataSources.View = View.Details;
