@@ -126,6 +126,13 @@ namespace TabWeaver
             rdoLastN.Text = "Last N " + plural;
             rdoNextN.Text = "Next N " + plural;
             rdoToDate.Text = char.ToUpperInvariant(single[0]) + single.Substring(1) + " to date";
+            if (single == "day")
+            {
+                // The same words the summaries use for these three.
+                rdoLast.Text = "Yesterday";
+                rdoCurrent.Text = "Today";
+                rdoNext.Text = "Tomorrow";
+            }
         }
 
         private void UpdateEnabledInputs()
