@@ -1,0 +1,129 @@
+using System.ComponentModel.Design;
+using System.Linq;
+using System.Windows.Forms;
+using Microsoft.Office.Tools.Excel;
+using TabWeaver.Properties;
+using Xunit;
+using Def = TabWeaver.QueryBuilderForm.QueryDefinition;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace TabWeaver.Tests
+{
+    [Collection("ActiveWorkbook")]
+    public class StartupTests
+    {
+        [Fact]
+        public void Startup_adds_a_hidden_pane_and_a_controller_that_follows_activated_and_opened_workbooks()
+        {
+            Settings.Default.CheckUpdatesOnStartup = false;
+            var app = new Excel.Application();
+            var first = app.Workbooks.Add();
+            var services = new ServiceContainer();
+            services.AddService(typeof(Excel.Application), app);
+            var addIn = new ThisAddIn(new ApplicationFactory(), services);
+
+            addIn.Initialize();
+            addIn.FinishInitialization();
+            try
+            {
+                var pane = Assert.Single(addIn.CustomTaskPanes);
+                Assert.IsType<TaskPaneHostControl>(pane.Control);
+                Assert.False(pane.Visible);
+                Assert.True(pane.Width >= 318);
+                Assert.Same(pane, TaskPaneController.Instance.Pane);
+                Assert.Same(first, TaskPaneController.Instance.Workbook);
+                Assert.Same(app, Globals.ThisAddIn.Application);
+
+                var second = app.Workbooks.Add();
+                Assert.Same(second, TaskPaneController.Instance.Workbook);
+
+                // A workbook opened from its file (no queries marked Refresh on open) is handed on too.
+                var path = System.IO.Path.GetTempFileName();
+                first.SaveAs(path);
+                first.Close();
+                var opened = app.Workbooks.Open(path);
+                Assert.Same(opened, TaskPaneController.Instance.Workbook);
+                System.IO.File.Delete(path);
+            }
+            finally
+            {
+                addIn.OnShutdown();
+            }
+        }
+
+        [Fact]
+        public void Refresh_on_open_chooses_only_the_marked_queries_the_licence_permits()
+        {
+            var mine = new Def { Id = "1", QueryName = "Mine", RefreshOnOpen = true };
+            var unmarked = new Def { Id = "2", QueryName = "Unmarked" };
+            var foreignFree = new Def
+            {
+                Id = "3", QueryName = "Foreign", RefreshOnOpen = true,
+                CreatorMachineFingerprint = "another-machine", CreatorLicenseType = "Free"
+            };
+            var queries = new[] { mine, unmarked, foreignFree };
+
+            // No capabilities known: only what the query itself forbids is skipped.
+            var chosen = ThisAddIn.SelectRefreshOnOpenQueries(queries, null, out var skipped);
+            Assert.Equal(new[] { mine }, chosen);
+            Assert.StartsWith("Foreign: This query was created on another machine", Assert.Single(skipped));
+
+            // A refused licence (what the licence service answers) permits none, and tells each marked one.
+            var refused = LicenseManager.GetCapabilities(new LicenseStatus { AllowUsage = false });
+            chosen = ThisAddIn.SelectRefreshOnOpenQueries(queries, refused, out skipped);
+            Assert.Empty(chosen);
+            Assert.Equal(new[] { "Mine", "Foreign" }, skipped.Select(s => s.Split(':')[0]));
+        }
+
+        [Fact]
+        public void Task_pane_shows_root_goes_forward_and_back_and_hides_after_the_last_page()
+        {
+            using (var window = new Form())
+            {
+                var host = new TaskPaneHostControl();
+                window.Controls.Add(host);
+                window.Show();
+                var pane = new ApplicationFactory().CreateCustomTaskPaneCollection().Add(host, "TabWeaver");
+                TaskPaneController.Initialize(pane, host, null);
+                var controller = TaskPaneController.Instance;
+                var header = host.Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Top);
+                var back = Descendants(header).OfType<Button>().Single();
+                var title = Descendants(header).OfType<Label>().Single();
+                var root = new Form { Text = "Root" };
+                var page = new Page();
+
+                controller.ShowRoot(root);
+                Assert.True(pane.Visible);
+                Assert.Equal("Root", title.Text);
+                Assert.False(back.Visible);
+
+                controller.NavigateTo(page);
+                Assert.Equal("Second page", title.Text);
+                Assert.True(back.Visible);
+                Assert.Equal(1, page.NavigatedTo);
+
+                back.PerformClick();
+                Assert.True(page.IsDisposed);
+                Assert.Equal("Root", title.Text);
+                Assert.False(back.Visible);
+
+                controller.NavigateBack();
+                Assert.True(root.IsDisposed);
+                Assert.False(host.HasView);
+                Assert.False(pane.Visible);
+            }
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+
+        private sealed class Page : Form, ITaskPanePage
+        {
+            public int NavigatedTo { get; private set; }
+            public string PaneTitle => "Second page";
+            public bool ShowBackButton => true;
+            public void OnNavigatedTo() => NavigatedTo++;
+            public void OnNavigatedFrom() { }
+        }
+    }
+}
