@@ -22,7 +22,7 @@ namespace TabWeaver
             _headerPanel = new Panel
             {
                 Dock = DockStyle.Top,
-                Height = 25
+                Height = 64
             };
 
             _btnBack = new Button
