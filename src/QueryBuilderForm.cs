@@ -265,6 +265,7 @@ namespace TabWeaver
             // locks it, and selects the table load option even though the load-to group is hidden.
             bool isSingle = _queryType == QueryType.SingleValue;
             colSelectedAggregation.HeaderText = isSingle ? "Aggregation*" : "Aggregation";
+            lblTitle.Text = GetQueryTypeTitle(_queryType);
 
             lblSingleValueCell.Visible = isSingle;
             txtSingleValueCell.Visible = isSingle;
