@@ -108,6 +108,19 @@ public class SignInTests
         await AuthorizationService.TrySignOutAsync();
     }
 
+    [Fact]
+    public async Task WithNoCredentialsGivenTheSavedOnesOfTheSavedMethodSignIn()
+    {
+        UseMethod("UsernamePassword");
+        CredentialStore.SaveCredentials((string)User["name"], (string)User["password"]);
+        typeof(AuthorizationService).GetField("_sessionName", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+
+        var result = await AuthorizationService.EnsureSignedInAsync();
+        Assert.True(result.Success, result.ErrorMessage);
+        await AuthorizationService.TrySignOutAsync();
+        CredentialStore.DeleteCredentials();
+    }
+
     [Theory]
     [InlineData("10ay.online.tableau.com/#/site/MySite/home", "10ay", "MySite")]
     [InlineData("http://prod-useast-a.online.tableau.com/site/Finance/views/x", "prod-useast-a", "Finance")]
