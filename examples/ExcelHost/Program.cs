@@ -40,26 +40,30 @@ namespace ExcelHost
                 addIn.FinishInitialization();
 
                 // The workbook comes after startup, as when a file starts Excel, so the add-in
-                // hears its WorkbookOpen.
-                Excel.Workbook workbook;
-                if (path != null && File.Exists(path))
+                // hears its WorkbookOpen; and once the window shows, so what the add-in tells then
+                // appears over it.
+                Excel.Workbook workbook = null;
+                window.Shown += (s, e) =>
                 {
-                    workbook = excel.Workbooks.Open(path);
-                }
-                else
-                {
-                    workbook = excel.Workbooks.Add();
-                    if (path != null)
+                    if (path != null && File.Exists(path))
                     {
-                        workbook.SaveAs(path);
+                        workbook = excel.Workbooks.Open(path);
                     }
-                }
+                    else
+                    {
+                        workbook = excel.Workbooks.Add();
+                        if (path != null)
+                        {
+                            workbook.SaveAs(path);
+                        }
+                    }
 
-                window.Text = workbook.Name + " - Excel (stand-in) - TabWeaver";
+                    window.Text = workbook.Name + " - Excel (stand-in) - TabWeaver";
+                };
                 Application.Run(window);
 
                 addIn.OnShutdown();
-                if (path != null)
+                if (path != null && workbook != null)
                 {
                     workbook.Save();
                 }
