@@ -427,8 +427,10 @@ namespace TabWeaver
                 return;
             }
 
-            var hasSelection = dgvQueries.SelectedRows.Count == 1;
+            // Mono's grid selects a row added by Rows.Add before its cells are filled, so a
+            // selected row whose Id is not yet set counts as no selection.
             var selectedDef = GetSelectedDef();
+            var hasSelection = dgvQueries.SelectedRows.Count == 1 && selectedDef != null;
             bool canEdit = hasSelection && QueryLicenseUtility.CanPerform(selectedDef, _licenseCapabilities, _machineFingerprint, QueryLicenseAction.Edit, out _);
             bool canRefresh = hasSelection && QueryLicenseUtility.CanPerform(selectedDef, _licenseCapabilities, _machineFingerprint, QueryLicenseAction.Refresh, out _);
 
