@@ -199,16 +199,19 @@ namespace TabWeaver.Tests
         }
 
         /// <summary>
-        /// Runs the body on its own UI thread. The thread is a background one so that a message
-        /// box left open by a failure cannot keep the test run alive; it then fails on the timeout.
-        /// Mono's WindowsFormsSynchronizationContext posts every await continuation to the first
-        /// thread that made one, so this thread gets its own context, drained while it pumps.
+        /// Runs the body on a long-lived UI thread and waits for it; a message box left open by a
+        /// failure ends in the timeout instead of blocking the run. Mono's WinForms sends await
+        /// continuations to whichever thread first made its synchronization context (possibly one
+        /// of another test that has ended), so the body runs under a context of its own, drained
+        /// while it pumps.
         /// </summary>
         private static void OnUiThread(Action body)
         {
             Exception error = null;
-            var thread = new Thread(() =>
+            var done = new ManualResetEventSlim();
+            UiMarshal.Value.BeginInvoke(new Action(() =>
             {
+                var previous = SynchronizationContext.Current;
                 WindowsFormsSynchronizationContext.AutoInstall = false;
                 try
                 {
@@ -216,15 +219,34 @@ namespace TabWeaver.Tests
                     body();
                 }
                 catch (Exception ex) { error = ex; }
-                finally { WindowsFormsSynchronizationContext.AutoInstall = true; }
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(90)), "The builder did not finish (a message box may be open).");
+                finally
+                {
+                    WindowsFormsSynchronizationContext.AutoInstall = true;
+                    SynchronizationContext.SetSynchronizationContext(previous);
+                    done.Set();
+                }
+            }));
+            Assert.True(done.Wait(TimeSpan.FromSeconds(90)), "The builder did not finish (a message box may be open).");
             if (error != null) throw new Exception(error.Message, error);
         }
 
-        [ThreadStatic]
+        private static readonly Lazy<Control> UiMarshal = new Lazy<Control>(() =>
+        {
+            Control marshal = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                marshal = new Control();
+                marshal.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return marshal;
+        });
+
         private static UiContext Continuations;
 
         private sealed class UiContext : SynchronizationContext
