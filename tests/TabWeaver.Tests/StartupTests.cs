@@ -1,5 +1,7 @@
+using System;
 using System.ComponentModel.Design;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Office.Tools.Excel;
 using TabWeaver.Properties;
@@ -13,7 +15,7 @@ namespace TabWeaver.Tests
     public class StartupTests
     {
         [Fact]
-        public void Startup_adds_a_hidden_pane_and_a_controller_that_follows_activated_and_opened_workbooks()
+        public void Startup_adds_a_hidden_pane_and_a_controller_that_follows_activated_and_opened_workbooks() => UiThread.Run(() =>
         {
             Settings.Default.CheckUpdatesOnStartup = false;
             var app = new Excel.Application();
@@ -49,7 +51,7 @@ namespace TabWeaver.Tests
             {
                 addIn.OnShutdown();
             }
-        }
+        });
 
         [Fact]
         public void Refresh_on_open_chooses_only_the_marked_queries_the_licence_permits()
@@ -76,7 +78,7 @@ namespace TabWeaver.Tests
         }
 
         [Fact]
-        public void Task_pane_shows_root_goes_forward_and_back_and_hides_after_the_last_page()
+        public void Task_pane_shows_root_goes_forward_and_back_and_hides_after_the_last_page() => UiThread.Run(() =>
         {
             using (var window = new Form())
             {
@@ -112,7 +114,7 @@ namespace TabWeaver.Tests
                 Assert.False(host.HasView);
                 Assert.False(pane.Visible);
             }
-        }
+        });
 
         private static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent) =>
             parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
@@ -124,6 +126,44 @@ namespace TabWeaver.Tests
             public bool ShowBackButton => true;
             public void OnNavigatedTo() => NavigatedTo++;
             public void OnNavigatedFrom() { }
+        }
+    }
+
+    /// <summary>
+    /// A thread pumping messages, on which these tests create WinForms controls: under Mono,
+    /// controls made on a test thread that pumps none stall the other tests' WinForms threads.
+    /// </summary>
+    internal static class UiThread
+    {
+        private static readonly Lazy<SynchronizationContext> Context = new Lazy<SynchronizationContext>(() =>
+        {
+            SynchronizationContext context = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                new Control().CreateControl();
+                context = SynchronizationContext.Current as WindowsFormsSynchronizationContext ?? new WindowsFormsSynchronizationContext();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return context;
+        });
+
+        internal static void Run(Action body)
+        {
+            Exception error = null;
+            var done = new ManualResetEventSlim();
+            Context.Value.Post(_ =>
+            {
+                try { body(); }
+                catch (Exception ex) { error = ex; }
+                finally { done.Set(); }
+            }, null);
+            Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "The UI thread did not finish (a message box may be open).");
+            if (error != null) throw new Exception(error.Message, error);
         }
     }
 }
