@@ -75,7 +75,7 @@ namespace ExcelHost
     internal sealed class HostWindow : Form
     {
         private readonly FlowLayoutPanel _ribbon = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 116, Padding = new Padding(4) };
-        private readonly ToolTip _tips = new ToolTip();
+        private readonly ToolTip _tips = new ToolTip { ShowAlways = true };
         private readonly Timer _timer = new Timer { Interval = 250 };
         // Each keeps one shown control in step with the add-in's object (label, enabled, tip, visible).
         private readonly List<Action> _updates = new List<Action>();
