@@ -70,8 +70,9 @@ namespace TabWeaver.Tests
         }
 
         /// <summary>
-        /// One UI thread with a message loop for every page shown here (Mono's WinForms keeps to
-        /// one). Message boxes (Mono's own forms) are answered OK and their texts collected, and
+        /// One UI thread with a message loop for every page shown here. Mono's
+        /// WindowsFormsSynchronizationContext posts to the first thread that used WinForms, so
+        /// awaits here resume through this thread's own context. Message boxes (Mono's own forms) are answered OK and their texts collected, and
         /// the rename box gets RenameTo, so no dialog blocks a test.
         /// </summary>
         private static class Ui
@@ -117,6 +118,11 @@ namespace TabWeaver.Tests
                 }
             }
 
+            private sealed class Context : SynchronizationContext
+            {
+                public override void Post(SendOrPostCallback d, object state) => Marshal.BeginInvoke(d, state);
+            }
+
             internal static void Run(Func<Task> body)
             {
                 var done = new TaskCompletionSource<bool>();
@@ -126,6 +132,13 @@ namespace TabWeaver.Tests
                     catch (Exception ex) { done.SetException(ex); }
                 }));
                 Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "The Manage page did not finish.");
+            }
+
+            /// <summary>Waits on this thread's context; showing a form installs Mono's again.</summary>
+            internal static Task Pause(int milliseconds)
+            {
+                SynchronizationContext.SetSynchronizationContext(new Context());
+                return Task.Delay(milliseconds);
             }
         }
 
@@ -144,7 +157,7 @@ namespace TabWeaver.Tests
                 try
                 {
                     var grid = (DataGridView)typeof(ManageQueriesForm).GetField("dgvQueries", Private).GetValue(form);
-                    for (int i = 0; i < 100 && grid.Rows.Count == 0; i++) await Task.Delay(50);
+                    for (int i = 0; i < 100 && grid.Rows.Count == 0; i++) await Ui.Pause(50);
                     typeof(ManageQueriesForm).GetField("_licenseCapabilities", Private)
                         .SetValue(form, new LicenseCapabilities { AllowManageEdits = true, AllowRefreshAll = true });
                     var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["colQueryName"].Value == rowName);
@@ -152,7 +165,7 @@ namespace TabWeaver.Tests
                     grid.CurrentCell = row.Cells["colQueryName"];
                     row.Selected = true;
                     ((Button)typeof(ManageQueriesForm).GetField(button, Private).GetValue(form)).PerformClick();
-                    await Task.Delay(500);
+                    await Ui.Pause(500);
                     var selected = grid.SelectedRows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["colQueryName"].Value);
                     Ui.Told.Add("selected: " + string.Join(",", selected));
                 }
