@@ -130,38 +130,40 @@ namespace TabWeaver.Tests
     }
 
     /// <summary>
-    /// A thread pumping messages, on which these tests create WinForms controls: under Mono,
-    /// controls made on a test thread that pumps none stall the other tests' WinForms threads.
+    /// A long-lived thread pumping messages, on which these tests create WinForms controls: under
+    /// Mono, controls made on a test thread that pumps none stall the other tests' WinForms threads.
+    /// The body is sent through a control of the thread, since Mono's WindowsFormsSynchronizationContext
+    /// posts to whichever thread made the first one.
     /// </summary>
     internal static class UiThread
     {
-        private static readonly Lazy<SynchronizationContext> Context = new Lazy<SynchronizationContext>(() =>
+        private static readonly Lazy<Control> Marshal = new Lazy<Control>(() =>
         {
-            SynchronizationContext context = null;
+            Control marshal = null;
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
-                new Control().CreateControl();
-                context = SynchronizationContext.Current as WindowsFormsSynchronizationContext ?? new WindowsFormsSynchronizationContext();
+                marshal = new Control();
+                marshal.CreateControl();
                 ready.Set();
                 Application.Run();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.Wait();
-            return context;
+            return marshal;
         });
 
         internal static void Run(Action body)
         {
             Exception error = null;
             var done = new ManualResetEventSlim();
-            Context.Value.Post(_ =>
+            Marshal.Value.BeginInvoke(new Action(() =>
             {
                 try { body(); }
                 catch (Exception ex) { error = ex; }
                 finally { done.Set(); }
-            }, null);
+            }));
             Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "The UI thread did not finish (a message box may be open).");
             if (error != null) throw new Exception(error.Message, error);
         }
