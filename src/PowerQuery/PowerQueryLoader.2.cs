@@ -27,8 +27,10 @@ namespace TabWeaver.PowerQuery
     // contains the unquoted old pattern, because a quote follows the equals sign.
     string locQ_new = "Location=\"" + newQueryName + "\"";
 
-    string locU_old = "Location=" + oldQueryName;
-    string locU_new = "Location=" + newQueryName;
+    // The unquoted form keeps its ";" so "Location=Sales2;" never matches an old name of Sales,
+    // even after an earlier loop has already rewritten the shared connection string.
+    string locU_old = "Location=" + oldQueryName + ";";
+    string locU_new = "Location=" + newQueryName + ";";
 
     // M member tokens baked into workbook queries
     string memToken_old = "[" + oldQueryName + "]";

@@ -320,8 +320,17 @@ namespace Microsoft.Office.Interop.Excel
                 string cs = Source as string ?? (Source as object[])?[0] as string;
                 if (string.IsNullOrEmpty(cs)) throw new COMException("An external table needs a connection string.");
                 lo = new ListObject(_ws, SourceType, dest.R1, dest.C1, 1, 1, headers);
-                lo.QueryTable = new QueryTable(_ws, dest.R1, dest.C1) { ListObject = lo, Connection = cs };
-                if (Source is object[] parts && parts.Length > 1) lo.QueryTable.CommandText = parts[1];
+                // The table's query table reads through a workbook connection: the one with the same
+                // connection string, else a new one.
+                var conn = _ws.Workbook.Connections.List.Find(c =>
+                    string.Equals(Convert.ToString(c.OLEDBConnection?.Connection), cs, StringComparison.OrdinalIgnoreCase));
+                if (conn == null)
+                {
+                    string name = "Connection";
+                    for (int n = 1; _ws.Workbook.Connections.Find(name) != null; n++) name = "Connection" + n;
+                    conn = _ws.Workbook.Connections.Add2(name, string.Empty, cs, (Source as object[])?.Length > 1 ? ((object[])Source)[1] : null);
+                }
+                lo.QueryTable = new QueryTable(_ws, dest.R1, dest.C1) { ListObject = lo, WorkbookConnection = conn };
             }
             else if (SourceType == XlListObjectSourceType.xlSrcRange)
             {
@@ -521,9 +530,22 @@ namespace Microsoft.Office.Interop.Excel
 
         public dynamic Parent => _sheet;
 
-        public dynamic Connection { get; set; }
+        /// <summary>Set for a table's query table: Connection and CommandText are then the connection's.</summary>
+        public WorkbookConnection WorkbookConnection { get; internal set; }
 
-        public dynamic CommandText { get; set; }
+        private object _connection, _commandText;
+
+        public dynamic Connection
+        {
+            get => WorkbookConnection != null ? WorkbookConnection.OLEDBConnection.Connection : _connection;
+            set { if (WorkbookConnection != null) WorkbookConnection.OLEDBConnection.Connection = value; else _connection = value; }
+        }
+
+        public dynamic CommandText
+        {
+            get => WorkbookConnection != null ? WorkbookConnection.OLEDBConnection.CommandText : _commandText;
+            set { if (WorkbookConnection != null) WorkbookConnection.OLEDBConnection.CommandText = value; else _commandText = value; }
+        }
 
         public XlCmdType CommandType { get; set; } = XlCmdType.xlCmdSql;
 

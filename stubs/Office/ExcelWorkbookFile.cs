@@ -280,6 +280,11 @@ namespace Microsoft.Office.Interop.Excel
                 new XAttribute("adjustColumnWidth", qt.AdjustColumnWidth), new XAttribute("rowNumbers", qt.RowNumbers),
                 new XAttribute("preserveFormatting", qt.PreserveFormatting), new XAttribute("enableEditing", qt.EnableEditing),
                 new XAttribute("backgroundQuery", qt.BackgroundQuery));
+            if (qt.WorkbookConnection != null)
+            {
+                e.Add(new XAttribute("connectionName", qt.WorkbookConnection.Name));
+                return e;
+            }
             AddTyped(e, "Connection", (object)qt.Connection);
             AddTyped(e, "CommandText", (object)qt.CommandText);
             return e;
@@ -287,11 +292,9 @@ namespace Microsoft.Office.Interop.Excel
 
         private static QueryTable ReadQueryTable(Worksheet ws, XElement e)
         {
-            return new QueryTable(ws, (int)e.Attribute("row"), (int)e.Attribute("col"))
+            var qt = new QueryTable(ws, (int)e.Attribute("row"), (int)e.Attribute("col"))
             {
                 Name = (string)e.Attribute("name"),
-                Connection = GetTyped(e, "Connection"),
-                CommandText = GetTyped(e, "CommandText"),
                 CommandType = (XlCmdType)(int)e.Attribute("commandType"),
                 RefreshStyle = (XlCellInsertionMode)(int)e.Attribute("refreshStyle"),
                 AdjustColumnWidth = (bool)e.Attribute("adjustColumnWidth"),
@@ -300,6 +303,15 @@ namespace Microsoft.Office.Interop.Excel
                 EnableEditing = (bool)e.Attribute("enableEditing"),
                 BackgroundQuery = (bool)e.Attribute("backgroundQuery")
             };
+            string connectionName = (string)e.Attribute("connectionName");
+            if (connectionName != null)
+            {
+                qt.WorkbookConnection = ws.Workbook.Connections.Find(connectionName);
+                return qt;
+            }
+            qt.Connection = GetTyped(e, "Connection");
+            qt.CommandText = GetTyped(e, "CommandText");
+            return qt;
         }
 
         private static string Num(double d) => d.ToString("R", CultureInfo.InvariantCulture);

@@ -68,7 +68,7 @@ namespace TabWeaver.Tests
                 Assert.Same(status, raised);
                 Assert.Same(status, LicenseManager.GetCachedStatus());
                 Assert.Equal("", Settings.Default.LastKnownLicenseExpiresUtc);
-                Assert.False(LicenseManager.GetCachedCapabilities().AllowNewQueries);
+                Assert.False(LicenseManager.GetCachedCapabilities().AllowManageEdits);
             }
             finally
             {

@@ -183,17 +183,17 @@ namespace TabWeaver.Tests
             var workbook = StandIn.NewActiveWorkbook();
             var list = Saved(workbook, "Regions", QueryType.List, LoadToOption.PivotTable);
 
-            var told = ClickOnRow("Regions", "btnRename", renameTo: "Territories");
+            var told = ClickOnRow("Regions", "btnRename", renameTo: "Regions West");
 
-            Assert.Equal(new[] { "selected: Territories" }, told);
-            Assert.Equal("Territories", WorkbookConfigXml.LoadAllQueries(workbook).Single(q => q.Id == list.Id).QueryName);
+            Assert.Equal(new[] { "selected: Regions West" }, told);
+            Assert.Equal("Regions West", WorkbookConfigXml.LoadAllQueries(workbook).Single(q => q.Id == list.Id).QueryName);
             Assert.Null(Query(workbook, "TW Regions"));
-            Assert.StartsWith("// TabWeaver-Id: " + list.Id, (string)Query(workbook, "TW Territories").Formula);
+            Assert.StartsWith("// TabWeaver-Id: " + list.Id, (string)Query(workbook, "TW Regions West").Formula);
             var connection = workbook.Connections.Cast<Excel.WorkbookConnection>().Single();
-            Assert.Equal("Query - TW Territories", connection.Name);
-            Assert.Contains("Location=TW Territories;", (string)connection.OLEDBConnection.Connection);
-            Assert.Equal("SELECT * FROM [TW Territories]", (string)connection.OLEDBConnection.CommandText);
-            Assert.Contains("Location=TW Territories;", (string)Pivot(workbook).PivotCache().Connection);
+            Assert.Equal("Query - TW Regions West", connection.Name);
+            Assert.Contains("Location=TW Regions West;", (string)connection.OLEDBConnection.Connection);
+            Assert.Equal("SELECT * FROM [TW Regions West]", (string)connection.OLEDBConnection.CommandText);
+            Assert.Contains("Location=TW Regions West;", (string)Pivot(workbook).PivotCache().Connection);
         }
 
         [Fact]
@@ -285,7 +285,7 @@ namespace TabWeaver.Tests
             Assert.False(result.HasSignOutError);
             Assert.Equal("Ghost: No stored query found with Id '" + ghost.Id + "'.", result.QueryErrors.Single());
             Assert.DoesNotContain("token-at-save", (string)Query(workbook, "TW Orders").Formula);
-            Assert.Equal(2, workbook.Connections.Cast<Excel.WorkbookConnection>().Single().RefreshCount);
+            Assert.Equal(2, workbook.Connections["Query - TW Orders"].RefreshCount);
         }
     }
 }
