@@ -22,7 +22,9 @@ fi
 grep -qE "^127\.0\.0\.1[[:space:]]+$HOST([[:space:]]|$)" /etc/hosts || echo "127.0.0.1 $HOST" >> /etc/hosts
 
 if [ ! -f "$RUN/ca.crt" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=TabWeaver Tableau stand-in CA" \
+    # Each CA gets a subject of its own: Mono's store files a CA under its subject hash, so a new CA
+    # with the subject of an earlier one would not replace it there.
+    openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=TabWeaver Tableau stand-in CA $(date +%s%N)" \
         -keyout "$RUN/ca.key" -out "$RUN/ca.crt" 2>/dev/null
 fi
 if [ ! -f "$RUN/server.crt" ] || ! openssl x509 -in "$RUN/server.crt" -noout -ext subjectAltName 2>/dev/null | grep -q "DNS:$HOST"; then
