@@ -209,7 +209,7 @@ namespace TabWeaver.Tests
         {
             Exception error = null;
             var done = new ManualResetEventSlim();
-            UiMarshal.Value.BeginInvoke(new Action(() =>
+            UiThread.Marshal.Value.BeginInvoke(new Action(() =>
             {
                 var previous = SynchronizationContext.Current;
                 WindowsFormsSynchronizationContext.AutoInstall = false;
@@ -229,23 +229,6 @@ namespace TabWeaver.Tests
             Assert.True(done.Wait(TimeSpan.FromSeconds(90)), "The builder did not finish (a message box may be open).");
             if (error != null) throw new Exception(error.Message, error);
         }
-
-        private static readonly Lazy<Control> UiMarshal = new Lazy<Control>(() =>
-        {
-            Control marshal = null;
-            var ready = new ManualResetEventSlim();
-            var thread = new Thread(() =>
-            {
-                marshal = new Control();
-                marshal.CreateControl();
-                ready.Set();
-                Application.Run();
-            }) { IsBackground = true };
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            ready.Wait();
-            return marshal;
-        });
 
         private static UiContext Continuations;
 

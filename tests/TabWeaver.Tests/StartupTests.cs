@@ -137,7 +137,7 @@ namespace TabWeaver.Tests
     /// </summary>
     internal static class UiThread
     {
-        private static readonly Lazy<Control> Marshal = new Lazy<Control>(() =>
+        internal static readonly Lazy<Control> Marshal = new Lazy<Control>(() =>
         {
             Control marshal = null;
             var ready = new ManualResetEventSlim();
