@@ -49,6 +49,9 @@ namespace TabWeaver
         private async void AuthorizationForm_Load(object sender, EventArgs e)
         {
             lblStatus.Text = "Signing in...";
+            // Load can run inside the pane's Push; a sign-in that fails at once navigates only
+            // after that Push has made this page the current one.
+            await Task.Yield();
             var result = await AuthorizationService.EnsureSignedInAsync(_name, _secret);
             if (IsDisposed) return;
             if (!result.Success)

@@ -116,6 +116,37 @@ namespace TabWeaver.Tests
             }
         });
 
+        [Fact]
+        public void A_new_query_whose_sign_in_fails_at_once_in_a_pane_shown_before_opens_Set_Credentials() => UiThread.Run(() =>
+        {
+            CredentialStore.SetSecret("tabweaver.tableau.authmethod", "PAT");
+            CredentialStore.DeletePAT();
+            typeof(AuthorizationService).GetField("_sessionName", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
+            using (var window = new Form())
+            {
+                var host = new TaskPaneHostControl();
+                window.Controls.Add(host);
+                window.Show();
+                var pane = new ApplicationFactory().CreateCustomTaskPaneCollection().Add(host, "TabWeaver");
+                TaskPaneController.Initialize(pane, host, null);
+                var title = Descendants(host).OfType<Label>().Single();
+                var content = host.Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Fill);
+
+                TaskPaneController.Instance.ShowRoot(new Form());
+                // What the ribbon's Table button does once the update and licence checks pass.
+                TaskPaneController.Instance.ShowRoot(() => new AuthorizationForm(null, null, QueryType.Table));
+                var waited = System.Diagnostics.Stopwatch.StartNew();
+                while (title.Text != "Set Credentials" && waited.Elapsed < TimeSpan.FromSeconds(10))
+                {
+                    Application.DoEvents();
+                }
+
+                Assert.Equal("Set Credentials", title.Text);
+                Assert.IsType<SetCredentialsForm>(Assert.Single(content.Controls.Cast<Control>()));
+                host.Clear();
+            }
+        });
+
         private static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent) =>
             parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
 
