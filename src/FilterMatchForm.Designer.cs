@@ -34,8 +34,6 @@ namespace TabWeaver
             lblContains = new Label();
             txtContains = new TextBox();
             chkExclude = new CheckBox();
-            btnSave = new Button();
-            btnCancel = new Button();
             SuspendLayout();
             // 
             // lblFieldCaption
@@ -113,43 +111,12 @@ namespace TabWeaver
             chkExclude.Text = "Exclude";
             chkExclude.UseVisualStyleBackColor = true;
             // 
-            // btnSave
-            // 
-            btnSave.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            btnSave.BackColor = SystemColors.MenuHighlight;
-            btnSave.Cursor = Cursors.Hand;
-            btnSave.FlatStyle = FlatStyle.System;
-            btnSave.Font = new Font("Open Sans", 9.900001F, FontStyle.Regular, GraphicsUnit.Point, 0);
-            btnSave.Location = new Point(415, 277);
-            btnSave.Name = "btnSave";
-            btnSave.Size = new Size(70, 30);
-            btnSave.TabIndex = 5;
-            btnSave.Text = "Save";
-            btnSave.UseVisualStyleBackColor = false;
-            btnSave.Visible = false;
-            // 
-            // btnCancel
-            // 
-            btnCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            btnCancel.Cursor = Cursors.Hand;
-            btnCancel.FlatStyle = FlatStyle.System;
-            btnCancel.Font = new Font("Open Sans", 9.900001F, FontStyle.Regular, GraphicsUnit.Point, 0);
-            btnCancel.Location = new Point(12, 277);
-            btnCancel.Name = "btnCancel";
-            btnCancel.Size = new Size(70, 30);
-            btnCancel.TabIndex = 6;
-            btnCancel.Text = "Cancel";
-            btnCancel.UseVisualStyleBackColor = true;
-            btnCancel.Visible = false;
-            // 
             // FilterMatchForm
             // 
             AutoScaleDimensions = new SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;
             BackColor = SystemColors.Menu;
             ClientSize = new Size(496, 315);
-            Controls.Add(btnCancel);
-            Controls.Add(btnSave);
             Controls.Add(chkExclude);
             Controls.Add(txtContains);
             Controls.Add(lblContains);
@@ -180,7 +147,5 @@ namespace TabWeaver
         private Label lblContains;
         private TextBox txtContains;
         private CheckBox chkExclude;
-        private Button btnSave;
-        private Button btnCancel;
     }
 }

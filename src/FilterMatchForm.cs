@@ -5,32 +5,14 @@ namespace TabWeaver
 {
     /// <summary>
     /// Dialog for a match filter: starts with, ends with and contains, with an exclude flag.
-    /// Standalone it returns its choice through Save/Cancel; embedded, the host calls
-    /// BuildFilterResult itself.
+    /// The host calls BuildFilterResult itself.
     /// </summary>
     public partial class FilterMatchForm : Form
     {
-        private readonly bool _embedMode;
-
         public FilterMatchForm(string fieldCaption, Dictionary<string, object> state, bool embedded)
         {
             InitializeComponent();
-            _embedMode = embedded;
             lblFieldCaption.Text = fieldCaption ?? "";
-
-            if (_embedMode)
-            {
-                // In the editor's tab the host owns OK/Cancel, so only the inputs show.
-                btnSave.Visible = false;
-                btnCancel.Visible = false;
-            }
-            else
-            {
-                btnSave.Visible = true;
-                btnCancel.Visible = true;
-                btnSave.Click += (s, e) => { DialogResult = DialogResult.OK; Close(); };
-                btnCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; };
-            }
 
             if (state != null)
             {

@@ -39,8 +39,6 @@ namespace TabWeaver
             dtpMax = new DateTimePicker();
             chkIncludeNulls = new CheckBox();
             lblError = new Label();
-            btnSave = new Button();
-            btnCancel = new Button();
             grpQFilterType.SuspendLayout();
             SuspendLayout();
             // 
@@ -175,43 +173,12 @@ namespace TabWeaver
             lblError.Size = new Size(365, 37);
             lblError.TabIndex = 15;
             // 
-            // btnSave
-            // 
-            btnSave.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            btnSave.BackColor = SystemColors.MenuHighlight;
-            btnSave.Cursor = Cursors.Hand;
-            btnSave.FlatStyle = FlatStyle.System;
-            btnSave.Font = new Font("Open Sans", 9.900001F, FontStyle.Regular, GraphicsUnit.Point, 0);
-            btnSave.Location = new Point(415, 277);
-            btnSave.Name = "btnSave";
-            btnSave.Size = new Size(70, 30);
-            btnSave.TabIndex = 6;
-            btnSave.Text = "Save";
-            btnSave.UseVisualStyleBackColor = false;
-            btnSave.Visible = false;
-            // 
-            // btnCancel
-            // 
-            btnCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            btnCancel.Cursor = Cursors.Hand;
-            btnCancel.FlatStyle = FlatStyle.System;
-            btnCancel.Font = new Font("Open Sans", 9.900001F, FontStyle.Regular, GraphicsUnit.Point, 0);
-            btnCancel.Location = new Point(12, 277);
-            btnCancel.Name = "btnCancel";
-            btnCancel.Size = new Size(70, 30);
-            btnCancel.TabIndex = 7;
-            btnCancel.Text = "Cancel";
-            btnCancel.UseVisualStyleBackColor = true;
-            btnCancel.Visible = false;
-            // 
             // FilterQuantitativeDateForm
             // 
             AutoScaleDimensions = new SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;
             BackColor = SystemColors.Menu;
             ClientSize = new Size(496, 315);
-            Controls.Add(btnCancel);
-            Controls.Add(btnSave);
             Controls.Add(lblError);
             Controls.Add(chkIncludeNulls);
             Controls.Add(dtpMax);
@@ -248,7 +215,5 @@ namespace TabWeaver
         private DateTimePicker dtpMax;
         private CheckBox chkIncludeNulls;
         private Label lblError;
-        private Button btnSave;
-        private Button btnCancel;
     }
 }

@@ -8,20 +8,16 @@ namespace TabWeaver
 {
     /// <summary>
     /// Dialog for a quantitative filter on dates: a range of dates, a starting date, an ending
-    /// date, only null or only non-null. Standalone it returns its choice through Save/Cancel;
-    /// embedded, the host calls CollectFilterResult itself.
+    /// date, only null or only non-null. The host calls CollectFilterResult itself.
     /// </summary>
     public partial class FilterQuantitativeDateForm : Form
     {
-        private readonly bool _embedMode;
-
         /// <summary>Populated when CollectFilterResult succeeds; null until then.</summary>
         public Dictionary<string, object> FilterResult { get; private set; }
 
         public FilterQuantitativeDateForm(string fieldCaption, Dictionary<string, object> state, bool embedded)
         {
             InitializeComponent();
-            _embedMode = embedded;
             lblFieldCaption.Text = fieldCaption ?? "";
             FilterResult = null;
 
@@ -32,20 +28,6 @@ namespace TabWeaver
             rdoAtMost.Tag = "At Most";
             rdoOnlyNull.Tag = "Only Null";
             rdoOnlyNonNull.Tag = "Only Non-Null";
-
-            if (_embedMode)
-            {
-                // In the editor's tab the host owns OK/Cancel, so only the inputs show.
-                btnSave.Visible = false;
-                btnCancel.Visible = false;
-            }
-            else
-            {
-                btnSave.Visible = true;
-                btnCancel.Visible = true;
-                btnSave.Click += BtnSave_Click;
-                btnCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; };
-            }
 
             state = state ?? new Dictionary<string, object>();
             // Bounds that are not dates are left out, and the picker keeps today.
@@ -79,15 +61,6 @@ namespace TabWeaver
                 typeOption.CheckedChanged += (s, e) => UpdateEnabledInputs();
             }
             UpdateEnabledInputs();
-        }
-
-        private void BtnSave_Click(object sender, EventArgs e)
-        {
-            if (CollectFilterResult() && !_embedMode)
-            {
-                DialogResult = DialogResult.OK;
-                Close();
-            }
         }
 
         /// <summary>

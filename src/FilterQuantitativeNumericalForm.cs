@@ -8,8 +8,7 @@ namespace TabWeaver
 {
     /// <summary>
     /// Dialog for a quantitative filter on numbers: a range, at least, at most, only null or only
-    /// non-null, with an optional aggregation. Standalone it returns its choice through
-    /// Save/Cancel; embedded, the host calls CollectFilterResult itself.
+    /// non-null, with an optional aggregation. The host calls CollectFilterResult itself.
     /// </summary>
     public partial class FilterQuantitativeNumericalForm : Form
     {
@@ -18,15 +17,12 @@ namespace TabWeaver
         /// </summary>
         private const string NoAggregation = "(None)";
 
-        private readonly bool _embedMode;
-
         /// <summary>Populated when CollectFilterResult succeeds; null until then.</summary>
         public Dictionary<string, object> FilterResult { get; private set; }
 
         public FilterQuantitativeNumericalForm(string fieldCaption, Dictionary<string, object> state, bool embedded)
         {
             InitializeComponent();
-            _embedMode = embedded;
             lblFieldCaption.Text = fieldCaption ?? "";
             FilterResult = null;
 
@@ -37,20 +33,6 @@ namespace TabWeaver
             rdoAtMost.Tag = "At Most";
             rdoOnlyNull.Tag = "Only Null";
             rdoOnlyNonNull.Tag = "Only Non-Null";
-
-            if (_embedMode)
-            {
-                // In the editor's tab the host owns OK/Cancel, so only the inputs show.
-                btnSave.Visible = false;
-                btnCancel.Visible = false;
-            }
-            else
-            {
-                btnSave.Visible = true;
-                btnCancel.Visible = true;
-                btnSave.Click += BtnSave_Click;
-                btnCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; };
-            }
 
             cmbQNAggregation.SelectedItem = NoAggregation;
             state = state ?? new Dictionary<string, object>();
@@ -89,15 +71,6 @@ namespace TabWeaver
                 typeOption.CheckedChanged += (s, e) => UpdateEnabledInputs();
             }
             UpdateEnabledInputs();
-        }
-
-        private void BtnSave_Click(object sender, EventArgs e)
-        {
-            if (CollectFilterResult() && !_embedMode)
-            {
-                DialogResult = DialogResult.OK;
-                Close();
-            }
         }
 
         /// <summary>

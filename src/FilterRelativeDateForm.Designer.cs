@@ -41,8 +41,6 @@ namespace TabWeaver
             chkAnchorDate = new CheckBox();
             dtpAnchorDate = new DateTimePicker();
             chkIncludeNulls = new CheckBox();
-            btnSave = new Button();
-            btnCancel = new Button();
             grpDateRange.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)nudRange).BeginInit();
             SuspendLayout();
@@ -203,43 +201,12 @@ namespace TabWeaver
             chkIncludeNulls.Text = "Include null values";
             chkIncludeNulls.UseVisualStyleBackColor = true;
             // 
-            // btnSave
-            // 
-            btnSave.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-            btnSave.BackColor = SystemColors.MenuHighlight;
-            btnSave.Cursor = Cursors.Hand;
-            btnSave.FlatStyle = FlatStyle.System;
-            btnSave.Font = new Font("Open Sans", 9.900001F, FontStyle.Regular, GraphicsUnit.Point, 0);
-            btnSave.Location = new Point(415, 277);
-            btnSave.Name = "btnSave";
-            btnSave.Size = new Size(70, 30);
-            btnSave.TabIndex = 7;
-            btnSave.Text = "Save";
-            btnSave.UseVisualStyleBackColor = false;
-            btnSave.Visible = false;
-            // 
-            // btnCancel
-            // 
-            btnCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-            btnCancel.Cursor = Cursors.Hand;
-            btnCancel.FlatStyle = FlatStyle.System;
-            btnCancel.Font = new Font("Open Sans", 9.900001F, FontStyle.Regular, GraphicsUnit.Point, 0);
-            btnCancel.Location = new Point(12, 277);
-            btnCancel.Name = "btnCancel";
-            btnCancel.Size = new Size(70, 30);
-            btnCancel.TabIndex = 8;
-            btnCancel.Text = "Cancel";
-            btnCancel.UseVisualStyleBackColor = true;
-            btnCancel.Visible = false;
-            // 
             // FilterRelativeDateForm
             // 
             AutoScaleDimensions = new SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;
             BackColor = SystemColors.Menu;
             ClientSize = new Size(496, 315);
-            Controls.Add(btnCancel);
-            Controls.Add(btnSave);
             Controls.Add(chkIncludeNulls);
             Controls.Add(dtpAnchorDate);
             Controls.Add(chkAnchorDate);
@@ -280,7 +247,5 @@ namespace TabWeaver
         private CheckBox chkAnchorDate;
         private DateTimePicker dtpAnchorDate;
         private CheckBox chkIncludeNulls;
-        private Button btnSave;
-        private Button btnCancel;
     }
 }

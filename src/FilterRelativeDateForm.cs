@@ -8,17 +8,13 @@ namespace TabWeaver
 {
     /// <summary>
     /// Dialog for a relative date filter: a period (Years ... Days), a range relative to now or to
-    /// an anchor date, and whether nulls are kept. Standalone it returns its choice through
-    /// Save/Cancel; embedded, the host calls BuildFilterResult itself.
+    /// an anchor date, and whether nulls are kept. The host calls BuildFilterResult itself.
     /// </summary>
     public partial class FilterRelativeDateForm : Form
     {
-        private readonly bool _embedMode;
-
         public FilterRelativeDateForm(string fieldCaption, Dictionary<string, object> state, bool embedded)
         {
             InitializeComponent();
-            _embedMode = embedded;
             lblFieldCaption.Text = fieldCaption ?? "";
 
             // Each option carries the DateRangeType value it stands for. The plural period
@@ -29,20 +25,6 @@ namespace TabWeaver
             rdoLastN.Tag = "LastN";
             rdoNextN.Tag = "NextN";
             rdoToDate.Tag = "ToDate";
-
-            if (_embedMode)
-            {
-                // In the editor's tab the host owns OK/Cancel, so only the inputs show.
-                btnSave.Visible = false;
-                btnCancel.Visible = false;
-            }
-            else
-            {
-                btnSave.Visible = true;
-                btnCancel.Visible = true;
-                btnSave.Click += (s, e) => { DialogResult = DialogResult.OK; Close(); };
-                btnCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; };
-            }
 
             cmbPeriodType.SelectedItem = "Years";
             rdoCurrent.Checked = true;
