@@ -4,12 +4,11 @@ TabWeaver add-in makes - REST sign-in/sign-out and the site's data source list, 
 Service read-metadata and query-datasource - answering from the JSON files in data/ (site, users,
 personal access tokens, data sources, their columns and rows). Standard library only.
 Usage: server.py --cert CERT --key KEY [--port 443] [--data DIR]"""
-import argparse, datetime, json, os, re, ssl, statistics, uuid
+import argparse, json, os, re, ssl, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs
 
 SESSIONS = {}  # token -> {"site": site id, "user": user id}
-AGGREGATES = {"SUM", "AVG", "MEDIAN", "COUNT", "COUNTD", "MIN", "MAX", "STDEV", "VAR", "COLLECT"}
 
 
 def load_site(data_dir):
@@ -23,143 +22,21 @@ def load_site(data_dir):
     return site
 
 
-# ---- row-level values ----
-
-def parse_date(v):
-    return datetime.date.fromisoformat(str(v)[:10]) if v not in (None, "") else None
-
-
-def date_part(func, v):
-    """YEAR, QUARTER, MONTH, WEEK, DAY give numbers; TRUNC_* give the period's first day."""
-    d = parse_date(v)
-    if d is None:
-        return None
-    q = (d.month - 1) // 3 + 1
-    parts = {"YEAR": d.year, "QUARTER": q, "MONTH": d.month, "WEEK": d.isocalendar()[1], "DAY": d.day,
-             "TRUNC_YEAR": d.replace(month=1, day=1), "TRUNC_QUARTER": d.replace(month=3 * q - 2, day=1),
-             "TRUNC_MONTH": d.replace(day=1), "TRUNC_WEEK": d - datetime.timedelta(days=d.weekday()), "TRUNC_DAY": d}
-    if func not in parts:
-        raise QueryError("Unknown function: " + func)
-    return parts[func] if isinstance(parts[func], int) else parts[func].isoformat()
-
-
-def aggregate(func, values):
-    vals = [v for v in values if v is not None]
-    if func == "COUNT":
-        return len(vals)
-    if func == "COUNTD":
-        return len(set(map(str, vals)))
-    if func == "COLLECT":
-        return vals
-    if not vals:
-        return None
-    if func == "SUM":  # rounded so that float sums read as the data's decimals
-        return round(sum(vals), 10)
-    if func == "AVG":
-        return round(sum(vals) / len(vals), 10)
-    if func == "MEDIAN":
-        return statistics.median(vals)
-    if func == "MIN":
-        return min(vals)
-    if func == "MAX":
-        return max(vals)
-    if func in ("STDEV", "VAR"):
-        if len(vals) < 2:
-            return None
-        return statistics.stdev(vals) if func == "STDEV" else statistics.variance(vals)
-    raise QueryError("Unknown function: " + func)
-
-
-def same(a, b):
-    if isinstance(a, (int, float)) and not isinstance(a, bool) and isinstance(b, (int, float)):
-        return float(a) == float(b)
-    return str(a).lower() == str(b).lower() if isinstance(a, bool) or isinstance(b, bool) else str(a) == str(b)
-
-
 class QueryError(Exception):
     pass
 
 
-# ---- filters ----
-
-def add_months(d, n):
-    m = d.month - 1 + n
-    return d.replace(year=d.year + m // 12, month=m % 12 + 1, day=1)
-
-
-def relative_range(f):
-    """[start, end) of a relative DATE filter, by periodType, dateRangeType, rangeN, anchorDate."""
-    anchor = parse_date(f.get("anchorDate")) or datetime.date.today()
-    period, kind, n = f.get("periodType", "DAYS"), f.get("dateRangeType", "CURRENT"), int(f.get("rangeN") or 1)
-    months = {"MONTHS": 1, "QUARTERS": 3, "YEARS": 12}.get(period)
-    if months:
-        start = anchor.replace(day=1, month=(anchor.month - 1) // months * months + 1)
-        step = lambda d, k: add_months(d, k * months)
-    else:
-        days = 7 if period == "WEEKS" else 1
-        start = anchor - datetime.timedelta(days=anchor.weekday() if days == 7 else 0)
-        step = lambda d, k: d + datetime.timedelta(days=k * days)
-    return {"CURRENT": (start, step(start, 1)), "LAST": (step(start, -1), start), "NEXT": (step(start, 1), step(start, 2)),
-            "LASTN": (step(start, -n), start), "NEXTN": (step(start, 1), step(start, n + 1)),
-            "TODATE": (start, anchor + datetime.timedelta(days=1))}[kind]
-
-
-def in_range(v, f, lo, hi, conv=lambda x: x):
-    kind = f.get("quantitativeFilterType", "RANGE")
-    if v is None:
-        return kind == "ONLY_NULL" or bool(f.get("includeNulls"))
-    if kind == "ONLY_NULL":
-        return False
-    if kind == "ONLY_NON_NULL":
-        return True
-    v = conv(v)
-    return (kind == "MAX" or lo is None or v >= conv(lo)) and (kind == "MIN" or hi is None or v <= conv(hi))
-
-
-def keep_row(f, row):
-    col = caption_of(f["field"])
-    v = row.get(col)
-    t = f.get("filterType")
-    if t == "SET":
-        hit = any(same(v, x) for x in f.get("values") or [])
-        return hit != bool(f.get("exclude"))
-    if t == "MATCH":
-        s = "" if v is None else str(v).lower()
-        hit = (f.get("startsWith") is None or s.startswith(f["startsWith"].lower())) and \
-            (f.get("endsWith") is None or s.endswith(f["endsWith"].lower())) and \
-            (f.get("contains") is None or f["contains"].lower() in s)
-        return hit != bool(f.get("exclude"))
-    if t == "QUANTITATIVE_NUMERICAL":
-        return in_range(v, f, f.get("min"), f.get("max"))
-    if t == "QUANTITATIVE_DATE":
-        return in_range(v, f, f.get("minDate"), f.get("maxDate"), parse_date)
-    if t == "DATE":
-        d = parse_date(v)
-        if d is None:
-            return bool(f.get("includeNulls"))
-        start, end = relative_range(f)
-        return start <= d < end
-    raise QueryError("Unsupported filterType: %s" % t)
-
-
-def caption_of(field):
-    return field.get("fieldCaption") or field.get("fieldName")
-
-
-def query(ds, q, options):
+def query(ds, q):
+    """The add-in's one query: the distinct values of its fields, kept to the howMany lowest by the
+    MIN of the TOP filter's measure, sorted by sortPriority; returned as ARRAYS."""
     known = {c["fieldCaption"] for c in ds["columns"]}
     fields = q.get("fields") or []
     if not fields:
         raise QueryError("The query must name at least one field.")
     for f in fields + [x["field"] for x in q.get("filters") or []]:
-        if caption_of(f) not in known:
-            raise QueryError("Unknown field: %s" % caption_of(f))
+        if f["fieldCaption"] not in known:
+            raise QueryError("Unknown field: %s" % f["fieldCaption"])
     rows = ds["rows"]
-    filters = q.get("filters") or []
-    value = lambda f, r: date_part(f["function"], r.get(caption_of(f))) \
-        if f.get("function") and f["function"] not in AGGREGATES else r.get(caption_of(f))
-    dims = [f for f in fields if f.get("function") not in AGGREGATES]
-    group_key = lambda r: tuple(str(value(f, r)) for f in dims)
 
     def groups(rs, key):
         out = {}
@@ -167,37 +44,20 @@ def query(ds, q, options):
             out.setdefault(key(r), []).append(r)
         return out
 
-    for f in filters:  # dimension filters, on each row
-        if f.get("filterType") != "TOP" and not f["field"].get("function"):
-            rows = [r for r in rows if keep_row(f, r)]
-    for f in filters:  # measure filters, on the aggregate of each result group
-        if f.get("filterType") == "QUANTITATIVE_NUMERICAL" and f["field"].get("function"):
-            col, func = caption_of(f["field"]), f["field"]["function"]
-            rows = [r for g in groups(rows, group_key).values()
-                    if in_range(aggregate(func, [x.get(col) for x in g]), f, f.get("min"), f.get("max")) for r in g]
-    for f in filters:  # TOP/BOTTOM n values of the filter field, ranked by the measure
-        if f.get("filterType") == "TOP":
-            col, m = caption_of(f["field"]), f["fieldToMeasure"]
-            ranked = [(k, aggregate(m.get("function") or "SUM", [x.get(caption_of(m)) for x in g]))
-                      for k, g in groups(rows, lambda r: str(r.get(col))).items()]
-            ranked.sort(key=lambda kv: (kv[1] is None, kv[1]), reverse=f.get("direction", "TOP") == "TOP")
-            keep = {k for k, _ in ranked[:int(f.get("howMany") or 0)]}
-            rows = [r for r in rows if str(r.get(col)) in keep]
+    for f in q.get("filters") or []:  # the BOTTOM n values of the filter field, ranked by MIN of the measure
+        col, m = f["field"]["fieldCaption"], f["fieldToMeasure"]["fieldCaption"]
+        ranked = [(k, min((x.get(m) for x in g if x.get(m) is not None), default=None))
+                  for k, g in groups(rows, lambda r: str(r.get(col))).items()]
+        ranked.sort(key=lambda kv: (kv[1] is None, kv[1]))
+        keep = {k for k, _ in ranked[:f["howMany"]]}
+        rows = [r for r in rows if str(r.get(col)) in keep]
 
-    names = [f.get("fieldAlias") or (f["function"] + "(" + caption_of(f) + ")" if f.get("function") else caption_of(f))
-             for f in fields]
-    if options.get("disaggregate"):
-        parts = [[r] for r in rows]
-    else:
-        parts = list(groups(rows, group_key).values())
-    out = [[aggregate(f["function"], [x.get(caption_of(f)) for x in g]) if f.get("function") in AGGREGATES
-            else value(f, g[0]) for f in fields] for g in parts]
+    out = [[g[0].get(f["fieldCaption"]) for f in fields]
+           for g in groups(rows, lambda r: tuple(str(r.get(f["fieldCaption"])) for f in fields)).values()]
     for f in sorted((f for f in fields if f.get("sortPriority") is not None), key=lambda f: f["sortPriority"], reverse=True):
         i = fields.index(f)
-        out.sort(key=lambda r: (r[i] is None, r[i]), reverse=f.get("sortDirection", "ASC") == "DESC")
-    if options.get("returnFormat", "OBJECTS") == "ARRAYS":
-        return {"data": out}
-    return {"data": [dict(zip(names, r)) for r in out]}
+        out.sort(key=lambda r: (r[i] is None, r[i]))
+    return {"data": out}
 
 
 # ---- http ----
@@ -295,7 +155,7 @@ class Handler(BaseHTTPRequestHandler):
             keys = ("fieldName", "fieldCaption", "dataType", "defaultAggregation", "logicalTableId")
             return self.send(200, {"data": [{k: c[k] for k in keys if c.get(k) is not None} for c in ds["columns"]]})
         try:
-            self.send(200, query(ds, req.get("query") or {}, req.get("options") or {}))
+            self.send(200, query(ds, req.get("query") or {}))
         except (QueryError, KeyError, ValueError, TypeError) as e:
             self.vds_error(400, "400803", "Invalid query: %s" % (e,))
 
