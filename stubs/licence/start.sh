@@ -1,16 +1,16 @@
 #!/bin/sh
 # Starts the licence service stand-in (server.py, which refuses every key) in the background.
-# Address for the add-in's LicenseServiceUrl setting: http://127.0.0.1:${LICENCE_PORT:-8471}/api/v1/validate
+# Address for the add-in's LicenseServiceUrl setting: http://127.0.0.1:8471/api/v1/validate
 # Stop it with: kill "$(cat "${TMPDIR:-/tmp}/tabweaver-licence.pid")"
 dir=$(cd "$(dirname "$0")" && pwd)
-port=${LICENCE_PORT:-8471}
+port=8471
 log=${TMPDIR:-/tmp}/tabweaver-licence.log
 pidfile=${TMPDIR:-/tmp}/tabweaver-licence.pid
 if [ -f "$pidfile" ] && kill -0 "$(cat "$pidfile")" 2>/dev/null; then
     echo "licence stand-in already running (pid $(cat "$pidfile"))"
     exit 0
 fi
-nohup python3 "$dir/server.py" --host 127.0.0.1 --port "$port" >"$log" 2>&1 &
+nohup python3 "$dir/server.py" --port "$port" >"$log" 2>&1 &
 echo $! >"$pidfile"
 # Wait until it listens, so a caller can use it straight away.
 i=0
