@@ -1,16 +1,16 @@
 #!/bin/sh
 # Starts the update manifest stand-in (server.py, serving manifest.json) in the background.
-# Address for the add-in's UpdateManifestUrl setting: http://127.0.0.1:${UPDATE_PORT:-8472}/manifest.json
+# Address for the add-in's UpdateManifestUrl setting: http://127.0.0.1:8472/manifest.json
 # Stop it with: kill "$(cat "${TMPDIR:-/tmp}/tabweaver-update.pid")"
 dir=$(cd "$(dirname "$0")" && pwd)
-port=${UPDATE_PORT:-8472}
+port=8472
 log=${TMPDIR:-/tmp}/tabweaver-update.log
 pidfile=${TMPDIR:-/tmp}/tabweaver-update.pid
 if [ -f "$pidfile" ] && kill -0 "$(cat "$pidfile")" 2>/dev/null; then
     echo "update stand-in already running (pid $(cat "$pidfile"))"
     exit 0
 fi
-nohup python3 "$dir/server.py" --host 127.0.0.1 --port "$port" >"$log" 2>&1 &
+nohup python3 "$dir/server.py" --port "$port" >"$log" 2>&1 &
 echo $! >"$pidfile"
 # Wait until it listens, so a caller can use it straight away.
 i=0
