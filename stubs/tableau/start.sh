@@ -3,10 +3,10 @@
 # 127.0.0.1 in /etc/hosts, makes a local CA and a server certificate for the host (kept in .run/,
 # not committed), trusts the CA system-wide with update-ca-certificates (its mono-keystore hook
 # syncs Mono's store too), and serves https on port 443 in the background.
-# Needs root. Run again to restart; `start.sh stop` stops it.
+# Needs root. Run again to restart; stop it with: kill "$(cat stubs/tableau/.run/server.pid)"
 set -euo pipefail
 cd "$(dirname "$0")"
-HOST="${TABLEAU_STUB_HOST:-10ax.online.tableau.com}"
+HOST=10ax.online.tableau.com
 RUN="$PWD/.run"
 PORT=443
 mkdir -p "$RUN"
@@ -17,7 +17,6 @@ if [ -f "$RUN/server.pid" ]; then
     rm -f "$RUN/server.pid"
     while kill -0 "$pid" 2>/dev/null; do sleep 0.1; done
 fi
-[ "${1:-}" = "stop" ] && exit 0
 
 grep -qE "^127\.0\.0\.1[[:space:]]+$HOST([[:space:]]|$)" /etc/hosts || echo "127.0.0.1 $HOST" >> /etc/hosts
 
