@@ -59,6 +59,15 @@ namespace TabWeaver
 
             BuildTabs();
             SetInitialTab(initialFilterType);
+            // Under Mono, ShowDialog disables every open form, these embedded ones too, until it
+            // closes; they are the dialog's own inputs.
+            Shown += (s, e) =>
+            {
+                foreach (var form in new Form[] { _listForm, _matchForm, _quantNumericalForm, _quantDateForm, _relativeDateForm, _topBottomForm })
+                {
+                    if (form != null) form.Enabled = true;
+                }
+            };
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using TabWeaver;
+using TabWeaver.Tests;
 using Xunit;
 
 /// <summary>
@@ -48,6 +49,25 @@ public class FilterTests
         }
         return again;
     }
+
+    [Fact]
+    public void EditorShownAsTheBuilderShowsItKeepsItsEmbeddedFormsEnabled() => UiThread.Run(() =>
+    {
+        using (var editor = Editor(Field("DATE"), "List"))
+        {
+            // Each tab holds its host panel, which holds the embedded form.
+            var enabled = new List<bool>();
+            editor.Shown += (s, e) =>
+            {
+                var tabs = (TabControl)editor.Controls.Find("tabFilterTypes", false).Single();
+                enabled.AddRange(tabs.TabPages.Cast<TabPage>().Select(t => t.Controls[0].Controls[0].Enabled));
+                editor.Close();
+            };
+            editor.ShowDialog();
+            Assert.Equal(AllTypes.Count, enabled.Count);
+            Assert.All(enabled, Assert.True);
+        }
+    });
 
     [Fact]
     public void ListTabTakesTheTickedValuesAndExclude()
