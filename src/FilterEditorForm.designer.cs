@@ -43,7 +43,7 @@ namespace TabWeaver
             this.tabFilterTypes.Name = "tabFilterTypes";
             this.tabFilterTypes.Padding = new System.Drawing.Point(0, 0);
             this.tabFilterTypes.SelectedIndex = 0;
-            this.tabFilterTypes.Size = new System.Drawing.Size(496, 315);
+            this.tabFilterTypes.Size = new System.Drawing.Size(528, 344);
             this.tabFilterTypes.TabIndex = 0;
             this.tabFilterTypes.SelectedIndexChanged += new System.EventHandler(this.tabFilterTypes_SelectedIndexChanged);
             //
@@ -53,7 +53,7 @@ namespace TabWeaver
             this.btnOk.BackColor = global::System.Drawing.SystemColors.MenuHighlight;
             this.btnOk.FlatStyle = System.Windows.Forms.FlatStyle.System;
             this.btnOk.Font = new System.Drawing.Font("Open Sans", 9.900001F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.btnOk.Location = new System.Drawing.Point(418, 316);
+            this.btnOk.Location = new System.Drawing.Point(450, 345);
             this.btnOk.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
             this.btnOk.Name = "btnOk";
             this.btnOk.Size = new System.Drawing.Size(70, 30);
@@ -68,7 +68,7 @@ namespace TabWeaver
             this.btnCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
             this.btnCancel.FlatStyle = System.Windows.Forms.FlatStyle.System;
             this.btnCancel.Font = new System.Drawing.Font("Open Sans", 9.900001F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.btnCancel.Location = new System.Drawing.Point(8, 316);
+            this.btnCancel.Location = new System.Drawing.Point(8, 345);
             this.btnCancel.Margin = new System.Windows.Forms.Padding(3, 4, 3, 4);
             this.btnCancel.Name = "btnCancel";
             this.btnCancel.Size = new System.Drawing.Size(70, 30);
@@ -83,7 +83,7 @@ namespace TabWeaver
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             this.BackColor = System.Drawing.SystemColors.Menu;
             this.CancelButton = this.btnCancel;
-            this.ClientSize = new System.Drawing.Size(496, 348);
+            this.ClientSize = new System.Drawing.Size(528, 377);
             this.Controls.Add(this.btnCancel);
             this.Controls.Add(this.btnOk);
             this.Controls.Add(this.tabFilterTypes);
