@@ -191,7 +191,7 @@ namespace TabWeaver
             lblError.ForeColor = Color.Firebrick;
             lblError.Location = new Point(120, 270);
             lblError.Name = "lblError";
-            lblError.Size = new Size(365, 3);
+            lblError.Size = new Size(365, 37);
             lblError.TabIndex = 15;
             // 
             // FilterQuantitativeNumericalForm
