@@ -14,7 +14,7 @@ namespace TabWeaver
         internal Excel.Application Application;
 
         public ThisAddIn(Microsoft.Office.Tools.Excel.ApplicationFactory factory, System.IServiceProvider serviceProvider)
-            : base(factory, serviceProvider, "AddIn", "ThisAddIn")
+            : base(serviceProvider)
         {
             Globals.Factory = factory;
         }

@@ -10,25 +10,16 @@ namespace Microsoft.Office.Core
 {
     public enum MsoCustomXMLNodeType
     {
-        msoCustomXMLNodeElement = 1,
-        msoCustomXMLNodeAttribute = 2,
-        msoCustomXMLNodeText = 3,
-        msoCustomXMLNodeCData = 4,
-        msoCustomXMLNodeProcessingInstruction = 7,
-        msoCustomXMLNodeComment = 8,
-        msoCustomXMLNodeDocument = 9
+        msoCustomXMLNodeElement = 1
     }
 
-    public interface _CustomXMLParts : IEnumerable
+    public interface _CustomXMLParts
     {
-        int Count { get; }
-        CustomXMLPart this[object Index] { get; }
         CustomXMLPart Add(string XML = "", object SchemaCollection = null);
-        CustomXMLParts SelectByNamespace(string NamespaceURI);
     }
 
     /// <summary>The custom XML parts of a workbook, or a selection of them.</summary>
-    public class CustomXMLParts : _CustomXMLParts
+    public class CustomXMLParts : _CustomXMLParts, IEnumerable
     {
         private readonly List<CustomXMLPart> _parts;
         private readonly bool _owner;
@@ -51,12 +42,6 @@ namespace Microsoft.Office.Core
         {
             get
             {
-                if (Index is string id)
-                {
-                    foreach (var p in _parts)
-                        if (string.Equals(p.Id, id, StringComparison.OrdinalIgnoreCase)) return p;
-                    throw new ArgumentException("No custom XML part with Id " + id + ".");
-                }
                 int i = Convert.ToInt32(Index);
                 if (i < 1 || i > _parts.Count) throw new ArgumentOutOfRangeException(nameof(Index));
                 return _parts[i - 1];
@@ -94,21 +79,14 @@ namespace Microsoft.Office.Core
         internal CustomXMLPart(CustomXMLParts owner, string xml)
         {
             _owner = owner;
-            Id = "{" + Guid.NewGuid().ToString("D").ToUpperInvariant() + "}";
             if (!string.IsNullOrEmpty(xml)) Document.LoadXml(xml);
         }
-
-        public string Id { get; }
 
         public string XML => Document.OuterXml;
 
         public string NamespaceURI => Document.DocumentElement?.NamespaceURI ?? string.Empty;
 
-        public CustomXMLNode DocumentElement => CustomXMLNode.Wrap(Document.DocumentElement);
-
         public CustomXMLNodes SelectNodes(string XPath) => new CustomXMLNodes(Document.SelectNodes(XPath));
-
-        public CustomXMLNode SelectSingleNode(string XPath) => CustomXMLNode.Wrap(Document.SelectSingleNode(XPath));
 
         public void Delete() => _owner?.Remove(this);
     }
@@ -124,12 +102,6 @@ namespace Microsoft.Office.Core
 
         public string BaseName => Node.LocalName;
 
-        public string NamespaceURI => Node.NamespaceURI;
-
-        public string XML => Node.OuterXml;
-
-        public MsoCustomXMLNodeType NodeType => (MsoCustomXMLNodeType)(int)Node.NodeType;
-
         /// <summary>The node's text; setting it replaces the node's content with that text.</summary>
         public string Text
         {
@@ -139,39 +111,18 @@ namespace Microsoft.Office.Core
 
         public CustomXMLNodes ChildNodes => new CustomXMLNodes(Node.ChildNodes);
 
-        public CustomXMLNode FirstChild => Wrap(Node.FirstChild);
-
         public CustomXMLNode LastChild => Wrap(Node.LastChild);
 
-        public CustomXMLNode ParentNode => Wrap(Node.ParentNode);
-
-        public CustomXMLNodes SelectNodes(string XPath) => new CustomXMLNodes(Node.SelectNodes(XPath));
-
-        public CustomXMLNode SelectSingleNode(string XPath) => Wrap(Node.SelectSingleNode(XPath));
-
-        /// <summary>Appends an element, attribute or text child, as Office does.</summary>
+        /// <summary>Appends an element child (the only node type the add-in appends).</summary>
         public void AppendChildNode(string Name = "", string NamespaceURI = "",
             MsoCustomXMLNodeType NodeType = MsoCustomXMLNodeType.msoCustomXMLNodeElement, string NodeValue = "")
         {
+            if (NodeType != MsoCustomXMLNodeType.msoCustomXMLNodeElement)
+                throw new NotSupportedException("Node type " + NodeType + " is not supported by the stand-in.");
             XmlDocument doc = Node as XmlDocument ?? Node.OwnerDocument;
-            switch (NodeType)
-            {
-                case MsoCustomXMLNodeType.msoCustomXMLNodeElement:
-                    XmlElement el = doc.CreateElement(Name, NamespaceURI ?? string.Empty);
-                    if (!string.IsNullOrEmpty(NodeValue)) el.InnerText = NodeValue;
-                    Node.AppendChild(el);
-                    break;
-                case MsoCustomXMLNodeType.msoCustomXMLNodeAttribute:
-                    XmlAttribute at = doc.CreateAttribute(Name, NamespaceURI ?? string.Empty);
-                    at.Value = NodeValue ?? string.Empty;
-                    ((XmlElement)Node).Attributes.Append(at);
-                    break;
-                case MsoCustomXMLNodeType.msoCustomXMLNodeText:
-                    Node.AppendChild(doc.CreateTextNode(NodeValue ?? string.Empty));
-                    break;
-                default:
-                    throw new NotSupportedException("Node type " + NodeType + " is not supported by the stand-in.");
-            }
+            XmlElement el = doc.CreateElement(Name, NamespaceURI ?? string.Empty);
+            if (!string.IsNullOrEmpty(NodeValue)) el.InnerText = NodeValue;
+            Node.AppendChild(el);
         }
 
         public void Delete() => Node.ParentNode?.RemoveChild(Node);

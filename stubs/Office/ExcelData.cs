@@ -2,7 +2,7 @@
 // Written from the add-in's calls: workbook queries, connections, the data model, tables, query
 // tables, pivot caches and tables, and chart objects. They keep what the add-in sets on them.
 // Excel's query engine is not rebuilt: a refresh loads no data and only records that it ran
-// (RefreshCount and LastRefreshed on the refreshed object).
+// (RefreshCount on a refreshed connection or pivot table).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -10,7 +10,7 @@ using System.Runtime.InteropServices;
 
 namespace Microsoft.Office.Interop.Excel
 {
-    /// <summary>Shared list plumbing for the 1-based, name-or-index collections below.</summary>
+    /// <summary>Shared list plumbing for the named collections below.</summary>
     public abstract class ExcelCollection<T> : IEnumerable where T : class
     {
         internal ExcelCollection() { }
@@ -28,15 +28,6 @@ namespace Microsoft.Office.Interop.Excel
             return null;
         }
 
-        internal T Get(object index)
-        {
-            if (index is string name)
-                return Find(name) ?? throw new COMException("No item named " + name + ".");
-            int i = Convert.ToInt32(index);
-            if (i < 1 || i > List.Count) throw new COMException("Index out of range.");
-            return List[i - 1];
-        }
-
         internal IEnumerable<object> Items() => List.ToArray();
 
         internal void Attach(T item) => List.Add(item);
@@ -48,29 +39,17 @@ namespace Microsoft.Office.Interop.Excel
 
     // ───────────── Power Query queries ─────────────
 
-    /// <summary>Workbook.Queries: Add(name, formula, description), Item, Count, enumeration.</summary>
+    /// <summary>Workbook.Queries: Add(name, formula), Count, enumeration.</summary>
     public class Queries : ExcelCollection<WorkbookQuery>
     {
-        private readonly Workbook _wb;
-
-        internal Queries(Workbook wb) { _wb = wb; }
-
         internal override string NameOf(WorkbookQuery item) => item.Name;
 
-        public dynamic Parent => _wb;
-
-        [System.Runtime.CompilerServices.IndexerName("_Default")]
-        public WorkbookQuery this[object Index] => Get(Index);
-
-        public WorkbookQuery Item(object Index) => Get(Index);
-
-
         /// <summary>Adds a query; a name already used by another query is refused, as Excel does.</summary>
-        public WorkbookQuery Add(string Name, string Formula, object Description = null)
+        public WorkbookQuery Add(string Name, string Formula)
         {
             if (string.IsNullOrWhiteSpace(Name)) throw new COMException("A query needs a name.");
             if (Find(Name) != null) throw new COMException("A query with the name '" + Name + "' already exists.");
-            var q = new WorkbookQuery(this, Name, Formula, Description as string);
+            var q = new WorkbookQuery(this, Name, Formula);
             List.Add(q);
             return q;
         }
@@ -81,12 +60,11 @@ namespace Microsoft.Office.Interop.Excel
         private readonly Queries _owner;
         private string _name;
 
-        internal WorkbookQuery(Queries owner, string name, string formula, string description)
+        internal WorkbookQuery(Queries owner, string name, string formula)
         {
             _owner = owner;
             _name = name;
             Formula = formula;
-            Description = description ?? string.Empty;
         }
 
         /// <summary>The query name; renaming to a name another query holds is refused.</summary>
@@ -106,10 +84,6 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>The M script.</summary>
         public string Formula { get; set; }
 
-        public string Description { get; set; }
-
-        public dynamic Parent => _owner.Parent;
-
         public void Delete() => _owner.Remove(this);
     }
 
@@ -117,16 +91,7 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Connections : ExcelCollection<WorkbookConnection>
     {
-        private readonly Workbook _wb;
-
-        internal Connections(Workbook wb) { _wb = wb; }
-
         internal override string NameOf(WorkbookConnection item) => item.Name;
-
-        public dynamic Parent => _wb;
-
-        public WorkbookConnection this[object Index] => Get(Index);
-
 
         public WorkbookConnection Add(string Name, string Description, object ConnectionString, object CommandText,
             object lCmdtype = null, object CreateModelConnection = null, object ImportRelationships = null)
@@ -134,134 +99,72 @@ namespace Microsoft.Office.Interop.Excel
             return Add2(Name, Description, ConnectionString, CommandText, lCmdtype, CreateModelConnection, ImportRelationships);
         }
 
-        /// <summary>Adds a connection; its type comes from the connection string's prefix (OLEDB;, ODBC;, TEXT;, URL;).</summary>
+        /// <summary>Adds an OLE DB connection (the connection string starts with OLEDB;), the only kind the add-in makes.</summary>
         public WorkbookConnection Add2(string Name, string Description, object ConnectionString, object CommandText,
             object lCmdtype = null, object CreateModelConnection = null, object ImportRelationships = null)
         {
             string cs = Convert.ToString(ConnectionString) ?? string.Empty;
-            XlConnectionType type;
-            if (cs.StartsWith("OLEDB;", StringComparison.OrdinalIgnoreCase) || cs.StartsWith("Provider=", StringComparison.OrdinalIgnoreCase))
-                type = XlConnectionType.xlConnectionTypeOLEDB;
-            else if (cs.StartsWith("ODBC;", StringComparison.OrdinalIgnoreCase)) type = XlConnectionType.xlConnectionTypeODBC;
-            else if (cs.StartsWith("TEXT;", StringComparison.OrdinalIgnoreCase)) type = XlConnectionType.xlConnectionTypeTEXT;
-            else if (cs.StartsWith("URL;", StringComparison.OrdinalIgnoreCase)) type = XlConnectionType.xlConnectionTypeWEB;
-            else throw new COMException("The connection string is not one the stand-in knows.");
+            if (!cs.StartsWith("OLEDB;", StringComparison.OrdinalIgnoreCase))
+                throw new COMException("The connection string is not one the stand-in knows.");
 
-            var conn = new WorkbookConnection(_wb, Name, Description, type);
-            if (type == XlConnectionType.xlConnectionTypeOLEDB)
-            {
-                conn.OLEDBConnection.Connection = cs;
-                conn.OLEDBConnection.CommandText = Range.IsMissing(CommandText) ? null : CommandText;
-                if (!Range.IsMissing(lCmdtype)) conn.OLEDBConnection.CommandType = (XlCmdType)Convert.ToInt32(lCmdtype);
-            }
-            else
-            {
-                conn.OtherConnectionString = cs;
-            }
+            var conn = new WorkbookConnection(Name);
+            conn.OLEDBConnection.Connection = cs;
+            conn.OLEDBConnection.CommandText = Range.IsMissing(CommandText) ? null : CommandText;
             List.Add(conn);
-            if (CreateModelConnection is bool toModel && toModel) _wb.Model.AddConnection(conn);
             return conn;
         }
     }
 
+    /// <summary>An OLE DB workbook connection.</summary>
     public class WorkbookConnection
     {
-        private readonly Workbook _wb;
-
-        internal WorkbookConnection(Workbook wb, string name, string description, XlConnectionType type)
+        internal WorkbookConnection(string name)
         {
-            _wb = wb;
             Name = name;
-            Description = description ?? string.Empty;
-            Type = type;
-            if (type == XlConnectionType.xlConnectionTypeOLEDB) OLEDBConnection = new OLEDBConnection(this);
+            OLEDBConnection = new OLEDBConnection();
         }
 
         public string Name { get; set; }
 
-        public string Description { get; set; }
+        public XlConnectionType Type => XlConnectionType.xlConnectionTypeOLEDB;
 
-        public XlConnectionType Type { get; }
-
-        /// <summary>Set for OLE DB connections only.</summary>
         public OLEDBConnection OLEDBConnection { get; }
-
-        internal string OtherConnectionString { get; set; }
-
-        public bool InModel { get; internal set; }
-
-        public dynamic Parent => _wb;
 
         /// <summary>How many times Refresh ran (the stand-in loads no data).</summary>
         public int RefreshCount { get; private set; }
 
-        public DateTime? LastRefreshed { get; private set; }
-
-        public void Refresh()
-        {
-            RefreshCount++;
-            LastRefreshed = DateTime.Now;
-        }
-
-        public void Delete() => _wb.Connections.Remove(this);
+        public void Refresh() => RefreshCount++;
     }
 
     public class OLEDBConnection
     {
-        private readonly WorkbookConnection _parent;
-
-        internal OLEDBConnection(WorkbookConnection parent) { _parent = parent; }
-
-        public dynamic Parent => _parent;
-
         public dynamic Connection { get; set; }
 
         public dynamic CommandText { get; set; }
-
-        public XlCmdType CommandType { get; set; } = XlCmdType.xlCmdSql;
 
         public bool BackgroundQuery { get; set; } = true;
 
         public bool RefreshOnFileOpen { get; set; }
 
         public bool SavePassword { get; set; }
-
-        /// <summary>Refreshes (records a refresh of) the owning workbook connection.</summary>
-        public void Refresh() => _parent.Refresh();
     }
 
     // ───────────── Data model ─────────────
 
     public class Model
     {
-        private readonly Workbook _wb;
+        public ModelTables ModelTables { get; } = new ModelTables();
 
-        internal Model(Workbook wb)
-        {
-            _wb = wb;
-            ModelTables = new ModelTables();
-        }
-
-        public dynamic Parent => _wb;
-
-        public ModelTables ModelTables { get; }
-
-        public int RefreshCount { get; private set; }
-
-        public DateTime? LastRefreshed { get; private set; }
-
+        /// <summary>Refreshes (loads nothing into) the data model.</summary>
         public void Refresh()
         {
-            RefreshCount++;
-            LastRefreshed = DateTime.Now;
         }
 
-        /// <summary>Adds a model table fed by the connection and marks the connection as in the model.</summary>
+        /// <summary>Adds a model table fed by the connection.</summary>
         public WorkbookConnection AddConnection(WorkbookConnection ConnectionToDataSource)
         {
             if (ConnectionToDataSource == null) throw new COMException("AddConnection needs a connection.");
             ModelTables.Attach(new ModelTable(ConnectionToDataSource.Name, ConnectionToDataSource));
-            ConnectionToDataSource.InModel = true;
             return ConnectionToDataSource;
         }
     }
@@ -269,9 +172,6 @@ namespace Microsoft.Office.Interop.Excel
     public class ModelTables : ExcelCollection<ModelTable>
     {
         internal override string NameOf(ModelTable item) => item.Name;
-
-        public ModelTable this[object Index] => Get(Index);
-
     }
 
     public class ModelTable
@@ -297,19 +197,13 @@ namespace Microsoft.Office.Interop.Excel
 
         internal override string NameOf(ListObject item) => item.Name;
 
-        public dynamic Parent => _ws;
-
-        public ListObject this[object Index] => Get(Index);
-
-
         /// <summary>
         /// Adds a table. xlSrcExternal: Source is the connection string, the table (one empty data row,
         /// one column) starts at Destination and gets a QueryTable. xlSrcRange: Source is the range.
         /// XlListObjectHasHeaders xlNo shows no header row; otherwise the first row is the header.
         /// </summary>
-        public ListObject Add(XlListObjectSourceType SourceType = XlListObjectSourceType.xlSrcRange, object Source = null,
-            object LinkSource = null, XlYesNoGuess XlListObjectHasHeaders = XlYesNoGuess.xlGuess, object Destination = null,
-            object TableStyleName = null)
+        public ListObject Add(XlListObjectSourceType SourceType, object Source, object LinkSource,
+            XlYesNoGuess XlListObjectHasHeaders, object Destination)
         {
             bool headers = XlListObjectHasHeaders != XlYesNoGuess.xlNo;
             ListObject lo;
@@ -317,9 +211,9 @@ namespace Microsoft.Office.Interop.Excel
             {
                 var dest = Destination as Range ?? throw new COMException("An external table needs a destination cell.");
                 if (!ReferenceEquals(dest.Sheet, _ws)) throw new COMException("The destination is on another sheet.");
-                string cs = Source as string ?? (Source as object[])?[0] as string;
+                string cs = Source as string;
                 if (string.IsNullOrEmpty(cs)) throw new COMException("An external table needs a connection string.");
-                lo = new ListObject(_ws, SourceType, dest.R1, dest.C1, 1, 1, headers);
+                lo = new ListObject(_ws, dest.R1, dest.C1, 1, 1, headers);
                 // The table's query table reads through a workbook connection: the one with the same
                 // connection string, else a new one.
                 var conn = _ws.Workbook.Connections.List.Find(c =>
@@ -328,17 +222,17 @@ namespace Microsoft.Office.Interop.Excel
                 {
                     string name = "Connection";
                     for (int n = 1; _ws.Workbook.Connections.Find(name) != null; n++) name = "Connection" + n;
-                    conn = _ws.Workbook.Connections.Add2(name, string.Empty, cs, (Source as object[])?.Length > 1 ? ((object[])Source)[1] : null);
+                    conn = _ws.Workbook.Connections.Add2(name, string.Empty, cs, null);
                 }
                 lo.QueryTable = new QueryTable(_ws, dest.R1, dest.C1) { ListObject = lo, WorkbookConnection = conn };
             }
             else if (SourceType == XlListObjectSourceType.xlSrcRange)
             {
-                var src = Source as Range ?? _ws.SelectionRange ?? throw new COMException("A range table needs a source range.");
+                var src = Source as Range ?? throw new COMException("A range table needs a source range.");
                 if (!ReferenceEquals(src.Sheet, _ws)) throw new COMException("The source is on another sheet.");
                 int height = src.R2 - src.R1 + 1;
                 int dataRows = headers ? Math.Max(1, height - 1) : height;
-                lo = new ListObject(_ws, SourceType, src.R1, src.C1, dataRows, src.C2 - src.C1 + 1, headers);
+                lo = new ListObject(_ws, src.R1, src.C1, dataRows, src.C2 - src.C1 + 1, headers);
             }
             else
             {
@@ -350,7 +244,6 @@ namespace Microsoft.Office.Interop.Excel
                     throw new COMException("A table cannot overlap another table.");
 
             lo.SetDefaultName();
-            if (TableStyleName is string style) lo.TableStyle = style;
             List.Add(lo);
             return lo;
         }
@@ -362,10 +255,9 @@ namespace Microsoft.Office.Interop.Excel
         private bool _showHeaders;
         private string _name;
 
-        internal ListObject(Worksheet ws, XlListObjectSourceType sourceType, int row, int col, int dataRows, int cols, bool showHeaders)
+        internal ListObject(Worksheet ws, int row, int col, int dataRows, int cols, bool showHeaders)
         {
             Sheet = ws;
-            SourceType = sourceType;
             _row = row; _col = col; _dataRows = dataRows; _cols = cols;
             _showHeaders = showHeaders;
         }
@@ -378,8 +270,6 @@ namespace Microsoft.Office.Interop.Excel
         internal int ColumnCount => _cols;
 
         public dynamic Parent => Sheet;
-
-        public XlListObjectSourceType SourceType { get; }
 
         /// <summary>Table names are unique in the workbook.</summary>
         public string Name
@@ -407,8 +297,6 @@ namespace Microsoft.Office.Interop.Excel
                 return new Range(Sheet, top, _col, top + _dataRows - 1, _col + _cols - 1);
             }
         }
-
-        public Range HeaderRowRange => _showHeaders ? new Range(Sheet, _row, _col, _row, _col + _cols - 1) : null;
 
         /// <summary>Set for tables made from an external source.</summary>
         public QueryTable QueryTable { get; internal set; }
@@ -444,18 +332,6 @@ namespace Microsoft.Office.Interop.Excel
 
         /// <summary>The table style name ("" for none).</summary>
         public dynamic TableStyle { get; set; } = "TableStyleMedium2";
-
-        public int RefreshCount { get; private set; }
-
-        public DateTime? LastRefreshed { get; private set; }
-
-        /// <summary>Refreshes the table's query table, if any, and records the refresh.</summary>
-        public void Refresh()
-        {
-            QueryTable?.Refresh(false);
-            RefreshCount++;
-            LastRefreshed = DateTime.Now;
-        }
 
         /// <summary>Removes the table and clears its cells.</summary>
         public void Delete()
@@ -494,11 +370,6 @@ namespace Microsoft.Office.Interop.Excel
 
         internal override string NameOf(QueryTable item) => item.Name;
 
-        public dynamic Parent => _ws;
-
-        public QueryTable this[object Index] => Get(Index);
-
-
         /// <summary>Adds a query table whose results go to Destination.</summary>
         public QueryTable Add(object Connection, Range Destination, object Sql = null)
         {
@@ -528,8 +399,6 @@ namespace Microsoft.Office.Interop.Excel
 
         public string Name { get; set; }
 
-        public dynamic Parent => _sheet;
-
         /// <summary>Set for a table's query table: Connection and CommandText are then the connection's.</summary>
         public WorkbookConnection WorkbookConnection { get; internal set; }
 
@@ -551,7 +420,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public bool AdjustColumnWidth { get; set; } = true;
 
-        public XlCellInsertionMode RefreshStyle { get; set; } = XlCellInsertionMode.xlInsertDeleteCells;
+        public XlCellInsertionMode RefreshStyle { get; set; }
 
         public bool RowNumbers { get; set; }
 
@@ -559,32 +428,14 @@ namespace Microsoft.Office.Interop.Excel
 
         public bool EnableEditing { get; set; } = true;
 
-        public bool BackgroundQuery { get; set; } = true;
-
         /// <summary>Set when the query table belongs to a table.</summary>
         public ListObject ListObject { get; internal set; }
 
         /// <summary>Where the results are: the table's data rows, or the destination cell.</summary>
         public Range ResultRange => ListObject != null ? ListObject.DataBodyRange : new Range(_sheet, _row, _col, _row, _col);
 
-        public Range Destination => new Range(_sheet, _row, _col, _row, _col);
-
-        /// <summary>How many times Refresh ran (the stand-in loads no data).</summary>
-        public int RefreshCount { get; private set; }
-
-        public DateTime? LastRefreshed { get; private set; }
-
-        public bool Refresh(object BackgroundQuery = null)
-        {
-            RefreshCount++;
-            LastRefreshed = DateTime.Now;
-            return true;
-        }
-
-        public void Delete()
-        {
-            _sheet.QueryTables.Remove(this);
-        }
+        /// <summary>Refreshes (loads nothing into) the query table.</summary>
+        public bool Refresh(object BackgroundQuery = null) => true;
 
         internal void MoveTo(Worksheet target, int dr, int dc)
         {
@@ -600,13 +451,10 @@ namespace Microsoft.Office.Interop.Excel
     {
         internal override string NameOf(PivotCache item) => null;
 
-        public PivotCache this[object Index] => Get(Index);
-
-
-        /// <summary>A cache over a workbook connection (xlExternal), a connection string or a range.</summary>
+        /// <summary>A cache over a workbook connection (xlExternal).</summary>
         public PivotCache Create(XlPivotTableSourceType SourceType, object SourceData = null, object Version = null)
         {
-            var cache = new PivotCache(SourceType, SourceData);
+            var cache = new PivotCache(SourceData as WorkbookConnection);
             List.Add(cache);
             return cache;
         }
@@ -616,20 +464,13 @@ namespace Microsoft.Office.Interop.Excel
     {
         private object _connection, _commandText;
 
-        internal PivotCache(XlPivotTableSourceType sourceType, object sourceData)
+        internal PivotCache(WorkbookConnection connection)
         {
-            SourceType = sourceType;
-            WorkbookConnection = sourceData as WorkbookConnection;
-            if (WorkbookConnection == null && sourceData is string s) _connection = s;
-            if (sourceData is Range r) SourceData = r.Address.ToString();
+            WorkbookConnection = connection;
         }
 
-        public XlPivotTableSourceType SourceType { get; }
-
-        public dynamic SourceData { get; set; }
-
-        /// <summary>The workbook connection the cache reads, when made from one.</summary>
-        public WorkbookConnection WorkbookConnection { get; internal set; }
+        /// <summary>The workbook connection the cache reads.</summary>
+        public WorkbookConnection WorkbookConnection { get; }
 
         /// <summary>The connection string: what was set, else that of the workbook connection.</summary>
         public dynamic Connection
@@ -647,22 +488,15 @@ namespace Microsoft.Office.Interop.Excel
         internal object OwnConnection => _connection;
         internal object OwnCommandText => _commandText;
 
-        public int RefreshCount { get; private set; }
-
-        public DateTime? LastRefreshed { get; private set; }
-
+        /// <summary>Refreshes (loads nothing into) the cache.</summary>
         public void Refresh()
         {
-            RefreshCount++;
-            LastRefreshed = DateTime.Now;
         }
 
         /// <summary>Places a pivot table on the destination's sheet.</summary>
         public PivotTable CreatePivotTable(object TableDestination, object TableName = null, object ReadData = null, object DefaultVersion = null)
         {
             Range dest = TableDestination as Range;
-            if (dest == null && TableDestination is string s)
-                throw new COMException("The stand-in needs a Range as the pivot table destination.");
             if (dest == null) throw new COMException("A pivot table needs a destination.");
             var pts = dest.Sheet.PivotTableList;
             string name = TableName as string;
@@ -678,23 +512,13 @@ namespace Microsoft.Office.Interop.Excel
             }
             var pt = new PivotTable(dest.Sheet, this, name, dest.R1, dest.C1);
             pts.Attach(pt);
-            if (ReadData is bool read && read) Refresh();
             return pt;
         }
     }
 
     public class PivotTables : ExcelCollection<PivotTable>
     {
-        private readonly Worksheet _ws;
-
-        internal PivotTables(Worksheet ws) { _ws = ws; }
-
         internal override string NameOf(PivotTable item) => item.Name;
-
-        public dynamic Parent => _ws;
-
-        public PivotTable this[object Index] => Get(Index);
-
     }
 
     public class PivotTable
@@ -737,18 +561,14 @@ namespace Microsoft.Office.Interop.Excel
         public bool HasAutoFormat { get; set; } = true;
 
         /// <summary>The pivot table's cells: its top-left cell, since the stand-in loads no data.</summary>
-        public Range TableRange1 => new Range(Sheet, Row, Column, Row, Column);
+        public Range TableRange2 => new Range(Sheet, Row, Column, Row, Column);
 
-        public Range TableRange2 => TableRange1;
-
+        /// <summary>How many times RefreshTable ran (the stand-in loads no data).</summary>
         public int RefreshCount { get; private set; }
-
-        public DateTime? LastRefreshed { get; private set; }
 
         public bool RefreshTable()
         {
             RefreshCount++;
-            LastRefreshed = DateTime.Now;
             return true;
         }
     }
@@ -757,21 +577,13 @@ namespace Microsoft.Office.Interop.Excel
 
     public class ChartObjects : ExcelCollection<ChartObject>
     {
-        private readonly Worksheet _ws;
         private int _counter;
-
-        internal ChartObjects(Worksheet ws) { _ws = ws; }
 
         internal override string NameOf(ChartObject item) => item.Name;
 
-        public dynamic Parent => _ws;
-
-        public ChartObject this[object Index] => Get(Index);
-
-
         public ChartObject Add(double Left, double Top, double Width, double Height)
         {
-            var co = new ChartObject(_ws) { Name = "Chart " + (++_counter), Left = Left, Top = Top, Width = Width, Height = Height };
+            var co = new ChartObject { Name = "Chart " + (++_counter) };
             List.Add(co);
             return co;
         }
@@ -779,39 +591,13 @@ namespace Microsoft.Office.Interop.Excel
 
     public class ChartObject
     {
-        internal ChartObject(Worksheet ws)
-        {
-            Sheet = ws;
-            Chart = new Chart(this);
-        }
-
-        internal Worksheet Sheet { get; }
-
-        public dynamic Parent => Sheet;
-
         public string Name { get; set; }
 
-        public double Left { get; set; }
-
-        public double Top { get; set; }
-
-        public double Width { get; set; }
-
-        public double Height { get; set; }
-
-        public Chart Chart { get; }
-
-        public void Delete() => Sheet.ChartObjectList.Remove(this);
+        public Chart Chart { get; } = new Chart();
     }
 
     public class Chart
     {
-        private readonly ChartObject _owner;
-
-        internal Chart(ChartObject owner) { _owner = owner; }
-
-        public dynamic Parent => _owner;
-
         public XlChartType ChartType { get; set; } = XlChartType.xlColumnClustered;
 
         public bool HasPivotFields { get; set; }

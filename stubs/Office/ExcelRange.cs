@@ -1,6 +1,6 @@
 // Stand-in for Excel's object model (Microsoft.Office.Interop.Excel), not Excel itself.
-// Written from the add-in's calls: rectangular ranges of a sheet with A1 addresses, cell values,
-// the cell formatting the add-in snapshots and restores, Resize, Cut and Select.
+// Written from the add-in's calls: rectangular ranges of a sheet with A1 addresses, the cell
+// formatting the add-in snapshots and restores, Resize, Cut and Select.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,14 +12,14 @@ namespace Microsoft.Office.Interop.Excel
     /// <summary>Reached as Worksheet.Range[...] and Application.Range[...].</summary>
     public class RangeAccessor
     {
-        private readonly Func<object, object, Range> _get;
+        private readonly Func<object, Range> _get;
 
-        internal RangeAccessor(Func<object, object, Range> get) { _get = get; }
+        internal RangeAccessor(Func<object, Range> get) { _get = get; }
 
-        public Range this[object Cell1, object Cell2 = null] => _get(Cell1, Range.IsMissing(Cell2) ? null : Cell2);
+        public Range this[object Cell1] => _get(Cell1);
     }
 
-    /// <summary>Range.Address[RowAbsolute, ColumnAbsolute, ReferenceStyle]; also reads as the absolute A1 text.</summary>
+    /// <summary>Range.Address[RowAbsolute, ColumnAbsolute, ReferenceStyle] (A1 style only); also reads as the absolute A1 text.</summary>
     public class RangeAddress
     {
         private readonly Range _range;
@@ -30,12 +30,6 @@ namespace Microsoft.Office.Interop.Excel
         {
             get
             {
-                if (ReferenceStyle == XlReferenceStyle.xlR1C1)
-                {
-                    string rc = "R" + _range.R1 + "C" + _range.C1;
-                    if (_range.R1 != _range.R2 || _range.C1 != _range.C2) rc += ":R" + _range.R2 + "C" + _range.C2;
-                    return rc;
-                }
                 string a = Range.CellName(_range.R1, _range.C1, RowAbsolute, ColumnAbsolute);
                 if (_range.R1 != _range.R2 || _range.C1 != _range.C2)
                     a += ":" + Range.CellName(_range.R2, _range.C2, RowAbsolute, ColumnAbsolute);
@@ -44,8 +38,6 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public override string ToString() => this[true, true, XlReferenceStyle.xlA1];
-
-        public static implicit operator string(RangeAddress address) => address?.ToString();
     }
 
     /// <summary>Range.Resize[RowSize, ColumnSize].</summary>
@@ -92,8 +84,6 @@ namespace Microsoft.Office.Interop.Excel
 
         public Worksheet Worksheet => Sheet;
 
-        public dynamic Parent => Sheet;
-
         public Application Application => Sheet.Application;
 
         public int Row => R1;
@@ -113,24 +103,13 @@ namespace Microsoft.Office.Interop.Excel
 
         private long CellCount => (long)(R2 - R1 + 1) * (C2 - C1 + 1);
 
-        /// <summary>The cell at (row, column) relative to this range's top-left cell, or the n-th cell row by row.</summary>
-        public Range this[object RowIndex, object ColumnIndex = null]
+        /// <summary>The cell at (row, column) relative to this range's top-left cell.</summary>
+        public Range this[object RowIndex, object ColumnIndex]
         {
             get
             {
-                int row, col;
-                if (IsMissing(ColumnIndex))
-                {
-                    int n = Convert.ToInt32(RowIndex) - 1;
-                    int width = C2 - C1 + 1;
-                    row = n / width + 1;
-                    col = n % width + 1;
-                }
-                else
-                {
-                    row = Convert.ToInt32(RowIndex);
-                    col = Convert.ToInt32(ColumnIndex);
-                }
+                int row = Convert.ToInt32(RowIndex);
+                int col = Convert.ToInt32(ColumnIndex);
                 return new Range(Sheet, R1 + row - 1, C1 + col - 1, R1 + row - 1, C1 + col - 1);
             }
         }
@@ -141,19 +120,8 @@ namespace Microsoft.Office.Interop.Excel
 
         public bool MergeCells => false;
 
-        /// <summary>The value of a single cell, or a 1-based object[,] for a block.</summary>
-        public dynamic Value
-        {
-            get => ReadValues(false);
-            set => WriteValues(value);
-        }
-
-        /// <summary>As Value, with dates as serial numbers.</summary>
-        public dynamic Value2
-        {
-            get => ReadValues(true);
-            set => WriteValues(value);
-        }
+        /// <summary>The cell's value: always empty, since nothing writes cell values (a refresh loads no data).</summary>
+        public dynamic Value2 => null;
 
         public dynamic NumberFormat
         {
@@ -194,12 +162,10 @@ namespace Microsoft.Office.Interop.Excel
 
         public Borders Borders => new Borders(this);
 
-        /// <summary>Activates the sheet and makes this range the selection.</summary>
+        /// <summary>Activates the sheet (the stand-in keeps no selection).</summary>
         public object Select()
         {
             Sheet.Activate();
-            Sheet.SelectionRange = this;
-            Sheet.ActiveCell = new Range(Sheet, R1, C1, R1, C1);
             return true;
         }
 
@@ -240,37 +206,6 @@ namespace Microsoft.Office.Interop.Excel
             int c1 = Math.Max(a.C1, b.C1), c2 = Math.Min(a.C2, b.C2);
             if (r1 > r2 || c1 > c2) return null;
             return new Range(a.Sheet, r1, c1, r2, c2);
-        }
-
-        private object ReadValues(bool serialDates)
-        {
-            if (R1 == R2 && C1 == C2) return ConvertValue(Sheet.GetValue(R1, C1), serialDates);
-            var values = (object[,])Array.CreateInstance(typeof(object), new[] { R2 - R1 + 1, C2 - C1 + 1 }, new[] { 1, 1 });
-            for (int r = R1; r <= R2; r++)
-                for (int c = C1; c <= C2; c++)
-                    values[r - R1 + 1, c - C1 + 1] = ConvertValue(Sheet.GetValue(r, c), serialDates);
-            return values;
-        }
-
-        private static object ConvertValue(object v, bool serialDates) => serialDates && v is DateTime d ? d.ToOADate() : v;
-
-        private void WriteValues(object value)
-        {
-            if (value is object[,] block)
-            {
-                int rb = block.GetLowerBound(0), cb = block.GetLowerBound(1);
-                for (int r = R1; r <= R2; r++)
-                    for (int c = C1; c <= C2; c++)
-                    {
-                        int i = r - R1 + rb, j = c - C1 + cb;
-                        bool inside = i <= block.GetUpperBound(0) && j <= block.GetUpperBound(1);
-                        Sheet.SetValue(r, c, inside ? block[i, j] : null);
-                    }
-                return;
-            }
-            for (int r = R1; r <= R2; r++)
-                for (int c = C1; c <= C2; c++)
-                    Sheet.SetValue(r, c, value);
         }
 
         internal object GetFormat(string key, object defaultValue) => Sheet.GetFormat(R1, C1, key) ?? defaultValue;
@@ -391,10 +326,9 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Color { get => _range.GetFormat(_prefix + "Color", 0); set => _range.SetFormat(_prefix + "Color", (object)value); }
     }
 
-    /// <summary>What the sheet stores for one cell.</summary>
+    /// <summary>What the sheet stores for one cell: its formatting.</summary>
     internal sealed class Cell
     {
-        public object Value;
         public Dictionary<string, object> Format;
     }
 }

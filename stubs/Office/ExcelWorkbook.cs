@@ -1,5 +1,5 @@
 // Stand-in for Excel's object model (Microsoft.Office.Interop.Excel), not Excel itself.
-// Written from the add-in's calls: workbooks, their sheets (add, delete, name, index, visibility)
+// Written from the add-in's calls: workbooks, their sheets (add, delete, name, visibility)
 // and the cells a sheet stores.
 using System;
 using System.Collections;
@@ -17,14 +17,12 @@ namespace Microsoft.Office.Interop.Excel
             Application = app;
             Name = name;
             Worksheets = new Sheets(this);
-            Connections = new Connections(this);
-            Queries = new Queries(this);
-            Model = new Model(this);
+            Connections = new Connections();
+            Queries = new Queries();
+            Model = new Model();
         }
 
         public Application Application { get; }
-
-        public dynamic Parent => Application;
 
         public string Name { get; internal set; }
 
@@ -33,11 +31,7 @@ namespace Microsoft.Office.Interop.Excel
 
         private string _fullName;
 
-        public string Path => _fullName == null ? string.Empty : System.IO.Path.GetDirectoryName(_fullName);
-
         public Sheets Worksheets { get; }
-
-        public Sheets Sheets => Worksheets;
 
         public dynamic ActiveSheet => ActiveWorksheet;
 
@@ -58,16 +52,12 @@ namespace Microsoft.Office.Interop.Excel
 
         public bool ProtectStructure { get; set; }
 
-        /// <summary>True after Save/SaveAs/Open until nothing else is known; the stand-in does not track edits.</summary>
-        public bool Saved { get; set; }
-
         /// <summary>Writes the workbook to its file (the stand-in's own XML format). A workbook never saved needs SaveAs.</summary>
         public void Save()
         {
             if (_fullName == null)
                 throw new COMException("The workbook has no file yet: use SaveAs(path).");
             WorkbookFile.Save(this, FullName);
-            Saved = true;
         }
 
         public void SaveAs(object Filename = null, object FileFormat = null)
@@ -76,20 +66,6 @@ namespace Microsoft.Office.Interop.Excel
             WorkbookFile.Save(this, path);
             FullName = path;
             Name = System.IO.Path.GetFileName(path);
-            Saved = true;
-        }
-
-        /// <summary>Raises WorkbookBeforeClose, optionally saves, and removes the workbook from Workbooks.</summary>
-        public void Close(object SaveChanges = null, object Filename = null)
-        {
-            if (Application.OnWorkbookBeforeClose(this)) return;
-            if (SaveChanges is bool save && save)
-            {
-                if (Filename is string path && path.Length > 0) SaveAs(path);
-                else Save();
-            }
-            Application.Workbooks.Remove(this);
-            Application.OnWorkbookClosed(this);
         }
 
         /// <summary>Makes this the active workbook (raises WorkbookActivate when it was not).</summary>
@@ -116,7 +92,7 @@ namespace Microsoft.Office.Interop.Excel
         }
     }
 
-    /// <summary>The worksheets of a workbook, 1-based, in tab order.</summary>
+    /// <summary>The worksheets of a workbook, in tab order.</summary>
     public class Sheets : IEnumerable
     {
         private readonly Workbook _wb;
@@ -125,36 +101,21 @@ namespace Microsoft.Office.Interop.Excel
 
         internal Sheets(Workbook wb) { _wb = wb; }
 
-        public Application Application => _wb.Application;
-
-        public dynamic Parent => _wb;
-
-        public int Count => _sheets.Count;
-
-        /// <summary>A sheet by 1-based index or by name.</summary>
+        /// <summary>A sheet by name.</summary>
         public dynamic this[object Index]
         {
             get
             {
-                if (Index is string name)
-                {
-                    var ws = _wb.FindSheet(name);
-                    if (ws == null) throw new COMException("No sheet named " + name + ".");
-                    return ws;
-                }
-                int i = Convert.ToInt32(Index);
-                if (i < 1 || i > _sheets.Count) throw new COMException("Sheet index out of range.");
-                return _sheets[i - 1];
+                var ws = _wb.FindSheet(Convert.ToString(Index));
+                if (ws == null) throw new COMException("No sheet named " + Index + ".");
+                return ws;
             }
         }
 
-        /// <summary>Adds a sheet named SheetN before the active sheet (or before/after the given one) and activates it.</summary>
-        public dynamic Add(object Before = null, object After = null, object Count = null, object Type = null)
+        /// <summary>Adds a sheet named SheetN before the active sheet and activates it.</summary>
+        public dynamic Add()
         {
-            int pos;
-            if (Before is Worksheet b) pos = _sheets.IndexOf(b);
-            else if (After is Worksheet a) pos = _sheets.IndexOf(a) + 1;
-            else pos = _wb.ActiveWorksheet != null ? _sheets.IndexOf(_wb.ActiveWorksheet) : _sheets.Count;
+            int pos = _wb.ActiveWorksheet != null ? _sheets.IndexOf(_wb.ActiveWorksheet) : _sheets.Count;
             if (pos < 0) pos = _sheets.Count;
 
             string name;
@@ -172,8 +133,6 @@ namespace Microsoft.Office.Interop.Excel
                 && int.TryParse(name.Substring(5), out int n) && n > _counter) _counter = n;
             return ws;
         }
-
-        internal int IndexOf(Worksheet ws) => _sheets.IndexOf(ws) + 1;
 
         internal void Remove(Worksheet ws) => _sheets.Remove(ws);
 
@@ -195,9 +154,8 @@ namespace Microsoft.Office.Interop.Excel
             Range = new RangeAccessor(ResolveRange);
             ListObjects = new ListObjects(this);
             QueryTables = new QueryTables(this);
-            PivotTableList = new PivotTables(this);
-            ChartObjectList = new ChartObjects(this);
-            ActiveCell = SelectionRange = new Range(this, 1, 1, 1, 1);
+            PivotTableList = new PivotTables();
+            ChartObjectList = new ChartObjects();
         }
 
         internal Workbook Workbook { get; private set; }
@@ -221,8 +179,6 @@ namespace Microsoft.Office.Interop.Excel
                 _name = value;
             }
         }
-
-        public int Index => Workbook.Worksheets.IndexOf(this);
 
         /// <summary>Visibility; the last visible sheet cannot be hidden.</summary>
         public XlSheetVisibility Visible
@@ -252,17 +208,11 @@ namespace Microsoft.Office.Interop.Excel
 
         internal ChartObjects ChartObjectList { get; }
 
-        /// <summary>The PivotTables collection, or one pivot table by index or name.</summary>
-        public dynamic PivotTables(object Index = null) =>
-            Interop.Excel.Range.IsMissing(Index) ? (object)PivotTableList : PivotTableList[Index];
+        /// <summary>The PivotTables collection (the add-in passes no index).</summary>
+        public dynamic PivotTables(object Index = null) => PivotTableList;
 
-        /// <summary>The ChartObjects collection, or one chart object by index or name.</summary>
-        public dynamic ChartObjects(object Index = null) =>
-            Interop.Excel.Range.IsMissing(Index) ? (object)ChartObjectList : ChartObjectList[Index];
-
-        internal Range ActiveCell { get; set; }
-
-        internal Range SelectionRange { get; set; }
+        /// <summary>The ChartObjects collection (the add-in passes no index).</summary>
+        public dynamic ChartObjects(object Index = null) => ChartObjectList;
 
         /// <summary>Makes this the active sheet of its workbook and its workbook the active one.</summary>
         public void Activate()
@@ -301,21 +251,8 @@ namespace Microsoft.Office.Interop.Excel
             return null;
         }
 
-        private Range ResolveRange(object cell1, object cell2)
+        private Range ResolveRange(object cell)
         {
-            Range a = ToRange(cell1);
-            if (cell2 == null) return a;
-            Range b = ToRange(cell2);
-            return new Range(this, Math.Min(a.R1, b.R1), Math.Min(a.C1, b.C1), Math.Max(a.R2, b.R2), Math.Max(a.C2, b.C2));
-        }
-
-        private Range ToRange(object cell)
-        {
-            if (cell is Range r)
-            {
-                if (!ReferenceEquals(r.Sheet, this)) throw new COMException("The range is on another sheet.");
-                return r;
-            }
             string text = Convert.ToString(cell) ?? string.Empty;
             int bang = text.LastIndexOf('!');
             if (bang >= 0)
@@ -342,30 +279,15 @@ namespace Microsoft.Office.Interop.Excel
             col = (int)(key % (Interop.Excel.Range.MaxColumns + 1));
         }
 
-        internal object GetValue(int row, int col) => _cells.TryGetValue(Key(row, col), out var c) ? c.Value : null;
-
-        internal void SetValue(int row, int col, object value)
-        {
-            if (value is string s && s.Length == 0) value = null;
-            var cell = GetOrAddCell(row, col);
-            cell.Value = value;
-        }
-
         internal object GetFormat(int row, int col, string key) =>
             _cells.TryGetValue(Key(row, col), out var c) && c.Format != null && c.Format.TryGetValue(key, out var v) ? v : null;
 
         internal void SetFormat(int row, int col, string key, object value)
         {
-            var cell = GetOrAddCell(row, col);
-            if (cell.Format == null) cell.Format = new Dictionary<string, object>();
-            cell.Format[key] = value;
-        }
-
-        private Cell GetOrAddCell(int row, int col)
-        {
             long k = Key(row, col);
             if (!_cells.TryGetValue(k, out var cell)) _cells[k] = cell = new Cell();
-            return cell;
+            if (cell.Format == null) cell.Format = new Dictionary<string, object>();
+            cell.Format[key] = value;
         }
 
         internal IEnumerable<KeyValuePair<long, Cell>> CellsIn(Range r)

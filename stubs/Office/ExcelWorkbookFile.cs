@@ -1,7 +1,7 @@
 // Stand-in for Excel's object model (Microsoft.Office.Interop.Excel), not Excel itself.
-// The stand-in's own workbook file: plain XML holding the sheets (cell values, formats, column
-// widths), tables, query tables, pivot caches and tables, charts, connections, the data model,
-// the workbook queries and the custom XML parts. Written by Workbook.Save/SaveAs, read by
+// The stand-in's own workbook file: plain XML holding the sheets (cell formats, column widths),
+// tables, query tables, pivot caches and tables, charts, connections, the data model, the
+// workbook queries and the custom XML parts. Written by Workbook.Save/SaveAs, read by
 // Workbooks.Open. It is not the .xlsx format.
 using System;
 using System.Collections.Generic;
@@ -26,11 +26,9 @@ namespace Microsoft.Office.Interop.Excel
             foreach (var pc in caches)
             {
                 var e = new XElement("PivotCache",
-                    new XAttribute("sourceType", (int)pc.SourceType),
                     new XAttribute("connectionName", pc.WorkbookConnection?.Name ?? string.Empty));
                 AddTyped(e, "Connection", pc.OwnConnection);
                 AddTyped(e, "CommandText", pc.OwnCommandText);
-                AddTyped(e, "SourceData", (object)pc.SourceData);
                 root.Add(e);
             }
 
@@ -44,7 +42,6 @@ namespace Microsoft.Office.Interop.Excel
                 {
                     Worksheet.SplitKey(kv.Key, out int r, out int c);
                     var ce = new XElement("Cell", new XAttribute("row", r), new XAttribute("col", c));
-                    AddTyped(ce, "Value", kv.Value.Value);
                     if (kv.Value.Format != null)
                         foreach (var f in kv.Value.Format)
                         {
@@ -57,7 +54,7 @@ namespace Microsoft.Office.Interop.Excel
                 foreach (ListObject lo in ws.ListObjects)
                 {
                     var le = new XElement("ListObject",
-                        new XAttribute("name", lo.Name), new XAttribute("sourceType", (int)lo.SourceType),
+                        new XAttribute("name", lo.Name),
                         new XAttribute("row", lo.TopRow), new XAttribute("col", lo.LeftColumn),
                         new XAttribute("dataRows", lo.DataRows), new XAttribute("cols", lo.ColumnCount),
                         new XAttribute("showHeaders", lo.ShowHeaders),
@@ -81,8 +78,6 @@ namespace Microsoft.Office.Interop.Excel
                 {
                     var src = co.Chart.SourceRange;
                     se.Add(new XElement("ChartObject", new XAttribute("name", co.Name ?? string.Empty),
-                        new XAttribute("left", Num(co.Left)), new XAttribute("top", Num(co.Top)),
-                        new XAttribute("width", Num(co.Width)), new XAttribute("height", Num(co.Height)),
                         new XAttribute("chartType", (int)co.Chart.ChartType),
                         new XAttribute("hasPivotFields", co.Chart.HasPivotFields),
                         new XAttribute("showAllFieldButtons", co.Chart.ShowAllFieldButtons),
@@ -94,23 +89,13 @@ namespace Microsoft.Office.Interop.Excel
 
             foreach (WorkbookConnection conn in wb.Connections)
             {
-                var e = new XElement("Connection", new XAttribute("name", conn.Name ?? string.Empty),
-                    new XAttribute("description", conn.Description ?? string.Empty),
-                    new XAttribute("type", (int)conn.Type), new XAttribute("inModel", conn.InModel));
+                var e = new XElement("Connection", new XAttribute("name", conn.Name ?? string.Empty));
                 var o = conn.OLEDBConnection;
-                if (o != null)
-                {
-                    AddTyped(e, "Connection", (object)o.Connection);
-                    AddTyped(e, "CommandText", (object)o.CommandText);
-                    e.Add(new XAttribute("commandType", (int)o.CommandType),
-                        new XAttribute("backgroundQuery", o.BackgroundQuery),
-                        new XAttribute("refreshOnFileOpen", o.RefreshOnFileOpen),
-                        new XAttribute("savePassword", o.SavePassword));
-                }
-                else
-                {
-                    AddTyped(e, "Connection", conn.OtherConnectionString);
-                }
+                AddTyped(e, "Connection", (object)o.Connection);
+                AddTyped(e, "CommandText", (object)o.CommandText);
+                e.Add(new XAttribute("backgroundQuery", o.BackgroundQuery),
+                    new XAttribute("refreshOnFileOpen", o.RefreshOnFileOpen),
+                    new XAttribute("savePassword", o.SavePassword));
                 root.Add(e);
             }
 
@@ -119,7 +104,7 @@ namespace Microsoft.Office.Interop.Excel
                     new XAttribute("connection", mt.SourceWorkbookConnection?.Name ?? string.Empty)));
 
             foreach (WorkbookQuery q in wb.Queries)
-                root.Add(new XElement("Query", new XAttribute("name", q.Name), new XAttribute("description", q.Description ?? string.Empty),
+                root.Add(new XElement("Query", new XAttribute("name", q.Name),
                     new XElement("Formula", q.Formula ?? string.Empty)));
 
             foreach (CustomXMLPart part in wb.CustomXMLParts)
@@ -134,29 +119,17 @@ namespace Microsoft.Office.Interop.Excel
             if (root == null || root.Name != RootName)
                 throw new System.Runtime.InteropServices.COMException("'" + path + "' is not a stand-in workbook file.");
 
-            var wb = new Workbook(app, System.IO.Path.GetFileName(path)) { FullName = path, Saved = true };
+            var wb = new Workbook(app, System.IO.Path.GetFileName(path)) { FullName = path };
             wb.ProtectStructure = (bool?)root.Attribute("protectStructure") ?? false;
 
             foreach (var e in root.Elements("Connection"))
             {
-                var type = (XlConnectionType)(int)e.Attribute("type");
-                var conn = new WorkbookConnection(wb, (string)e.Attribute("name"), (string)e.Attribute("description"), type)
-                {
-                    InModel = (bool?)e.Attribute("inModel") ?? false
-                };
-                if (conn.OLEDBConnection != null)
-                {
-                    conn.OLEDBConnection.Connection = GetTyped(e, "Connection");
-                    conn.OLEDBConnection.CommandText = GetTyped(e, "CommandText");
-                    conn.OLEDBConnection.CommandType = (XlCmdType)((int?)e.Attribute("commandType") ?? 2);
-                    conn.OLEDBConnection.BackgroundQuery = (bool?)e.Attribute("backgroundQuery") ?? true;
-                    conn.OLEDBConnection.RefreshOnFileOpen = (bool?)e.Attribute("refreshOnFileOpen") ?? false;
-                    conn.OLEDBConnection.SavePassword = (bool?)e.Attribute("savePassword") ?? false;
-                }
-                else
-                {
-                    conn.OtherConnectionString = GetTyped(e, "Connection") as string;
-                }
+                var conn = new WorkbookConnection((string)e.Attribute("name"));
+                conn.OLEDBConnection.Connection = GetTyped(e, "Connection");
+                conn.OLEDBConnection.CommandText = GetTyped(e, "CommandText");
+                conn.OLEDBConnection.BackgroundQuery = (bool?)e.Attribute("backgroundQuery") ?? true;
+                conn.OLEDBConnection.RefreshOnFileOpen = (bool?)e.Attribute("refreshOnFileOpen") ?? false;
+                conn.OLEDBConnection.SavePassword = (bool?)e.Attribute("savePassword") ?? false;
                 wb.Connections.Attach(conn);
             }
 
@@ -166,13 +139,11 @@ namespace Microsoft.Office.Interop.Excel
 
             foreach (var e in root.Elements("PivotCache"))
             {
-                object source = wb.Connections.Find((string)e.Attribute("connectionName") ?? string.Empty);
-                var pc = new PivotCache((XlPivotTableSourceType)(int)e.Attribute("sourceType"), source);
+                var pc = new PivotCache(wb.Connections.Find((string)e.Attribute("connectionName") ?? string.Empty));
                 object own = GetTyped(e, "Connection");
                 if (own != null) pc.Connection = own;
                 object cmd = GetTyped(e, "CommandText");
                 if (cmd != null) pc.CommandText = cmd;
-                pc.SourceData = GetTyped(e, "SourceData");
                 wb.PivotCacheList.Attach(pc);
             }
 
@@ -186,7 +157,7 @@ namespace Microsoft.Office.Interop.Excel
                     ws.SetColumnWidth((int)ce.Attribute("index"), double.Parse((string)ce.Attribute("width"), CultureInfo.InvariantCulture));
                 foreach (var ce in se.Elements("Cell"))
                 {
-                    var cell = new Cell { Value = GetTyped(ce, "Value") };
+                    var cell = new Cell();
                     foreach (var fe in ce.Elements("Format"))
                     {
                         if (cell.Format == null) cell.Format = new Dictionary<string, object>();
@@ -196,8 +167,7 @@ namespace Microsoft.Office.Interop.Excel
                 }
                 foreach (var le in se.Elements("ListObject"))
                 {
-                    var lo = new ListObject(ws, (XlListObjectSourceType)(int)le.Attribute("sourceType"),
-                        (int)le.Attribute("row"), (int)le.Attribute("col"), (int)le.Attribute("dataRows"), (int)le.Attribute("cols"),
+                    var lo = new ListObject(ws, (int)le.Attribute("row"), (int)le.Attribute("col"), (int)le.Attribute("dataRows"), (int)le.Attribute("cols"),
                         (bool)le.Attribute("showHeaders"))
                     {
                         ShowTableStyleRowStripes = (bool)le.Attribute("rowStripes"),
@@ -229,14 +199,7 @@ namespace Microsoft.Office.Interop.Excel
                 }
                 foreach (var ce in se.Elements("ChartObject"))
                 {
-                    var co = new ChartObject(ws)
-                    {
-                        Name = (string)ce.Attribute("name"),
-                        Left = double.Parse((string)ce.Attribute("left"), CultureInfo.InvariantCulture),
-                        Top = double.Parse((string)ce.Attribute("top"), CultureInfo.InvariantCulture),
-                        Width = double.Parse((string)ce.Attribute("width"), CultureInfo.InvariantCulture),
-                        Height = double.Parse((string)ce.Attribute("height"), CultureInfo.InvariantCulture)
-                    };
+                    var co = new ChartObject { Name = (string)ce.Attribute("name") };
                     co.Chart.ChartType = (XlChartType)(int)ce.Attribute("chartType");
                     co.Chart.HasPivotFields = (bool)ce.Attribute("hasPivotFields");
                     co.Chart.ShowAllFieldButtons = (bool)ce.Attribute("showAllFieldButtons");
@@ -264,7 +227,7 @@ namespace Microsoft.Office.Interop.Excel
                 wb.ActiveWorksheet = wb.Worksheets.Cast<Worksheet>().FirstOrDefault(s => s.Visible == XlSheetVisibility.xlSheetVisible);
 
             foreach (var e in root.Elements("Query"))
-                wb.Queries.Add((string)e.Attribute("name"), (string)e.Element("Formula") ?? string.Empty, (string)e.Attribute("description"));
+                wb.Queries.Add((string)e.Attribute("name"), (string)e.Element("Formula") ?? string.Empty);
 
             foreach (var e in root.Elements("CustomXmlPart"))
                 wb.CustomXMLParts.Add((string)e);
@@ -278,8 +241,7 @@ namespace Microsoft.Office.Interop.Excel
                 new XAttribute("row", qt.DestRow), new XAttribute("col", qt.DestColumn),
                 new XAttribute("commandType", (int)qt.CommandType), new XAttribute("refreshStyle", (int)qt.RefreshStyle),
                 new XAttribute("adjustColumnWidth", qt.AdjustColumnWidth), new XAttribute("rowNumbers", qt.RowNumbers),
-                new XAttribute("preserveFormatting", qt.PreserveFormatting), new XAttribute("enableEditing", qt.EnableEditing),
-                new XAttribute("backgroundQuery", qt.BackgroundQuery));
+                new XAttribute("preserveFormatting", qt.PreserveFormatting), new XAttribute("enableEditing", qt.EnableEditing));
             if (qt.WorkbookConnection != null)
             {
                 e.Add(new XAttribute("connectionName", qt.WorkbookConnection.Name));
@@ -300,8 +262,7 @@ namespace Microsoft.Office.Interop.Excel
                 AdjustColumnWidth = (bool)e.Attribute("adjustColumnWidth"),
                 RowNumbers = (bool)e.Attribute("rowNumbers"),
                 PreserveFormatting = (bool)e.Attribute("preserveFormatting"),
-                EnableEditing = (bool)e.Attribute("enableEditing"),
-                BackgroundQuery = (bool)e.Attribute("backgroundQuery")
+                EnableEditing = (bool)e.Attribute("enableEditing")
             };
             string connectionName = (string)e.Attribute("connectionName");
             if (connectionName != null)

@@ -14,8 +14,6 @@ namespace Microsoft.Office.Tools
     /// <summary>A pane beside the workbook holding one user control.</summary>
     public sealed class CustomTaskPane : IDisposable
     {
-        private bool _visible;
-
         internal CustomTaskPane(UserControl control, string title)
         {
             Control = control;
@@ -26,23 +24,7 @@ namespace Microsoft.Office.Tools
         public UserControl Control { get; }
         public string Title { get; }
         public int Width { get; set; }
-
-        public bool Visible
-        {
-            get => _visible;
-            set
-            {
-                if (_visible == value)
-                {
-                    return;
-                }
-
-                _visible = value;
-                VisibleChanged?.Invoke(this, EventArgs.Empty);
-            }
-        }
-
-        public event EventHandler VisibleChanged;
+        public bool Visible { get; set; }
 
         public void Dispose()
         {
@@ -60,10 +42,6 @@ namespace Microsoft.Office.Tools
             _factory = factory;
         }
 
-        public int Count => _panes.Count;
-
-        public CustomTaskPane this[int index] => _panes[index];
-
         public CustomTaskPane Add(UserControl control, string title)
         {
             if (control == null)
@@ -77,23 +55,14 @@ namespace Microsoft.Office.Tools
             return pane;
         }
 
-        public bool Remove(CustomTaskPane pane)
-        {
-            if (!_panes.Remove(pane))
-            {
-                return false;
-            }
-
-            pane.Dispose();
-            return true;
-        }
-
         public void Dispose()
         {
-            foreach (var pane in _panes.ToList())
+            foreach (var pane in _panes)
             {
-                Remove(pane);
+                pane.Dispose();
             }
+
+            _panes.Clear();
         }
 
         public IEnumerator<CustomTaskPane> GetEnumerator() => _panes.GetEnumerator();
@@ -109,17 +78,10 @@ namespace Microsoft.Office.Tools
     {
         private readonly IServiceProvider _serviceProvider;
 
-        protected AddInBase(Excel.ApplicationFactory factory, IServiceProvider serviceProvider, string primaryCookie, string identifier)
+        protected AddInBase(IServiceProvider serviceProvider)
         {
-            Factory = factory ?? throw new ArgumentNullException(nameof(factory));
             _serviceProvider = serviceProvider;
-            PrimaryCookie = primaryCookie;
-            Identifier = identifier;
         }
-
-        public Excel.ApplicationFactory Factory { get; }
-        public string PrimaryCookie { get; }
-        public string Identifier { get; }
 
         public event EventHandler Startup;
         public event EventHandler Shutdown;

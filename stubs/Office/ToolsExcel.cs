@@ -32,15 +32,11 @@ namespace Microsoft.Office.Tools.Excel
 
 namespace Microsoft.VisualStudio.Tools.Applications.Runtime
 {
-    /// <summary>Marks the add-in's startup class (the host item's entry point).</summary>
-    [AttributeUsage(AttributeTargets.Class)]
+    /// <summary>Marks the add-in's startup class; the add-in's files also name this namespace in a using.</summary>
     public sealed class StartupObjectAttribute : Attribute
     {
         public StartupObjectAttribute(int index)
         {
-            Index = index;
         }
-
-        public int Index { get; }
     }
 }

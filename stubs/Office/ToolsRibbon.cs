@@ -12,7 +12,6 @@ namespace Microsoft.Office.Core
     /// <summary>Office's MsoRibbonControlSize values.</summary>
     public enum RibbonControlSize
     {
-        RibbonControlSizeRegular = 0,
         RibbonControlSizeLarge = 1
     }
 }
@@ -25,12 +24,6 @@ namespace Microsoft.Office.Tools.Ribbon
 
     public class RibbonControlEventArgs : EventArgs
     {
-        public RibbonControlEventArgs(RibbonControl control)
-        {
-            Control = control;
-        }
-
-        public RibbonControl Control { get; }
     }
 
     public class RibbonUIEventArgs : EventArgs
@@ -39,7 +32,6 @@ namespace Microsoft.Office.Tools.Ribbon
 
     public enum RibbonControlIdType
     {
-        Custom = 0,
         Office = 1
     }
 
@@ -47,32 +39,19 @@ namespace Microsoft.Office.Tools.Ribbon
     {
         public RibbonControlIdType ControlIdType { get; set; }
         public string OfficeId { get; set; }
-        public string CustomId { get; set; }
     }
 
-    public enum RibbonPositionType
-    {
-        Default = 0,
-        BeforeOfficeId = 1,
-        AfterOfficeId = 2
-    }
-
-    /// <summary>Where a tab or group sits relative to Office's own; also the factory of positions.</summary>
+    /// <summary>Where a tab or group sits relative to Office's own (a host shows no Office groups to place it among).</summary>
     public sealed class RibbonPosition
     {
-        public RibbonPositionType PositionType { get; private set; }
-        public string OfficeId { get; private set; }
-
-        public RibbonPosition Default => new RibbonPosition();
-
         public RibbonPosition AfterOfficeId(string officeId)
         {
-            return new RibbonPosition { PositionType = RibbonPositionType.AfterOfficeId, OfficeId = officeId };
+            return new RibbonPosition();
         }
 
         public RibbonPosition BeforeOfficeId(string officeId)
         {
-            return new RibbonPosition { PositionType = RibbonPositionType.BeforeOfficeId, OfficeId = officeId };
+            return new RibbonPosition();
         }
     }
 
@@ -101,7 +80,6 @@ namespace Microsoft.Office.Tools.Ribbon
     public abstract class RibbonComponent
     {
         public string Name { get; set; }
-        public object Tag { get; set; }
 
         public void SuspendLayout()
         {
@@ -139,10 +117,9 @@ namespace Microsoft.Office.Tools.Ribbon
 
     public class RibbonButton : RibbonControl
     {
-        public Core.RibbonControlSize ControlSize { get; set; } = Core.RibbonControlSize.RibbonControlSizeRegular;
+        public Core.RibbonControlSize ControlSize { get; set; }
         public Image Image { get; set; }
         public bool ShowImage { get; set; }
-        public bool ShowLabel { get; set; } = true;
         public string ScreenTip { get; set; }
         public string SuperTip { get; set; }
 
@@ -153,7 +130,7 @@ namespace Microsoft.Office.Tools.Ribbon
         {
             if (Enabled)
             {
-                Click?.Invoke(this, new RibbonControlEventArgs(this));
+                Click?.Invoke(this, new RibbonControlEventArgs());
             }
         }
     }
@@ -194,7 +171,7 @@ namespace Microsoft.Office.Tools.Ribbon
     }
 
     /// <summary>The add-in's ribbons (a generated ThisRibbonCollection derives from it).</summary>
-    public class RibbonCollectionBase : IEnumerable<RibbonBase>
+    public class RibbonCollectionBase
     {
         private readonly RibbonFactory _factory;
 
@@ -215,9 +192,5 @@ namespace Microsoft.Office.Tools.Ribbon
 
             return null;
         }
-
-        public IEnumerator<RibbonBase> GetEnumerator() => _factory.Ribbons.GetEnumerator();
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

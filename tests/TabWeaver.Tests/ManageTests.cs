@@ -292,7 +292,7 @@ namespace TabWeaver.Tests
             Assert.False(result.HasSignOutError);
             Assert.Equal("Ghost: No stored query found with Id '" + ghost.Id + "'.", result.QueryErrors.Single());
             Assert.DoesNotContain("token-at-save", (string)Query(workbook, "TW Orders").Formula);
-            Assert.Equal(2, workbook.Connections["Query - TW Orders"].RefreshCount);
+            Assert.Equal(2, workbook.Connections.Cast<Excel.WorkbookConnection>().Single(c => c.Name == "Query - TW Orders").RefreshCount);
         }
     }
 }

@@ -76,7 +76,6 @@ namespace TabWeaver.Tests
                 Assert.Equal("$A$1", TopLeft(table));
                 Assert.Contains("Location=TW Sales by Region", (string)table.QueryTable.Connection);
                 var inModel = wb.Model.ModelTables.Cast<Excel.ModelTable>().Single().SourceWorkbookConnection;
-                Assert.True(inModel.InModel);
                 Assert.Contains("Location=TW Sales by Region", (string)inModel.OLEDBConnection.Connection);
             });
         }

@@ -42,7 +42,6 @@ namespace TabWeaver.Tests
                 // A workbook opened from its file (no queries marked Refresh on open) is handed on too.
                 var path = System.IO.Path.GetTempFileName();
                 first.SaveAs(path);
-                first.Close();
                 var opened = app.Workbooks.Open(path);
                 Assert.Same(opened, TaskPaneController.Instance.Workbook);
                 System.IO.File.Delete(path);
