@@ -301,8 +301,6 @@ namespace Microsoft.Office.Interop.Excel
             return list;
         }
 
-        internal IEnumerable<KeyValuePair<long, Cell>> AllCells() => _cells;
-
         internal void RemoveCell(long key) => _cells.Remove(key);
 
         internal void PutCell(int row, int col, Cell cell) => _cells[Key(row, col)] = cell;
@@ -315,8 +313,6 @@ namespace Microsoft.Office.Interop.Excel
         internal double GetColumnWidth(int col) => _columnWidths.TryGetValue(col, out var w) ? w : 8.43;
 
         internal void SetColumnWidth(int col, double width) => _columnWidths[col] = width;
-
-        internal IEnumerable<KeyValuePair<int, double>> ColumnWidths() => _columnWidths;
 
         /// <summary>Moves the tables and sheet query tables that lie inside 'block' by (dr, dc), onto 'target'.</summary>
         internal void MoveObjectsInside(Range block, Worksheet target, int dr, int dc)
