@@ -269,7 +269,6 @@ namespace TabWeaver
 
         private void btnCancel_Click(object sender, EventArgs e)
         {
-            // The designer wires this handler; in the task pane, Close would leave an empty pane.
             TaskPaneController.Instance?.NavigateBack();
         }
     }
