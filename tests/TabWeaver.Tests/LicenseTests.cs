@@ -12,11 +12,6 @@ using Xunit;
 
 namespace TabWeaver.Tests
 {
-    // Licence state is process-wide, so these run alone and put back what they change.
-    [CollectionDefinition("Licence", DisableParallelization = true)]
-    public class LicenceCollection { }
-
-    [Collection("Licence")]
     public class LicenseTests : IDisposable
     {
         private readonly string _savedKey = LicenseManager.GetLicenseKey();

@@ -11,7 +11,6 @@ using Filter = TabWeaver.QueryBuilderForm.QueryFilter;
 
 namespace TabWeaver.Tests
 {
-    [Collection("ActiveWorkbook")]
     public class MScriptTests
     {
         private static Field SelectedField(string caption, string function, string alias, int order)

@@ -24,7 +24,6 @@ namespace TabWeaver.Tests
     /// must have started it). The licence stand-in always refuses, so the page's actions begin
     /// behind its check: the page's capabilities are set to allow them.
     /// </summary>
-    [Collection("ActiveWorkbook")]
     public class ManageTests
     {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;

@@ -8,7 +8,6 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace TabWeaver.Tests
 {
-    [Collection("ActiveWorkbook")]
     public class PowerQueryManagerTests
     {
         private static List<dynamic> Queries(Excel.Workbook workbook)

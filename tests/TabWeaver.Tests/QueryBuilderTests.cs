@@ -21,7 +21,6 @@ namespace TabWeaver.Tests
     /// have started it), Continue saving into the workbook. The licence is never fetched here, so
     /// no licence rule applies (the licence stand-in refuses every key).
     /// </summary>
-    [Collection("ActiveWorkbook")]
     public class QueryBuilderTests
     {
         private static readonly JObject Site = JObject.Parse(File.ReadAllText(DataPath("site.json")));

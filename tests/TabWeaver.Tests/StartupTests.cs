@@ -11,7 +11,6 @@ using Excel = Microsoft.Office.Interop.Excel;
 
 namespace TabWeaver.Tests
 {
-    [Collection("ActiveWorkbook")]
     public class StartupTests
     {
         [Fact]

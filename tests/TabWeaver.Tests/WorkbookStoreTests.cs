@@ -11,14 +11,6 @@ using Excel = Microsoft.Office.Interop.Excel;
 namespace TabWeaver.Tests
 {
     /// <summary>
-    /// Tests that share the add-in's active workbook run one at a time.
-    /// </summary>
-    [CollectionDefinition("ActiveWorkbook", DisableParallelization = true)]
-    public class ActiveWorkbookCollection
-    {
-    }
-
-    /// <summary>
     /// A blank stand-in workbook made the add-in's active one, the way Excel's activation hands it
     /// to TaskPaneController.UpdateWorkbook; and the save the Manage page uses.
     /// </summary>
@@ -44,7 +36,6 @@ namespace TabWeaver.Tests
             new Def { Id = Guid.NewGuid().ToString("D"), QueryName = name, DataSourceLuid = "ds-1", AggregateResults = true };
     }
 
-    [Collection("ActiveWorkbook")]
     public class WorkbookStoreTests
     {
         [Fact]
