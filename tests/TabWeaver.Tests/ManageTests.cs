@@ -27,21 +27,13 @@ namespace TabWeaver.Tests
     public class ManageTests
     {
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
-        private static readonly JObject User = (JObject)JObject.Parse(File.ReadAllText(SiteJson()))["users"][0];
+        private static readonly JObject User = (JObject)JObject.Parse(File.ReadAllText(SignInTests.DataPath("site.json")))["users"][0];
 
         public ManageTests()
         {
             // The page checks the licence as it loads its list: with no key kept, that answers at
             // once, whatever key an earlier run of the add-in left on this machine.
             LicenseManager.SaveLicenseKey(null);
-        }
-
-        private static string SiteJson()
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "tableau", "data", "site.json")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "stubs", "tableau", "data", "site.json");
         }
 
         /// <summary>Saved the way the builder's Continue saves: definition, M, workbook query, load.</summary>

@@ -23,7 +23,7 @@ namespace TabWeaver.Tests
     /// </summary>
     public class QueryBuilderTests
     {
-        private static readonly JObject Site = JObject.Parse(File.ReadAllText(DataPath("site.json")));
+        private static readonly JObject Site = JObject.Parse(File.ReadAllText(SignInTests.DataPath("site.json")));
         private static readonly string Orders = (string)Site["datasources"][0]["id"];
 
         public QueryBuilderTests()
@@ -187,14 +187,6 @@ namespace TabWeaver.Tests
                 Assert.Same(first, QueryFor(wb, saved));
                 Assert.Equal("TW Pipeline 2", first.Name);
             });
-        }
-
-        private static string DataPath(string file)
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "tableau", "data", "site.json")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "stubs", "tableau", "data", file);
         }
 
         /// <summary>

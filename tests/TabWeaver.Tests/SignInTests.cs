@@ -30,7 +30,7 @@ namespace TabWeaver.Tests
             CredentialStore.SetSecret("tabweaver.tableau.sitename", (string)Site["site"]["contentUrl"]);
         }
 
-        private static string DataPath(string file)
+        internal static string DataPath(string file)
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "stubs", "tableau", "data", "site.json")))
