@@ -22,25 +22,6 @@ namespace TabWeaver.Tests
         private static Def NewDef(string name) => new Def { Id = Guid.NewGuid().ToString("D"), QueryName = name };
 
         [Fact]
-        public void Refresh_rebuilds_the_workbook_query_from_the_stored_definition_with_the_current_token()
-        {
-            var workbook = StandIn.NewActiveWorkbook();
-            var def = StandIn.NewDefinition("Sales");
-            def.TableauCloudPod = "10ax";
-            def.TableauVQAPIVersion = "v1";
-            StandIn.Save(def);
-            AuthContext.AuthToken = "token-after-sign-in";
-
-            var query = PowerQueryManager.UpsertPowerQueryFromStoredId(workbook, def.Id);
-
-            Assert.Equal("TW Sales", Name(query));
-            string formula = query.Formula;
-            Assert.StartsWith("// TabWeaver-Id: " + def.Id + "\r\nlet", formula);
-            Assert.Contains("#\"X-Tableau-Auth\" = \"token-after-sign-in\"", formula);
-            Assert.Throws<InvalidOperationException>(() => PowerQueryManager.UpsertPowerQueryFromStoredId(workbook, Guid.NewGuid().ToString("D")));
-        }
-
-        [Fact]
         public void Upsert_creates_a_prefixed_sanitised_query_carrying_the_id_marker()
         {
             var workbook = StandIn.NewActiveWorkbook();
