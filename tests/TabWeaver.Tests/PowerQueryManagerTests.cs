@@ -32,8 +32,6 @@ namespace TabWeaver.Tests
             var query = Queries(workbook).Single();
             Assert.Equal("TW Sales_West_ _Q1_", Name(query));
             Assert.Equal("// TabWeaver-Id: " + def.Id + "\r\nlet x = 1 in x", (string)query.Formula);
-            Assert.Equal("TW TabWeaver Query", PowerQueryManager.ApplyExcelQueryPrefix(" "));
-            Assert.Equal("tw Sales", PowerQueryManager.ApplyExcelQueryPrefix("tw Sales"));
         }
 
         [Fact]

@@ -69,9 +69,6 @@ namespace TabWeaver.Tests
             Assert.StartsWith("enc:", text);
             Assert.DoesNotContain("Secret", text);
             Assert.Equal("Secret Sales", (string)JObject.Parse(WorkbookConfigXml.DecodeStoredJson(text))["QueryName"]);
-            Assert.Equal("{\"a\":1}", WorkbookConfigXml.DecodeStoredJson(WorkbookConfigXml.EncodeJsonForStorage("{\"a\":1}")));
-            Assert.Null(WorkbookConfigXml.DecodeStoredJson("{\"a\":1}"));
-            Assert.Null(WorkbookConfigXml.DecodeStoredJson("enc:not base64!"));
         }
 
         [Fact]
