@@ -1,10 +1,7 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using TabWeaver;
 using TabWeaver.Properties;
@@ -44,31 +41,22 @@ namespace TabWeaver.Tests
         [Fact]
         public async Task KeyRefusedByLicenceStandIn_EndsEarlierValidation()
         {
-            int port = FreePort();
-            var server = StartStandIn("licence", port);
-            try
-            {
-                LicenseManager.SaveLicenseKey("TEST-NOT-A-KEY-0001");
-                Settings.Default["LicenseServiceUrl"] = "http://127.0.0.1:" + port + "/api/v1/validate";
-                Settings.Default.LastKnownLicenseExpiresUtc = DateTime.UtcNow.AddDays(5).ToString("o");
-                LicenseStatus raised = null;
-                Action<LicenseStatus, LicenseCapabilities> handler = (s, c) => raised = s;
-                LicenseManager.StatusChanged += handler;
+            LicenseManager.SaveLicenseKey("TEST-NOT-A-KEY-0001");
+            Settings.Default["LicenseServiceUrl"] = "http://127.0.0.1:8471/api/v1/validate";
+            Settings.Default.LastKnownLicenseExpiresUtc = DateTime.UtcNow.AddDays(5).ToString("o");
+            LicenseStatus raised = null;
+            Action<LicenseStatus, LicenseCapabilities> handler = (s, c) => raised = s;
+            LicenseManager.StatusChanged += handler;
 
-                var status = await LicenseManager.EnsureStatusAsync(forceRefresh: true);
-                LicenseManager.StatusChanged -= handler;
+            var status = await LicenseManager.EnsureStatusAsync(forceRefresh: true);
+            LicenseManager.StatusChanged -= handler;
 
-                Assert.False(status.AllowUsage);
-                Assert.Contains("was refused", status.StatusMessage);
-                Assert.Same(status, raised);
-                Assert.Same(status, LicenseManager.GetCachedStatus());
-                Assert.Equal("", Settings.Default.LastKnownLicenseExpiresUtc);
-                Assert.False(LicenseManager.GetCachedCapabilities().AllowManageEdits);
-            }
-            finally
-            {
-                server.Kill();
-            }
+            Assert.False(status.AllowUsage);
+            Assert.Contains("was refused", status.StatusMessage);
+            Assert.Same(status, raised);
+            Assert.Same(status, LicenseManager.GetCachedStatus());
+            Assert.Equal("", Settings.Default.LastKnownLicenseExpiresUtc);
+            Assert.False(LicenseManager.GetCachedCapabilities().AllowManageEdits);
         }
 
         [Theory]
@@ -162,39 +150,6 @@ namespace TabWeaver.Tests
                 context.Response.Close();
             });
             return listener;
-        }
-
-        private static Process StartStandIn(string folder, int port)
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (dir != null && !File.Exists(Path.Combine(dir.FullName, "stubs", folder, "server.py")))
-            {
-                dir = dir.Parent;
-            }
-
-            var process = Process.Start(new ProcessStartInfo("python3",
-                "\"" + Path.Combine(dir.FullName, "stubs", folder, "server.py") + "\" --port " + port)
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            for (int i = 0; i < 50; i++)
-            {
-                using (var client = new TcpClient())
-                {
-                    try
-                    {
-                        client.Connect(IPAddress.Loopback, port);
-                        return process;
-                    }
-                    catch (SocketException)
-                    {
-                        Thread.Sleep(100);
-                    }
-                }
-            }
-
-            return process;
         }
     }
 }
