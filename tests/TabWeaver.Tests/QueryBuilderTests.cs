@@ -21,10 +21,9 @@ namespace TabWeaver.Tests
     /// have started it), Continue saving into the workbook. The licence is never fetched here, so
     /// no licence rule applies (the licence stand-in refuses every key).
     /// </summary>
-    [Collection("ActiveWorkbook")]
     public class QueryBuilderTests
     {
-        private static readonly JObject Site = JObject.Parse(File.ReadAllText(DataPath("site.json")));
+        private static readonly JObject Site = JObject.Parse(File.ReadAllText(SignInTests.DataPath("site.json")));
         private static readonly string Orders = (string)Site["datasources"][0]["id"];
 
         public QueryBuilderTests()
@@ -187,14 +186,6 @@ namespace TabWeaver.Tests
                 Assert.Same(first, QueryFor(wb, saved));
                 Assert.Equal("TW Pipeline 2", first.Name);
             });
-        }
-
-        private static string DataPath(string file)
-        {
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "tableau", "data", "site.json")))
-                dir = dir.Parent;
-            return Path.Combine(dir.FullName, "stubs", "tableau", "data", file);
         }
 
         /// <summary>
