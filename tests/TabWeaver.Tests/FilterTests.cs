@@ -54,7 +54,9 @@ namespace TabWeaver.Tests
         [Fact]
         public void EditorShownAsTheBuilderShowsItKeepsItsEmbeddedFormsEnabled() => UiThread.Run(() =>
         {
-            using (var editor = Editor(Field("DATE"), "List"))
+            // Without List, whose values are fetched from the server once it shows.
+            var types = AllTypes.Where(t => t != "List").ToList();
+            using (var editor = new FilterEditorForm("ds-luid", Field("DATE"), new[] { new ListViewItem("Sales") }, types, "Match"))
             {
                 // Each tab holds its host panel, which holds the embedded form.
                 var enabled = new List<bool>();
@@ -65,7 +67,7 @@ namespace TabWeaver.Tests
                     editor.Close();
                 };
                 editor.ShowDialog();
-                Assert.Equal(AllTypes.Count, enabled.Count);
+                Assert.Equal(types.Count, enabled.Count);
                 Assert.All(enabled, Assert.True);
             }
         });

@@ -120,7 +120,8 @@ namespace TabWeaver.Tests
             CredentialStore.SetSecret("tabweaver.tableau.authmethod", "PAT");
             CredentialStore.DeletePAT();
             typeof(AuthorizationService).GetField("_sessionName", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, null);
-            using (var window = new Form())
+            // Tall enough that the pages need no scrolling, which can stall Mono's X11 driver here.
+            using (var window = new Form { ClientSize = new System.Drawing.Size(400, 720) })
             {
                 var host = new TaskPaneHostControl();
                 window.Controls.Add(host);
@@ -189,12 +190,24 @@ namespace TabWeaver.Tests
             var done = new ManualResetEventSlim();
             Marshal.Value.BeginInvoke(new Action(() =>
             {
+                // Awaits in the body resume on this thread, whichever thread made Mono's first context.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(new Context());
                 try { body(); }
                 catch (Exception ex) { error = ex; }
-                finally { done.Set(); }
+                finally
+                {
+                    WindowsFormsSynchronizationContext.AutoInstall = true;
+                    done.Set();
+                }
             }));
             Assert.True(done.Wait(TimeSpan.FromSeconds(60)), "The UI thread did not finish (a message box may be open).");
             if (error != null) throw new Exception(error.Message, error);
+        }
+
+        private sealed class Context : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) => Marshal.Value.BeginInvoke(d, state);
         }
     }
 }
