@@ -694,7 +694,7 @@ namespace TabWeaver
             btnPickSingleValueCell.Enabled = enabled && _queryType == QueryType.SingleValue;
             txtSingleValueCell.Enabled = enabled && _queryType == QueryType.SingleValue;
 
-            chkAggResults.Enabled = enabled;
+            chkAggResults.Enabled = enabled && _queryType != QueryType.SingleValue;
             chkAddToDataModel.Enabled = enabled;
             grpLoadTo.Enabled = enabled;
 

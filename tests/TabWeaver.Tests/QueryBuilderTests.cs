@@ -114,6 +114,8 @@ namespace TabWeaver.Tests
                 var wb = StartAddIn();
                 var form = OpenBuilder(Orders, null, QueryType.SingleValue);
                 var btnContinue = Find<Button>(form, "btnContinue");
+                // Editing is allowed (no licence rule applies here), and a single value stays aggregated.
+                Assert.False(Find<CheckBox>(form, "chkAggResults").Enabled);
                 Tick(form, "Sales");
                 Find<TextBox>(form, "txtSingleValueCell").Text = "Sheet1!B2";
                 Find<TextBox>(form, "txtQueryName").Text = "Total Sales";
