@@ -505,7 +505,7 @@ namespace TabWeaver
             SelectedAction = ManageAction.Edit;
             // Navigate to the builder pane
             TaskPaneController.Instance?.NavigateTo(() =>
-                new QueryBuilderForm(dataSourceId: string.Empty, editingQueryId: def.Id, queryType: QueryType.Table));
+                new QueryBuilderForm(dataSourceId: string.Empty, editingQueryId: def.Id, queryType: DetermineQueryType(def)));
         }
 
         private void RenameSelected()
