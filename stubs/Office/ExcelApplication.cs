@@ -1,7 +1,9 @@
 // Stand-in for Excel's object model (Microsoft.Office.Interop.Excel), not Excel itself.
 // Written from the add-in's calls: the application, its workbooks and the workbook events a host raises.
 using System;
+using System.Drawing;
 using System.Runtime.InteropServices;
+using Forms = System.Windows.Forms;
 
 namespace Microsoft.Office.Interop.Excel
 {
@@ -35,15 +37,23 @@ namespace Microsoft.Office.Interop.Excel
         public RangeAccessor Range { get; }
 
         /// <summary>
-        /// Answers InputBox calls (prompt, default) for a host; with none set, InputBox returns false,
-        /// which is what Excel returns when the user cancels.
+        /// Asks for a cell address in a small modal prompt (the add-in asks with Type 8, a range): the
+        /// Range of the address typed on OK, or false on Cancel, which is what Excel returns then.
         /// </summary>
-        public Func<string, object, object> InputBoxHandler { get; set; }
-
         public object InputBox(string Prompt, object Title = null, object Default = null, object Left = null,
             object Top = null, object HelpFile = null, object HelpContextID = null, object Type = null)
         {
-            return InputBoxHandler != null ? InputBoxHandler(Prompt, Default) : false;
+            using (var prompt = new Forms.Form { Text = Convert.ToString(Title), ClientSize = new Size(340, 104) })
+            {
+                var address = new Forms.TextBox { Text = Convert.ToString(Default), Location = new Point(12, 36), Width = 316 };
+                var ok = new Forms.Button { Text = "OK", DialogResult = Forms.DialogResult.OK, Location = new Point(172, 70) };
+                var cancel = new Forms.Button { Text = "Cancel", DialogResult = Forms.DialogResult.Cancel, Location = new Point(253, 70) };
+                prompt.Controls.AddRange(new Forms.Control[] { new Forms.Label { Text = Prompt, Location = new Point(12, 12), AutoSize = true }, address, ok, cancel });
+                prompt.FormBorderStyle = Forms.FormBorderStyle.FixedDialog;
+                prompt.AcceptButton = ok;
+                prompt.CancelButton = cancel;
+                return prompt.ShowDialog() == Forms.DialogResult.OK ? ResolveRange(address.Text) : (object)false;
+            }
         }
 
         /// <summary>The common part of two ranges on one sheet, or null when they do not overlap.</summary>
