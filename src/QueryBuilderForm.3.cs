@@ -419,13 +419,13 @@ namespace TabWeaver
                 filterContextTimer.Stop();
                 filterContextRow = e.RowIndex;
                 filterContextColumn = e.ColumnIndex;
-                filterContextScreenPoint = dgvFilters.PointToScreen(new Point(e.X, e.Y));
+                filterContextScreenPoint = dgvFilters.PointToScreen(dgvFilters.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false).Location + new Size(e.X, e.Y));
                 filterContextTimer.Start();
             }
             else if (e.Button == MouseButtons.Right)
             {
                 filterContextTimer.Stop();
-                var screenPoint = dgvFilters.PointToScreen(new Point(e.X, e.Y));
+                var screenPoint = dgvFilters.PointToScreen(dgvFilters.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false).Location + new Size(e.X, e.Y));
                 ShowFilterContextMenu(clickedRow, screenPoint);
             }
         }
@@ -728,7 +728,7 @@ namespace TabWeaver
                     row.Selected = true;
                 }
 
-                var screenPoint = dgvFields.PointToScreen(new Point(e.X, e.Y));
+                var screenPoint = dgvFields.PointToScreen(dgvFields.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false).Location + new Size(e.X, e.Y));
                 ShowAvailableFieldContextMenu(row, screenPoint);
             }
         }

@@ -253,13 +253,13 @@ namespace TabWeaver
                 selectedFieldContextTimer.Stop();
                 selectedFieldContextRow = e.RowIndex;
                 selectedFieldContextColumn = e.ColumnIndex;
-                selectedFieldContextScreenPoint = dgvSelectedFields.PointToScreen(new Point(e.X, e.Y));
+                selectedFieldContextScreenPoint = dgvSelectedFields.PointToScreen(dgvSelectedFields.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false).Location + new Size(e.X, e.Y));
                 selectedFieldContextTimer.Start();
             }
             else if (e.Button == MouseButtons.Right)
             {
                 selectedFieldContextTimer.Stop();
-                Point screenLocation = dgvSelectedFields.PointToScreen(new Point(e.X, e.Y));
+                Point screenLocation = dgvSelectedFields.PointToScreen(dgvSelectedFields.GetCellDisplayRectangle(e.ColumnIndex, e.RowIndex, false).Location + new Size(e.X, e.Y));
                 ShowSelectedFieldContextMenu(row, screenLocation);
             }
         }
