@@ -12,8 +12,8 @@ namespace TabWeaver.Tests
     /// The filter editor's six tabs, each taken into a FieldRecord through ApplyToField as the query
     /// builder does after OK, and the error paths of the forms. Inputs are set on the embedded
     /// forms' controls by name. OK is pressed through the editor's own handler on a dialog that is
-    /// never shown, so the List tab does not fetch values from the server: its rows are put in as the
-    /// server would list them.
+    /// never shown (only the test of the shown editor shows it), so the List tab does not fetch
+    /// values from the server: its rows are put in as the server would list them.
     /// </summary>
     public class FilterTests
     {
