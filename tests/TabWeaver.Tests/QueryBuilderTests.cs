@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.ComponentModel.Design;
 using System.Diagnostics;
 using System.IO;
@@ -42,7 +41,7 @@ namespace TabWeaver.Tests
         [Fact]
         public void Table_is_saved_to_the_workbook_and_loaded_to_a_new_sheet_and_the_data_model()
         {
-            OnUiThread(() =>
+            UiThread.Run(() =>
             {
                 var wb = StartAddIn();
                 var form = OpenBuilder(Orders, null, QueryType.Table);
@@ -82,7 +81,7 @@ namespace TabWeaver.Tests
         [Fact]
         public void List_keeps_one_field_and_loads_to_a_pivot_chart()
         {
-            OnUiThread(() =>
+            UiThread.Run(() =>
             {
                 var wb = StartAddIn();
                 var form = OpenBuilder(Orders, null, QueryType.List);
@@ -109,7 +108,7 @@ namespace TabWeaver.Tests
         [Fact]
         public void Single_value_needs_an_aggregation_and_lands_in_the_chosen_cell()
         {
-            OnUiThread(() =>
+            UiThread.Run(() =>
             {
                 var wb = StartAddIn();
                 var form = OpenBuilder(Orders, null, QueryType.SingleValue);
@@ -142,7 +141,7 @@ namespace TabWeaver.Tests
         [Fact]
         public void Saved_query_opens_with_its_settings_and_saves_back_to_the_same_query()
         {
-            OnUiThread(() =>
+            UiThread.Run(() =>
             {
                 var wb = StartAddIn();
                 var def = StandIn.NewDefinition("Pipeline");
@@ -190,52 +189,6 @@ namespace TabWeaver.Tests
             });
         }
 
-        /// <summary>
-        /// Runs the body on a long-lived UI thread and waits for it; a message box left open by a
-        /// failure ends in the timeout instead of blocking the run. Mono's WinForms sends await
-        /// continuations to whichever thread first made its synchronization context (possibly one
-        /// of another test that has ended), so the body runs under a context of its own, drained
-        /// while it pumps.
-        /// </summary>
-        private static void OnUiThread(Action body)
-        {
-            Exception error = null;
-            var done = new ManualResetEventSlim();
-            UiThread.Marshal.Value.BeginInvoke(new Action(() =>
-            {
-                var previous = SynchronizationContext.Current;
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                try
-                {
-                    SynchronizationContext.SetSynchronizationContext(Continuations = new UiContext());
-                    body();
-                }
-                catch (Exception ex) { error = ex; }
-                finally
-                {
-                    WindowsFormsSynchronizationContext.AutoInstall = true;
-                    SynchronizationContext.SetSynchronizationContext(previous);
-                    done.Set();
-                }
-            }));
-            Assert.True(done.Wait(TimeSpan.FromSeconds(90)), "The builder did not finish (a message box may be open).");
-            if (error != null) throw new Exception(error.Message, error);
-        }
-
-        private static UiContext Continuations;
-
-        private sealed class UiContext : SynchronizationContext
-        {
-            private readonly ConcurrentQueue<Tuple<SendOrPostCallback, object>> _posted = new ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
-
-            public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue(Tuple.Create(d, state));
-
-            public void Drain()
-            {
-                while (_posted.TryDequeue(out var work)) work.Item1(work.Item2);
-            }
-        }
-
         private static void PumpUntil(Func<bool> done, string what)
         {
             var clock = Stopwatch.StartNew();
@@ -243,7 +196,6 @@ namespace TabWeaver.Tests
             {
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(30), "Timed out waiting for " + what);
                 Application.DoEvents();
-                Continuations.Drain();
                 Thread.Sleep(10);
             }
         }
