@@ -315,7 +315,7 @@ namespace TabWeaver
         }
 
         // --------------- Data Loading ---------------
-        private async void RefreshList()
+        private async Task RefreshList()
         {
             try
             {
@@ -410,7 +410,7 @@ namespace TabWeaver
             // Licence changes can arrive off the UI thread, so the refresh is marshalled. Before
             // the handle exists the change is ignored, because Load will refresh anyway.
             if (this.IsHandleCreated)
-                this.BeginInvoke(new Action(RefreshList));
+                this.BeginInvoke(new Action(() => RefreshList()));
         }
 
         private void UpdateButtonState()
@@ -436,7 +436,7 @@ namespace TabWeaver
 
             btnEdit.Enabled = canEdit;
             // Rename, Duplicate and Delete follow the Edit permission. Delete is also reachable
-            // through the Delete key, and that path does not re-check the permission.
+            // through the Delete key, so DeleteSelected checks the permission again.
             btnRename.Enabled = canEdit;
             btnDuplicate.Enabled = canEdit;
             btnDelete.Enabled = canEdit;
@@ -508,7 +508,7 @@ namespace TabWeaver
                 new QueryBuilderForm(dataSourceId: string.Empty, editingQueryId: def.Id, queryType: DetermineQueryType(def)));
         }
 
-        private void RenameSelected()
+        private async void RenameSelected()
         {
             if (!CanModifySelected(out var def))
                 return;
@@ -561,11 +561,11 @@ namespace TabWeaver
                 TabWeaver.PowerQuery.PowerQueryLoader.RefreshArtifactsForQuery(workbook, canonicalName);
             }
 
-            RefreshList();
+            await RefreshList();
             SelectById(def.Id);
         }
 
-        private void DuplicateSelected()
+        private async void DuplicateSelected()
         {
             if (!CanModifySelected(out var def))
                 return;
@@ -590,7 +590,7 @@ namespace TabWeaver
             copy.QueryName = EnsureUniqueName(desired, all.Select(q => q.QueryName ?? "").ToList());
 
             SaveOrUpsertQuery_ToXml(copy);
-            RefreshList();
+            await RefreshList();
             SelectById(copy.Id);
         }
 
@@ -598,6 +598,7 @@ namespace TabWeaver
         {
             var id = GetSelectedId();
             if (string.IsNullOrWhiteSpace(id)) return;
+            if (!CanModifySelected(out _)) return;
 
             // The name is read only for the confirmation prompt and the Excel delete, and falls
             // back to "(unnamed)".
