@@ -141,10 +141,11 @@ namespace TabWeaver.Tests
         }
 
         /// <summary>
-        /// Shows the page, selects the named row once the list has loaded and clicks the button;
-        /// returns what was told, then the rows selected afterwards.
+        /// Shows the page, selects the named row once the list has loaded and clicks the button
+        /// (or presses the Delete key when none is named) with the capabilities given, else all
+        /// edits allowed; returns what was told, then the rows selected afterwards.
         /// </summary>
-        private static List<string> ClickOnRow(string rowName, string button, string renameTo = null)
+        private static List<string> ClickOnRow(string rowName, string button, string renameTo = null, LicenseCapabilities capabilities = null)
         {
             Ui.Told.Clear();
             Ui.RenameTo = renameTo;
@@ -157,12 +158,15 @@ namespace TabWeaver.Tests
                     var grid = (DataGridView)typeof(ManageQueriesForm).GetField("dgvQueries", Private).GetValue(form);
                     for (int i = 0; i < 100 && grid.Rows.Count == 0; i++) await Ui.Pause(50);
                     typeof(ManageQueriesForm).GetField("_licenseCapabilities", Private)
-                        .SetValue(form, new LicenseCapabilities { AllowManageEdits = true, AllowRefreshAll = true });
+                        .SetValue(form, capabilities ?? new LicenseCapabilities { AllowManageEdits = true, AllowRefreshAll = true });
                     var row = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["colQueryName"].Value == rowName);
                     grid.ClearSelection();
                     grid.CurrentCell = row.Cells["colQueryName"];
                     row.Selected = true;
-                    ((Button)typeof(ManageQueriesForm).GetField(button, Private).GetValue(form)).PerformClick();
+                    if (button == null)
+                        typeof(Control).GetMethod("OnKeyDown", Private).Invoke(grid, new object[] { new KeyEventArgs(Keys.Delete) });
+                    else
+                        ((Button)typeof(ManageQueriesForm).GetField(button, Private).GetValue(form)).PerformClick();
                     await Ui.Pause(500);
                     var selected = grid.SelectedRows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["colQueryName"].Value);
                     Ui.Told.Add("selected: " + string.Join(",", selected));
@@ -235,6 +239,19 @@ namespace TabWeaver.Tests
             {
                 File.Delete(path);
             }
+        }
+
+        [Fact]
+        public void Delete_key_without_edit_rights_is_refused_and_keeps_the_query()
+        {
+            var workbook = StandIn.NewActiveWorkbook();
+            var table = Saved(workbook, "Orders", QueryType.Table, LoadToOption.Table);
+
+            var told = ClickOnRow("Orders", null, capabilities: new LicenseCapabilities { AllowManageEdits = false });
+
+            Assert.Equal(new[] { "Editing this query is not available for the current license.", "selected: Orders" }, told);
+            Assert.NotNull(Query(workbook, "TW Orders"));
+            Assert.NotNull(WorkbookConfigXml.LoadQueryJsonById(table.Id));
         }
 
         [Fact]
