@@ -48,7 +48,10 @@ namespace TabWeaver
 
         private void EnterPATForm_Load(object sender, EventArgs e)
         {
-            var stored = CredentialStore.LoadPAT();
+            (string, string)? stored = null;
+            // A saved token that can no longer be read (another profile, a changed password, a
+            // damaged file) counts as none, so a new one can be entered over it.
+            try { stored = CredentialStore.LoadPAT(); } catch { }
             if (stored.HasValue)
             {
                 txtPATName.Text = stored.Value.Item1;

@@ -43,7 +43,10 @@ namespace TabWeaver
 
         private void EnterUsernamePasswordForm_Load(object sender, EventArgs e)
         {
-            var stored = CredentialStore.LoadCredentials();
+            (string, string)? stored = null;
+            // Saved user name and password that can no longer be read (another profile, a changed
+            // password, a damaged file) count as none, so new ones can be entered over them.
+            try { stored = CredentialStore.LoadCredentials(); } catch { }
             if (stored.HasValue)
             {
                 txtUsername.Text = stored.Value.Item1;

@@ -123,6 +123,31 @@ namespace TabWeaver.Tests
             CredentialStore.DeleteCredentials();
         }
 
+        [Fact]
+        public void CredentialPagesOpenEmptyOverSavedCredentialsTheyCannotRead()
+        {
+            foreach (var (file, create, box) in new (string, Func<System.Windows.Forms.Form>, string)[]
+            {
+                ("patFilePath", () => new EnterPATForm(), "txtToken"),
+                ("credFilePath", () => new EnterUsernamePasswordForm(), "txtPassword"),
+            })
+            {
+                var path = (string)typeof(CredentialStore).GetField(file, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllBytes(path, new byte[64]);
+                try
+                {
+                    var form = NewForm(create);
+                    typeof(System.Windows.Forms.Form).GetMethod("OnLoad", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { EventArgs.Empty });
+                    Assert.Equal("", form.Controls.Find(box, true).Single().Text);
+                }
+                finally
+                {
+                    File.Delete(path);
+                }
+            }
+        }
+
         [Theory]
         [InlineData("10ay.online.tableau.com/#/site/MySite/home", "10ay", "MySite")]
         [InlineData("http://prod-useast-a.online.tableau.com/site/Finance/views/x", "prod-useast-a", "Finance")]
