@@ -267,10 +267,13 @@ namespace TabWeaver
                 lvListFilterFields.Items.Add(item);
             }
 
-            // Verify checked state only after items are in place.
+            // Verify checked state only after items are in place. The flag keeps the Select All
+            // handler from ticking or unticking the rows just listed.
+            _chkIsUpdating = true;
             chkSelectAll.Checked =
                 lvListFilterFields.Items.Count > 0 &&
                 lvListFilterFields.CheckedItems.Count == originalItemCt;
+            _chkIsUpdating = false;
 
             lvListFilterFields.EndUpdate();
             AdjustListColumnWidth();
@@ -278,11 +281,25 @@ namespace TabWeaver
 
         private void txtSearch_TextChanged(object sender, EventArgs e)
         {
+            RememberListedChecks();
             string pattern = txtSearch.Text.Trim().ToLower();
             // An empty pattern matches every value, so clearing the search restores the full list.
             // Null values never match.
             var filtered = allValues.Where(v => v?.ToLower().Contains(pattern) == true).ToList();
             PopulateList(filtered);
+        }
+
+        /// <summary>
+        /// Takes the ticks of the rows listed now into previouslySelectedValues, which PopulateList
+        /// ticks from, so a search or a save keeps them.
+        /// </summary>
+        private void RememberListedChecks()
+        {
+            foreach (ListViewItem item in lvListFilterFields.Items)
+            {
+                previouslySelectedValues.Remove(item.Text);
+                if (item.Checked) previouslySelectedValues.Add(item.Text);
+            }
         }
 
         private void lvListFilterFields_ItemChecked(object sender, EventArgs e)
@@ -342,17 +359,17 @@ namespace TabWeaver
         // ==== Embed mode: apply selections ====
         public void ApplySelectionsFromUI()
         {
-            // The result is always a new list, never null. CheckedItems holds only the items
-            // currently listed, so a search limits what is saved.
-            if (lvListFilterFields.CheckedItems.Count == 0)
+            // The result is always a new list, never null, in the server's order. Values a search
+            // hides keep the ticks they had when they were last listed.
+            RememberListedChecks();
+            if (previouslySelectedValues.Count == 0)
             {
                 SelectedValues = new List<string>();
             }
             else
             {
-                SelectedValues = lvListFilterFields.CheckedItems
-                    .Cast<ListViewItem>()
-                    .Select(i => i.Text)
+                SelectedValues = allValues
+                    .Where(v => previouslySelectedValues.Contains(v))
                     .ToList();
             }
 

@@ -39,6 +39,19 @@ namespace TabWeaver.Tests
             return editor.DialogResult == DialogResult.OK;
         }
 
+        /// <summary>Lists the values in the List tab as its fetch does once the server answers.</summary>
+        private static ListView ListValues(FilterEditorForm editor, params string[] values)
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            var form = (FilterListForm)typeof(FilterEditorForm).GetField("_listForm", Private).GetValue(editor);
+            typeof(FilterListForm).GetField("allValues", Private).SetValue(form, values.ToList());
+            typeof(FilterListForm).GetField("originalItemCt", Private).SetValue(form, values.Length);
+            typeof(FilterListForm).GetMethod("PopulateList", Private).Invoke(form, new object[] { values.ToList() });
+            return Find<ListView>(editor, "lvListFilterFields");
+        }
+
+        private static IEnumerable<string> Ticked(ListView list) => list.CheckedItems.Cast<ListViewItem>().Select(i => i.Text);
+
         /// <summary>Opens the editor again on the saved field and OKs it unchanged, as editing again does.</summary>
         private static FieldRecord Reopen(FieldRecord saved, string type)
         {
@@ -79,9 +92,8 @@ namespace TabWeaver.Tests
             field.FilterMatchContains = "old";
             using (var editor = Editor(field, "List"))
             {
-                var list = Find<ListView>(editor, "lvListFilterFields");
-                list.Items.Add(new ListViewItem("East") { Checked = true });
-                list.Items.Add(new ListViewItem("West"));
+                var list = ListValues(editor, "East", "West");
+                list.Items[0].Checked = true;
                 Find<CheckBox>(editor, "chkExclude").Checked = true;
 
                 Assert.True(PressOk(editor));
@@ -91,6 +103,33 @@ namespace TabWeaver.Tests
             Assert.Equal(new[] { "East" }, field.FilterListSelected);
             Assert.True(field.FilterListExclude);
             Assert.Null(field.FilterMatchContains);
+        }
+
+        [Fact]
+        public void ListTabKeepsTicksThroughASearchAndTakesTheOnesItHides()
+        {
+            var field = Field("STRING");
+            field.FilterListSelected = new List<string> { "Central" };
+            using (var editor = Editor(field, "List"))
+            {
+                var list = ListValues(editor, "Central", "East", "North", "West");
+                var search = Find<TextBox>(editor, "txtSearch");
+                list.Items[3].Checked = true;
+                search.Text = "e";
+                Assert.Equal(new[] { "Central", "West" }, Ticked(list));
+                list.Items[1].Checked = true;
+                search.Text = "";
+                Assert.Equal(new[] { "Central", "East", "West" }, Ticked(list));
+
+                // Every value ticked, then a search that shows one of them.
+                Find<CheckBox>(editor, "chkSelectAll").Checked = true;
+                search.Text = "w";
+                Assert.Equal(new[] { "West" }, Ticked(list));
+
+                Assert.True(PressOk(editor));
+                editor.ApplyToField(field);
+            }
+            Assert.Equal(new[] { "Central", "East", "North", "West" }, field.FilterListSelected);
         }
 
         [Fact]
