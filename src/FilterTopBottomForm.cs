@@ -90,6 +90,13 @@ namespace TabWeaver
             }
             else
             {
+                // Standalone, Save and Cancel show in a strip below the field list, the borderless
+                // dialog's only way to close.
+                ClientSize = new Size(ClientSize.Width, ClientSize.Height + 40);
+                btnCancel.SetBounds(12, ClientSize.Height - 38, 80, 30);
+                btnSave.SetBounds(ClientSize.Width - 92, ClientSize.Height - 38, 80, 30);
+                btnSave.Visible = true;
+                btnCancel.Visible = true;
                 btnSave.Click += BtnSave_Click;
                 btnCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; };
             }
