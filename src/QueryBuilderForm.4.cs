@@ -84,13 +84,6 @@ namespace TabWeaver
                     // Remove the original row so the dropped row stays in its new place.
                     dgvSelectedFields.Rows.RemoveAt(dragIndex);
 
-                    // The removal leaves one row fewer, and Rows.Insert accepts indexes only up to
-                    // Count.
-                    if (insertionIndex > dgvSelectedFields.Rows.Count)
-                    {
-                        insertionIndex = dgvSelectedFields.Rows.Count;
-                    }
-
                     // When the original row was above the intended insertion point,
                     // removing it shifts every row below up by one.
                     if (insertionIndex > dragIndex)
@@ -99,6 +92,13 @@ namespace TabWeaver
                         // insertionIndex is 4. After the removal the row that was at 4 sits at 3,
                         // so the clone goes in at 3, directly before it.
                         insertionIndex--;
+                    }
+
+                    // The removal leaves one row fewer, and Rows.Insert accepts indexes only up to
+                    // Count.
+                    if (insertionIndex > dgvSelectedFields.Rows.Count)
+                    {
+                        insertionIndex = dgvSelectedFields.Rows.Count;
                     }
 
                     if (insertionIndex < 0)
@@ -329,6 +329,8 @@ namespace TabWeaver
 
             // menu.Show with a control expects a point relative to that control, not to the
             // screen.
+            _rowContextMenu?.Dispose();
+            _rowContextMenu = menu;
             Point formLocation = dgvSelectedFields.PointToClient(screenLocation);
             menu.Show(dgvSelectedFields, formLocation);
         }

@@ -189,6 +189,29 @@ namespace TabWeaver.Tests
             });
         }
 
+        [Fact]
+        public void Selected_field_dropped_below_the_last_row_moves_to_the_end()
+        {
+            UiThread.Run(() =>
+            {
+                StartAddIn();
+                var form = OpenBuilder(Orders, null, QueryType.Table);
+                Tick(form, "Region");
+                Tick(form, "Sales");
+                var grid = Selected(form);
+                var below = new System.Drawing.Point(10, grid.ClientSize.Height - 5);
+                Assert.Equal(-1, grid.HitTest(below.X, below.Y).RowIndex);
+
+                var data = new DataObject();
+                data.SetData(typeof(DataGridViewRow), grid.Rows[0]);
+                var screen = grid.PointToScreen(below);
+                typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(grid, new object[] { new DragEventArgs(data, 0, screen.X, screen.Y, DragDropEffects.Move, DragDropEffects.None) });
+
+                Assert.Equal(new[] { "Sales", "Region" }, grid.Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells[0].Value));
+            });
+        }
+
         private static void PumpUntil(Func<bool> done, string what)
         {
             var clock = Stopwatch.StartNew();
