@@ -762,7 +762,7 @@ namespace TabWeaver
             {
                 // The picker starts at A1 of the active sheet.
                 var initialAddress = ((Excel.Worksheet)app.ActiveSheet).Range["A1"];
-                var defaultAddress = $"{((Excel.Worksheet)app.ActiveSheet).Name}!{initialAddress.Address[true, true, Excel.XlReferenceStyle.xlA1]}";
+                var defaultAddress = FormatSheetQualifiedAddress(((Excel.Worksheet)app.ActiveSheet).Name, initialAddress.Address[true, true, Excel.XlReferenceStyle.xlA1]);
 
                 object inputResult = app.InputBox(
                     Prompt: "Select a cell",

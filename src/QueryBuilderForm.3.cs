@@ -515,6 +515,8 @@ namespace TabWeaver
             removeItem.Click += (s, ev) => RemoveFilterRow(row);
             menu.Items.Add(removeItem);
 
+            _rowContextMenu?.Dispose();
+            _rowContextMenu = menu;
             var clientPoint = dgvFilters.PointToClient(screenLocation);
             menu.Show(dgvFilters, clientPoint);
         }
@@ -559,11 +561,11 @@ namespace TabWeaver
             }
 
             List<ListViewItem> presetAvailableItems = null;
-            // Fields for the Top/Bottom N choice are cloned, so the dialog's list items are
-            // separate from those made from currentFields.
+            // Fields for the Top/Bottom N choice are every field of the data source, whatever the
+            // search shows, cloned so the dialog's list items are its own.
             if (availableTypes.Contains("Top/Bottom N"))
             {
-                presetAvailableItems = currentFields?
+                presetAvailableItems = allFields?
                     .Select(CreateListViewItem)
                     .Where(item => item != null)
                     .Select(item => (ListViewItem)item.Clone())
@@ -824,6 +826,8 @@ namespace TabWeaver
             menu.MenuItems.Add("Add to Selected Fields", (s, ev) => AddFieldToSelected(record));
             menu.MenuItems.Add("Add as Filter", (s, ev) => AddFieldToFilters(record, true));
 
+            _rowContextMenu?.Dispose();
+            _rowContextMenu = menu;
             var clientPoint = dgvFields.PointToClient(screenLocation);
             menu.Show(dgvFields, clientPoint);
         }

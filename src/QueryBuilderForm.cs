@@ -88,6 +88,8 @@ namespace TabWeaver
         private int selectedFieldContextColumn = -1;
         private int filterContextRow = -1;
         private int filterContextColumn = -1;
+        // The row menu shown last; it is disposed when the next one is made.
+        private IDisposable _rowContextMenu;
 
         private List<FieldRecord> currentFields;
 
