@@ -31,10 +31,11 @@ namespace TabWeaver.PowerQuery
                         var hasMashupProvider = src.IndexOf("Provider=Microsoft.Mashup.OleDb.1", StringComparison.OrdinalIgnoreCase) >= 0;
                         var hasWorkbookDataSource = src.IndexOf("Data Source=$Workbook$", StringComparison.OrdinalIgnoreCase) >= 0;
                         // Matches both the quoted and the unquoted Location form, because either
-                        // may appear in an existing mashup connection string. A plain substring
-                        // test also matches a longer query name that begins with this one.
+                        // may appear in an existing mashup connection string. The unquoted form is
+                        // matched with its ";", so a longer query name that begins with this one
+                        // does not match.
                         var hasLocationForThisQuery = src.IndexOf($"Location=\"{queryName}\"", StringComparison.OrdinalIgnoreCase) >= 0
-                                                   || src.IndexOf($"Location={queryName}", StringComparison.OrdinalIgnoreCase) >= 0;
+                                                   || src.IndexOf($"Location={queryName};", StringComparison.OrdinalIgnoreCase) >= 0;
 
                         // A connection counts as this query's only when it uses the mashup
                         // provider, reads from the workbook and names this query's location. Any

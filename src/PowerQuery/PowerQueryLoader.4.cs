@@ -635,7 +635,7 @@ namespace TabWeaver.PowerQuery
                         {
                             // Look for Location="QueryName"
                             if (connString.IndexOf("Location=\"" + queryName + "\"", StringComparison.OrdinalIgnoreCase) >= 0
-                                || connString.IndexOf("Location=" + queryName, StringComparison.OrdinalIgnoreCase) >= 0)
+                                || connString.IndexOf("Location=" + queryName + ";", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 return lo;
                             }

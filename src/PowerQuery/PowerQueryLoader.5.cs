@@ -43,11 +43,11 @@ public static partial class PowerQueryLoader
                             conn.IndexOf("Data Source=$Workbook$", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             // Both quoted and unquoted Location forms are accepted. The unquoted
-                            // test is a substring match, so a query named "Sales" also matches a
-                            // connection for "Sales2"; the first pivot found on the earliest sheet
-                            // wins.
+                            // form is matched with its ";", so a query named "Sales" does not match
+                            // a connection for "Sales2"; the first pivot found on the earliest
+                            // sheet wins.
                             if (conn.IndexOf("Location=\"" + queryName + "\"", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                conn.IndexOf("Location=" + queryName, StringComparison.OrdinalIgnoreCase) >= 0)
+                                conn.IndexOf("Location=" + queryName + ";", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 return pt;
                             }
@@ -208,7 +208,7 @@ public static partial class PowerQueryLoader
                             cs.IndexOf("Data Source=$Workbook$", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             if (cs.IndexOf("Location=\"" + queryName + "\"", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                cs.IndexOf("Location=" + queryName, StringComparison.OrdinalIgnoreCase) >= 0)
+                                cs.IndexOf("Location=" + queryName + ";", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 qt.Refresh(false);
                             }
@@ -234,7 +234,7 @@ public static partial class PowerQueryLoader
                             pcConn.IndexOf("Data Source=$Workbook$", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
                             if (pcConn.IndexOf("Location=\"" + queryName + "\"", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                pcConn.IndexOf("Location=" + queryName, StringComparison.OrdinalIgnoreCase) >= 0)
+                                pcConn.IndexOf("Location=" + queryName + ";", StringComparison.OrdinalIgnoreCase) >= 0)
                             {
                                 try { pt.PivotCache().Refresh(); } catch { }
                                 pt.RefreshTable();

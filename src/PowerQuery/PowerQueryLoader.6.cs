@@ -37,7 +37,7 @@ namespace TabWeaver.PowerQuery
                         if (ocs.IndexOf("Provider=Microsoft.Mashup.OleDb.1", StringComparison.OrdinalIgnoreCase) >= 0
                             && ocs.IndexOf("Data Source=$Workbook$", StringComparison.OrdinalIgnoreCase) >= 0
                             && (ocs.IndexOf("Location=\"" + queryName + "\"", StringComparison.OrdinalIgnoreCase) >= 0
-                                || ocs.IndexOf("Location=" + queryName, StringComparison.OrdinalIgnoreCase) >= 0))
+                                || ocs.IndexOf("Location=" + queryName + ";", StringComparison.OrdinalIgnoreCase) >= 0))
                             return conn;
                         // The alternate name matches only the quoted Location form.
                         if (!string.IsNullOrWhiteSpace(alternateQueryName)

@@ -131,7 +131,7 @@ namespace TabWeaver.PowerQuery
                             if ((oleConn.IndexOf("Provider=Microsoft.Mashup.OleDb.1", StringComparison.OrdinalIgnoreCase) >= 0 ||
                                  oleConn.IndexOf("Data Source=$Workbook$", StringComparison.OrdinalIgnoreCase) >= 0) &&
                                 (oleConn.IndexOf("Location=\"" + queryName + "\"", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                 oleConn.IndexOf("Location=" + queryName, StringComparison.OrdinalIgnoreCase) >= 0))
+                                 oleConn.IndexOf("Location=" + queryName + ";", StringComparison.OrdinalIgnoreCase) >= 0))
                             {
                                 return true;
                             }
