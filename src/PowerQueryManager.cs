@@ -72,8 +72,11 @@ namespace TabWeaver
             // 2) Optional migration path for queries created before TabWeaver-Id existed
             if (existing == null)
             {
-                // Check if a Power Query with this name already exists (legacy fallback)
+                // Check if a Power Query with this name already exists (legacy fallback). One that
+                // carries a TabWeaver-Id belongs to another definition and is not taken over.
                 existing = TryFindQueryByName(workbook, desiredName);
+                if (existing != null && IdMarkerRegex.IsMatch(existing.Formula as string ?? string.Empty))
+                    existing = null;
             }
 
             // 2b) Optional reconciliation for idless/legacy rename cases using previous known Excel name
