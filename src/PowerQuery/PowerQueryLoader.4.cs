@@ -186,10 +186,10 @@ namespace TabWeaver.PowerQuery
             {
                 try
                 {
-                    // Uniqueness is checked only against tables on the target sheet,
-                    // case-insensitively.
+                    // Table names are workbook-wide, so uniqueness is checked against the tables
+                    // of every sheet, case-insensitively.
                     string unique = EnsureUniqueName(
-                        name => targetWorksheet.ListObjects.Cast<Excel.ListObject>()
+                        name => wb.Worksheets.Cast<Excel.Worksheet>().SelectMany(ws => ws.ListObjects.Cast<Excel.ListObject>())
                             .Any(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)),
                         listObjectName);
 

@@ -82,7 +82,7 @@ namespace TabWeaver.PowerQuery
                 {
                     // A saved border with no line style is left alone, so whatever border the
                     // target cell already has stays untouched.
-                    if (_lineStyle.ToString() == "-4142") return;
+                    if (_lineStyle?.ToString() == "-4142") return;
                     if (border is null) return;
 
                     if (_lineStyle != null) border.LineStyle = _lineStyle;
