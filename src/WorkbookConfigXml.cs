@@ -68,7 +68,7 @@ namespace TabWeaver
             return (nodes != null && nodes.Count > 0) ? nodes[1] : null;
         }
 
-        internal static Office.CustomXMLNode EnsureQueriesNode(Office.CustomXMLPart part)
+        internal static Office.CustomXMLNode EnsureQueriesNode(Office.CustomXMLPart part, Excel.Workbook workbook = null)
         {
             var q = GetQueriesNode(part);
             if (q != null) return q;
@@ -76,10 +76,11 @@ namespace TabWeaver
             var root = GetRootNode(part);
             if (root == null)
             {
-                // Corrupt part – reset
+                // Corrupt part – reset, in the given workbook or else the active one. The new
+                // part already holds its empty <Queries/>.
                 part.Delete();
-                part = GetOrCreateConfigPart();
-                root = GetRootNode(part);
+                part = workbook != null ? GetOrCreateConfigPart(workbook) : GetOrCreateConfigPart();
+                return GetQueriesNode(part);
             }
 
             root.AppendChildNode(
@@ -206,7 +207,7 @@ namespace TabWeaver
             if (workbook == null) return list;
 
             var part = GetOrCreateConfigPart(workbook);
-            var queriesNode = EnsureQueriesNode(part);
+            var queriesNode = EnsureQueriesNode(part, workbook);
             if (queriesNode == null) return list;
 
             // Hide queries that the current license or machine may not list.

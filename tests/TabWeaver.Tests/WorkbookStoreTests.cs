@@ -88,6 +88,20 @@ namespace TabWeaver.Tests
         }
 
         [Fact]
+        public void Loading_another_workbook_resets_its_own_damaged_part_and_leaves_the_active_one()
+        {
+            var other = new Excel.Application().Workbooks.Add();
+            other.CustomXMLParts.Add("<Damaged xmlns=\"" + WorkbookConfigXml.TabWeaverXmlNs + "\"/>");
+            var active = StandIn.NewActiveWorkbook();
+            StandIn.Save(StandIn.NewDefinition("Active"));
+
+            Assert.Empty(WorkbookConfigXml.LoadAllQueries(other));
+
+            Assert.NotNull(WorkbookConfigXml.GetRootNode(WorkbookConfigXml.GetOrCreateConfigPart(other)));
+            Assert.Equal(new[] { "Active" }, WorkbookConfigXml.LoadAllQueries(active).Select(q => q.QueryName));
+        }
+
+        [Fact]
         public void Delete_removes_only_that_query()
         {
             var workbook = StandIn.NewActiveWorkbook();
