@@ -133,9 +133,9 @@ namespace TabWeaver
         }
 
         /// <summary>
-        /// Maps a definition to a concrete query type. Null falls back to Table. The obsolete Auto
-        /// value and any unknown value both resolve by SingleFieldMode: List when set, otherwise
-        /// Table.
+        /// Maps a definition to a concrete query type. Null falls back to Table. Table, the obsolete
+        /// Auto value and any unknown value resolve by SingleFieldMode: List when set, otherwise
+        /// Table, as Manage lists them.
         /// </summary>
         private static QueryType DetermineQueryType(QueryDefinition definition)
         {
