@@ -52,8 +52,10 @@ namespace TabWeaver
             }
 
             // Fields dragged from another list are added through AddFieldToSelected. In
-            // single-field mode only the first dragged field is taken.
-            if (e.Data.GetDataPresent(typeof(FieldRecord[])))
+            // single-field mode only the first dragged field is taken. A row dragged within this
+            // grid carries its FieldRecord too, and is reordered below instead.
+            var ownRow = e.Data.GetData(typeof(DataGridViewRow)) as DataGridViewRow;
+            if (e.Data.GetDataPresent(typeof(FieldRecord[])) && ownRow?.DataGridView != dgvSelectedFields)
             {
                 foreach (var f in (FieldRecord[])e.Data.GetData(typeof(FieldRecord[])))
                 {

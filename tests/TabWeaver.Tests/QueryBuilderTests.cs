@@ -202,7 +202,9 @@ namespace TabWeaver.Tests
                 var below = new System.Drawing.Point(10, grid.ClientSize.Height - 5);
                 Assert.Equal(-1, grid.HitTest(below.X, below.Y).RowIndex);
 
+                // What the grid's own drag carries: the row and its field.
                 var data = new DataObject();
+                data.SetData(typeof(FieldRecord[]), new[] { (FieldRecord)grid.Rows[0].Tag });
                 data.SetData(typeof(DataGridViewRow), grid.Rows[0]);
                 var screen = grid.PointToScreen(below);
                 typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)
