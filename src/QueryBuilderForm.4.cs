@@ -329,10 +329,10 @@ namespace TabWeaver
             remove.Click += (s, ev) => RemoveSelectedFieldRow(row, true);
             menu.Items.Add(remove);
 
-            // menu.Show with a control expects a point relative to that control, not to the
-            // screen.
             _rowContextMenu?.Dispose();
             _rowContextMenu = menu;
+            // menu.Show with a control expects a point relative to that control, not to the
+            // screen.
             Point formLocation = dgvSelectedFields.PointToClient(screenLocation);
             menu.Show(dgvSelectedFields, formLocation);
         }
