@@ -1,4 +1,3 @@
-// TabWeaver.PowerQuery\PowerQueryLoader.cs
 using System;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
