@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using TabWeaver.PowerQuery;
 using Workbook = Microsoft.Office.Interop.Excel.Workbook;
 
 namespace TabWeaver

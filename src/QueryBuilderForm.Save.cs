@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using TabWeaver.PowerQuery;
-using static TabWeaver.QueryTypes;
 // COM interop reference
 using Excel = Microsoft.Office.Interop.Excel;
 

@@ -3,16 +3,9 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using System.Security.Cryptography;
-using Microsoft.Office.Tools.Excel;
 using System.Drawing;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using Microsoft.Office.Core;
 using System.Globalization;
-using System.Xml.Linq;
-using System.Windows.Forms.VisualStyles;
-using Microsoft.Office.Tools;
 
 namespace TabWeaver
 {

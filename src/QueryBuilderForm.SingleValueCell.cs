@@ -1,14 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Drawing;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text.Json;
 using System.Windows.Forms;
-using Newtonsoft.Json;
-using DataTable = System.Data.DataTable;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace TabWeaver

@@ -2,15 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using System.Net.Http;
 using System.Windows.Forms;
-using System.Xml.Linq;
-using Excel = Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools.Ribbon;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Microsoft.Win32;
-using System.Text.Json;
 
 namespace TabWeaver
 {

@@ -1,5 +1,3 @@
-using System;
-using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace TabWeaver.PowerQuery

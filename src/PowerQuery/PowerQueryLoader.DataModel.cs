@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace TabWeaver.PowerQuery

@@ -2,11 +2,6 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Interop.Excel;
-using System.Text.Json;
-using System.IO;
-using System.Net.Http;
-using System.Linq.Expressions;
 
 namespace TabWeaver.PowerQuery
 {

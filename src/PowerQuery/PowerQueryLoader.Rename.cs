@@ -1,9 +1,5 @@
 using System;
-using System.Net.Http;
-using System.Windows.Forms;
-using Newtonsoft.Json;
 using Excel = Microsoft.Office.Interop.Excel;
-using System.Text.Json;
 using Microsoft.Office.Interop.Excel;
 
 

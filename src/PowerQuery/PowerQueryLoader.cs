@@ -1,6 +1,5 @@
 using Microsoft.Office.Interop.Excel;
  using System;
- using System.Windows.Forms;
  using Excel = Microsoft.Office.Interop.Excel;
  namespace TabWeaver.PowerQuery
  {

@@ -32,7 +32,7 @@ namespace Microsoft.Office.Tools.Excel
 
 namespace Microsoft.VisualStudio.Tools.Applications.Runtime
 {
-    /// <summary>Marks the add-in's startup class; the add-in's files also name this namespace in a using.</summary>
+    /// <summary>Marks the add-in's startup class.</summary>
     public sealed class StartupObjectAttribute : Attribute
     {
         public StartupObjectAttribute(int index)

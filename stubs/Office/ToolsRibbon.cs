@@ -9,7 +9,7 @@ using System.Drawing;
 
 namespace Microsoft.Office.Core
 {
-    /// <summary>Office's MsoRibbonControlSize values.</summary>
+    /// <summary>Office's RibbonControlSize values.</summary>
     public enum RibbonControlSize
     {
         RibbonControlSizeLarge = 1
