@@ -103,8 +103,8 @@ namespace TabWeaver
                                 // The saved type and summary overwrite the defaults that
                                 // AddFieldToFilters writes, so the row shows the stored filter
                                 // rather than a new one.
-                                row.Cells[2].Value = f.filterType;
-                                row.Cells[3].Value = BuildFilterSummary(f);
+                                row.Cells[FilterColumnIndex_Type].Value = f.filterType;
+                                row.Cells[FilterColumnIndex_Values].Value = BuildFilterSummary(f);
                                 UpdateFilterRowDisplay(row);
                             }
                         }
@@ -156,7 +156,7 @@ namespace TabWeaver
                     // Mark fields that already exist in the selected list
                     if (IsFieldSelected(field))
                     {
-                        row.Cells[0].Value = true; // check the box; CellValueChanged handler skipped due to suppression flag
+                        row.Cells[AvailableFieldColumnIndex_Selected].Value = true; // check the box; CellValueChanged handler skipped due to suppression flag
                     }
                 }
             }
@@ -357,10 +357,10 @@ namespace TabWeaver
 
             // The alias is shown when there is one, otherwise the caption. Matching always uses
             // the record in Tag, never the shown text.
-            row.Cells[0].Value = string.IsNullOrWhiteSpace(field.Alias) ? field.FieldCaption : field.Alias;
-            row.Cells[1].Value = field.DataType;
-            row.Cells[2].Value = defaultType;
-            row.Cells[3].Value = string.Empty;
+            row.Cells[FilterColumnIndex_Field].Value = string.IsNullOrWhiteSpace(field.Alias) ? field.FieldCaption : field.Alias;
+            row.Cells[FilterColumnIndex_DataType].Value = field.DataType;
+            row.Cells[FilterColumnIndex_Type].Value = defaultType;
+            row.Cells[FilterColumnIndex_Values].Value = string.Empty;
             row.Tag = field;
 
             UpdateFilterRowDisplay(row);
@@ -400,7 +400,7 @@ namespace TabWeaver
 
         private void dgvFilters_CellMouseClick(object sender, DataGridViewCellMouseEventArgs e)
         {
-            if (e.RowIndex < 0 || e.ColumnIndex != 0)
+            if (e.RowIndex < 0 || e.ColumnIndex != FilterColumnIndex_Field)
                 return;
 
             dgvFilters.ClearSelection();
@@ -522,7 +522,7 @@ namespace TabWeaver
             // The row index is checked again because the row may have been removed while the timer
             // ran. Both fields are reset to -1 so a stale click cannot fire twice.
             if (filterContextRow >= 0 &&
-                filterContextColumn == 0 &&
+                filterContextColumn == FilterColumnIndex_Field &&
                 filterContextRow < dgvFilters.Rows.Count)
             {
                 var row = dgvFilters.Rows[filterContextRow];
@@ -549,7 +549,7 @@ namespace TabWeaver
                 return;
 
             // A blank type cell falls back to the same default used when the row was created.
-            var existingType = row.Cells[2].Value?.ToString();
+            var existingType = row.Cells[FilterColumnIndex_Type].Value?.ToString();
             if (string.IsNullOrWhiteSpace(existingType))
             {
                 existingType = GetDefaultFilterType(fieldRecord.DataType);
@@ -577,8 +577,8 @@ namespace TabWeaver
                     // When the dialog returns no type, the row keeps its previous or default type
                     // instead of being blanked.
                     string selectedType = dialog.SelectedFilterType ?? existingType;
-                    row.Cells[2].Value = selectedType ?? string.Empty;
-                    row.Cells[3].Value = dialog.SummaryText ?? string.Empty;
+                    row.Cells[FilterColumnIndex_Type].Value = selectedType ?? string.Empty;
+                    row.Cells[FilterColumnIndex_Values].Value = dialog.SummaryText ?? string.Empty;
                     UpdateFilterRowDisplay(row);
                 }
             }
@@ -670,7 +670,7 @@ namespace TabWeaver
                 return;
 
             // Respond only to changes from the checkbox column to toggle membership.
-            if (e.ColumnIndex == 0)
+            if (e.ColumnIndex == AvailableFieldColumnIndex_Selected)
             {
                 var row = dgvFields.Rows[e.RowIndex];
                 var record = row.Tag as FieldRecord;
@@ -678,7 +678,7 @@ namespace TabWeaver
                     return;
 
                 // Guard against null cell values before conversion.
-                if (Convert.ToBoolean(row.Cells[0].Value ?? false))
+                if (Convert.ToBoolean(row.Cells[AvailableFieldColumnIndex_Selected].Value ?? false))
                 {
                     AddFieldToSelected(record);
                 }
@@ -747,9 +747,9 @@ namespace TabWeaver
 
             foreach (var row in selectedRows)
             {
-                bool isChecked = Convert.ToBoolean(row.Cells[0].Value ?? false);
+                bool isChecked = Convert.ToBoolean(row.Cells[AvailableFieldColumnIndex_Selected].Value ?? false);
                 // Writing the cell raises CellValueChanged, which adds or removes each field.
-                row.Cells[0].Value = !isChecked;
+                row.Cells[AvailableFieldColumnIndex_Selected].Value = !isChecked;
             }
         }
 
@@ -883,9 +883,9 @@ namespace TabWeaver
             int index = dgvSelectedFields.Rows.Add();
             var row = dgvSelectedFields.Rows[index];
             // Build row
-            row.Cells[0].Value = string.IsNullOrWhiteSpace(field.Alias) ? field.FieldCaption : field.Alias;
-            row.Cells[1].Value = field.DataType;
-            row.Cells[2].Value = string.Empty;
+            row.Cells[SelectedFieldColumnIndex_Field].Value = string.IsNullOrWhiteSpace(field.Alias) ? field.FieldCaption : field.Alias;
+            row.Cells[SelectedFieldColumnIndex_DataType].Value = field.DataType;
+            row.Cells[SelectedFieldColumnIndex_Aggregation].Value = string.Empty;
             row.Tag = field;
 
             // The left checkbox is kept in step with the row. If its handler fires, it reaches the

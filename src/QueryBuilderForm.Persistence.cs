@@ -282,10 +282,10 @@ namespace TabWeaver
                 {
                     // The columns are caption, data type, filter type and summary. Null values are
                     // shown as empty text.
-                    row.Cells[0].Value = caption;
-                    row.Cells[1].Value = rec.DataType ?? string.Empty;
-                    row.Cells[2].Value = flt.filterType ?? string.Empty;
-                    row.Cells[3].Value = summary ?? string.Empty;
+                    row.Cells[FilterColumnIndex_Field].Value = caption;
+                    row.Cells[FilterColumnIndex_DataType].Value = rec.DataType ?? string.Empty;
+                    row.Cells[FilterColumnIndex_Type].Value = flt.filterType ?? string.Empty;
+                    row.Cells[FilterColumnIndex_Values].Value = summary ?? string.Empty;
                     row.Tag = rec;
                     UpdateFilterRowDisplay(row);
                 }

@@ -173,7 +173,7 @@ namespace TabWeaver
             // editor.
             selectedFieldContextTimer?.Stop();
 
-            if (e.RowIndex < 0 || e.ColumnIndex != 0)
+            if (e.RowIndex < 0 || e.ColumnIndex != SelectedFieldColumnIndex_Field)
             {
                 return;
             }
@@ -183,7 +183,7 @@ namespace TabWeaver
 
         private void dgvSelectedFields_CellBeginEdit(object sender, DataGridViewCellCancelEventArgs e)
         {
-            if (e.RowIndex < 0 || e.ColumnIndex != 0)
+            if (e.RowIndex < 0 || e.ColumnIndex != SelectedFieldColumnIndex_Field)
             {
                 return;
             }
@@ -194,7 +194,7 @@ namespace TabWeaver
             {
                 // The editor starts with the bare alias or caption, not the painted "name
                 // (aggregation)" text.
-                row.Cells[0].Value = string.IsNullOrWhiteSpace(record.Alias)
+                row.Cells[SelectedFieldColumnIndex_Field].Value = string.IsNullOrWhiteSpace(record.Alias)
                     ? record.FieldCaption
                     : record.Alias;
             }
@@ -202,7 +202,7 @@ namespace TabWeaver
 
         private void dgvSelectedFields_CellEndEdit(object sender, DataGridViewCellEventArgs e)
         {
-            if (e.RowIndex < 0 || e.ColumnIndex != 0)
+            if (e.RowIndex < 0 || e.ColumnIndex != SelectedFieldColumnIndex_Field)
             {
                 return;
             }
@@ -211,18 +211,18 @@ namespace TabWeaver
             FieldRecord record = row.Tag as FieldRecord;
             if (record != null)
             {
-                string newAlias = row.Cells[0].Value?.ToString();
+                string newAlias = row.Cells[SelectedFieldColumnIndex_Field].Value?.ToString();
                 // Clearing the name removes the alias and shows the caption again. Any other text
                 // is stored trimmed as the alias.
                 if (string.IsNullOrWhiteSpace(newAlias))
                 {
                     record.Alias = null;
-                    row.Cells[0].Value = record.FieldCaption;
+                    row.Cells[SelectedFieldColumnIndex_Field].Value = record.FieldCaption;
                 }
                 else
                 {
                     record.Alias = newAlias.Trim();
-                    row.Cells[0].Value = record.Alias;
+                    row.Cells[SelectedFieldColumnIndex_Field].Value = record.Alias;
                 }
 
                 RefreshSelectedFieldRow(row);
@@ -231,7 +231,7 @@ namespace TabWeaver
 
         private void dgvSelectedFields_CellMouseClick(object sender, DataGridViewCellMouseEventArgs e)
         {
-            if (e.RowIndex < 0 || e.ColumnIndex != 0)
+            if (e.RowIndex < 0 || e.ColumnIndex != SelectedFieldColumnIndex_Field)
             {
                 return;
             }
@@ -337,7 +337,7 @@ namespace TabWeaver
             // Rows can be removed or reordered while the timer runs, so the stored index is
             // checked against the current count again.
             if (selectedFieldContextRow >= 0 &&
-                selectedFieldContextColumn == 0 &&
+                selectedFieldContextColumn == SelectedFieldColumnIndex_Field &&
                 selectedFieldContextRow < dgvSelectedFields.Rows.Count)
             {
                 DataGridViewRow row = dgvSelectedFields.Rows[selectedFieldContextRow];
@@ -356,7 +356,7 @@ namespace TabWeaver
                 return;
             }
 
-            dgvSelectedFields.CurrentCell = row.Cells[0];
+            dgvSelectedFields.CurrentCell = row.Cells[SelectedFieldColumnIndex_Field];
             dgvSelectedFields.BeginEdit(selectAll: true);
         }
 
@@ -370,14 +370,14 @@ namespace TabWeaver
             // An empty string in column 2 means no aggregation. Blank input is stored as empty,
             // and anything else is stored trimmed.
             string normalized = string.IsNullOrWhiteSpace(aggregation) ? string.Empty : aggregation.Trim();
-            row.Cells[2].Value = normalized;
+            row.Cells[SelectedFieldColumnIndex_Aggregation].Value = normalized;
             RefreshSelectedFieldRow(row);
             ValidateContinueButtonEnabled();
         }
 
         private string GetSelectedFieldAggregation(DataGridViewRow row)
         {
-            return row?.Cells[2].Value?.ToString()?.Trim() ?? string.Empty;
+            return row?.Cells[SelectedFieldColumnIndex_Aggregation].Value?.ToString()?.Trim() ?? string.Empty;
         }
 
         /// <summary>
@@ -404,7 +404,7 @@ namespace TabWeaver
         /// </summary>
         private void dgvSelectedFields_CellPainting(object sender, DataGridViewCellPaintingEventArgs e)
         {
-            if (e.RowIndex < 0 || e.ColumnIndex != 0) return;
+            if (e.RowIndex < 0 || e.ColumnIndex != SelectedFieldColumnIndex_Field) return;
 
             // If the cell is in edit mode, let the editor draw itself (do not custom paint).
             if (dgvSelectedFields.Rows[e.RowIndex].Cells[e.ColumnIndex].IsInEditMode) return;
@@ -417,7 +417,7 @@ namespace TabWeaver
             DataGridViewRow row = dgvSelectedFields.Rows[e.RowIndex];
             FieldRecord f = row.Tag as FieldRecord;
 
-            string text = row.Cells[0].Value?.ToString();
+            string text = row.Cells[SelectedFieldColumnIndex_Field].Value?.ToString();
             if (string.IsNullOrWhiteSpace(text))
             {
                 text = f?.FieldCaption ?? string.Empty;
@@ -448,7 +448,7 @@ namespace TabWeaver
 
         private void dgvFilters_CellPainting(object sender, DataGridViewCellPaintingEventArgs e)
         {
-            if (e.RowIndex < 0 || e.ColumnIndex != 0) return;
+            if (e.RowIndex < 0 || e.ColumnIndex != FilterColumnIndex_Field) return;
 
             // If the cell is in edit mode, let the editor draw itself (do not custom paint).
             if (dgvFilters.Rows[e.RowIndex].Cells[e.ColumnIndex].IsInEditMode) return;
@@ -467,7 +467,7 @@ namespace TabWeaver
                 text = f?.FieldCaption ?? string.Empty;
             }
 
-            string type = row.Cells[3].Value?.ToString();
+            string type = row.Cells[FilterColumnIndex_Values].Value?.ToString();
             if (string.IsNullOrWhiteSpace(type))
             {
                 type = "Edit Filter";
@@ -618,7 +618,7 @@ namespace TabWeaver
             {
                 FieldRecord rec = row.Tag as FieldRecord;
                 if (rec != null){
-                    string function = row.Cells[2].Value?.ToString();
+                    string function = row.Cells[SelectedFieldColumnIndex_Aggregation].Value?.ToString();
                     function = string.IsNullOrWhiteSpace(function) ? string.Empty : function.Trim();
                     var sf = new QueryField
                     {
@@ -641,7 +641,7 @@ namespace TabWeaver
                     // Column 3 "Type" is blank until the user configures this filter.
                     // Such a filter carries no real intent yet and must not be
                     // persisted as an empty/default filter.
-                    string configuredType = row.Cells[3].Value?.ToString()?.Trim();
+                    string configuredType = row.Cells[FilterColumnIndex_Values].Value?.ToString()?.Trim();
                     // Because unconfigured filters are skipped, the saved filter count can be
                     // lower than the number of rows in the grid.
                     if (string.IsNullOrEmpty(configuredType))
@@ -651,7 +651,7 @@ namespace TabWeaver
 
                     // Column 2 holds the filter type that selects the case below. A type matching
                     // no case is still saved, with only its field and meta.
-                    string ft = row.Cells[2].Value?.ToString() ?? string.Empty;
+                    string ft = row.Cells[FilterColumnIndex_Type].Value?.ToString() ?? string.Empty;
                     var qf = new QueryFilter 
                     { 
                         filterType = ft   //"Match", "List", "Top/Bottom N", "Quantitative - Numerical", "Quantitative - Date", "Relative Date"

@@ -198,7 +198,7 @@ namespace TabWeaver
                 return false;
             }
 
-            var aggregation = selectedRow.Cells[2].Value?.ToString();
+            var aggregation = selectedRow.Cells[SelectedFieldColumnIndex_Aggregation].Value?.ToString();
             return !string.IsNullOrWhiteSpace(aggregation);
         }
 

@@ -496,7 +496,7 @@ namespace TabWeaver
                     {
                         // Column 0 is the checkbox column. Only the first row with a matching
                         // field name is updated.
-                        r.Cells[0].Value = value;
+                        r.Cells[AvailableFieldColumnIndex_Selected].Value = value;
                         break;
                     }
                 }
