@@ -112,11 +112,11 @@ namespace TabWeaver
         }
 
         /// <summary>
-        /// Each timeout retries the whole load, including sign-in, until tryCt reaches 3. That is
-        /// four attempts in all, and with the 1-second timeout the user waits about 4 seconds
+        /// Each timeout retries the whole load, including sign-in, until retryCount reaches 3. That
+        /// is four attempts in all, and with the 1-second timeout the user waits about 4 seconds
         /// before the message.
         /// </summary>
-        private async Task LoadValuesAsync(int tryCt = 0)
+        private async Task LoadValuesAsync(int retryCount = 0)
         {
             try
             {
@@ -223,8 +223,8 @@ namespace TabWeaver
             }
             catch (TaskCanceledException)
             {
-                if (tryCt < 3)
-                    await LoadValuesAsync(tryCt + 1);
+                if (retryCount < 3)
+                    await LoadValuesAsync(retryCount + 1);
                 else
                     MessageBox.Show("The list took too long to load. Try again or use a different filter type.");
             }
@@ -389,19 +389,17 @@ namespace TabWeaver
             try
             {
                 // Deserialize the JSON into the wrapper class
-                JsonArray wrapper = JsonSerializer.Deserialize<JsonArray>(jsonString);
+                QueryDatasourceResponse wrapper = JsonSerializer.Deserialize<QueryDatasourceResponse>(jsonString);
 
                 // Check for null or empty data
                 if (wrapper?.data == null)
                     return new List<string>();
 
                 // Flatten 2D array
-                var result = wrapper.data
+                return wrapper.data
                     .SelectMany(innerList => innerList)
                     .Select(obj => obj?.ToString() ?? string.Empty)
                     .ToList();
-
-                return result;
             }
             catch (System.Text.Json.JsonException jsonEx)
             {
@@ -443,8 +441,8 @@ namespace TabWeaver
             Application.UseWaitCursor = false;
         }
 
-        // ==== JsonArray wrapper ====
-        public class JsonArray
+        // ==== QueryDatasourceResponse wrapper ====
+        public class QueryDatasourceResponse
         {
             /// <summary>
             /// Matches the "ARRAYS" return format: one inner list per row, one entry per field.

@@ -80,13 +80,13 @@ namespace TabWeaver
             }
 
             // 2b) Optional reconciliation for idless/legacy rename cases using previous known Excel name
-            dynamic legacyByName = null;
+            dynamic legacyByPreviousName = null;
             // previousName is only tried when both the Id and the desired name miss, so a query
             // already holding the new name wins over the old one.
             if (existing == null && !string.IsNullOrWhiteSpace(previousName))
             {
-                string legacySanitizedName = SanitizeQueryName(ApplyExcelQueryPrefix(previousName.Trim()));
-                legacyByName = TryFindQueryByName(workbook, legacySanitizedName);
+                string previousSanitized = SanitizeQueryName(ApplyExcelQueryPrefix(previousName.Trim()));
+                legacyByPreviousName = TryFindQueryByName(workbook, previousSanitized);
             }
 
             if (existing != null)
@@ -98,11 +98,11 @@ namespace TabWeaver
             }
 
             // If a legacy query matching the previous name was found, update and return it directly.
-            if (legacyByName != null)
+            if (legacyByPreviousName != null)
             {
                 // Found a query by previous name — refresh Name (if needed) and Formula
-                UpdateQuery(legacyByName, workbook, desiredName, mWithId);
-                return legacyByName;
+                UpdateQuery(legacyByPreviousName, workbook, desiredName, mWithId);
+                return legacyByPreviousName;
             }
 
             // 3) Create new Power Query and return it. Do not persist back into qdef because it may be temporary.

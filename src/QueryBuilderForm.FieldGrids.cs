@@ -38,7 +38,7 @@ namespace TabWeaver
             ValidateContinueButtonEnabled();
         }
 
-        private async Task LoadFieldsAsync(int tryCt = 0)
+        private async Task LoadFieldsAsync(int retryCount = 0)
         {
             try
             {
@@ -46,7 +46,7 @@ namespace TabWeaver
                 string siteLuid = AuthContext.SiteId;
 
                 // With no session token the saved credentials sign in first; a failed sign-in ends
-                // in the error message below with the field list empty. tryCt is never read.
+                // in the error message below with the field list empty. retryCount is never read.
                 if (string.IsNullOrWhiteSpace(accessToken))
                 {
                     var signIn = await AuthorizationService.EnsureSignedInAsync();
@@ -217,12 +217,12 @@ namespace TabWeaver
         // - Safe fallback on invalid regex.
         // ========================================================
 
-        private void txtSearch_TextChanged(object sender = null, EventArgs e = null, string ovrPattern = null)
+        private void txtSearch_TextChanged(object sender = null, EventArgs e = null, string overridePattern = null)
         {
             // The search text is used as a regular expression, not as a literal. An invalid
             // pattern throws, the catch swallows it, and the grid keeps its previous contents. An
             // empty pattern matches every field.
-            var pattern = ovrPattern ?? txtSearch.Text.Trim();
+            var pattern = overridePattern ?? txtSearch.Text.Trim();
 
             try
             {

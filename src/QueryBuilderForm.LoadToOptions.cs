@@ -123,7 +123,7 @@ namespace TabWeaver
 
         }
 
-        private void btnContinue_Click_1(object sender, EventArgs e)
+        private void btnContinue_Click(object sender, EventArgs e)
         {
 
         }

@@ -124,10 +124,10 @@ namespace TabWeaver
                 // The name actually stored in the workbook wins; def.QueryName is the fallback
                 // when the result is null or its Name is not a string.
                 var savedQueryName = upsertResult?.Name as string ?? def.QueryName;
-                var _isEditMode = !string.IsNullOrWhiteSpace(_editingQueryId);
+                var isEditMode = !string.IsNullOrWhiteSpace(_editingQueryId);
                 // Null and empty names compare as equal, and a change in letter case alone does
                 // not count as a rename.
-                var queryNameChanged = _isEditMode &&
+                var queryNameChanged = isEditMode &&
                     !string.Equals(_originalQueryName ?? string.Empty, savedQueryName ?? string.Empty, StringComparison.OrdinalIgnoreCase);
                 if (queryNameChanged && !string.IsNullOrWhiteSpace(_originalQueryName))
                 {
@@ -165,10 +165,10 @@ namespace TabWeaver
                     loadTo = PowerQuery.LoadToOption.Table;
                 }
 
-                var activeWorksheetName = _queryType == QueryType.SingleValue ? _singleValueWorksheetName : null;
+                var targetWorksheetName = _queryType == QueryType.SingleValue ? _singleValueWorksheetName : null;
                 // Other query types place output at A1 with no worksheet named, leaving the sheet
                 // choice to the loader.
-                var activeCellAddress = _queryType == QueryType.SingleValue ? _singleValueCellAddress : "A1";
+                var targetCellAddress = _queryType == QueryType.SingleValue ? _singleValueCellAddress : "A1";
 
                 var innerTableName = savedQueryName;
                 var pivotTableName = savedQueryName;
@@ -195,15 +195,15 @@ namespace TabWeaver
                     };
                 }
 
-                // Detect whether the user changed LoadTo on an edit so Save 2
+                // Detect whether the user changed LoadTo on an edit so the save
                 // forces LoadQueryTo instead of the cheaper refresh-only path.
-                var _originalLoadTo = _originalLoadToOption.GetValueOrDefault();
+                var originalLoadTo = _originalLoadToOption.GetValueOrDefault();
                 // A new query always takes the full load path; if no original option was recorded,
                 // it is compared as the enum's default value.
-                var loadToChanged = !_isEditMode || _originalLoadTo != loadTo;
+                var loadToChanged = !isEditMode || originalLoadTo != loadTo;
 
                 var placementChanged = false;
-                if (_isEditMode && _queryType == QueryType.SingleValue)
+                if (isEditMode && _queryType == QueryType.SingleValue)
                 {
                     // A missing sheet or cell is treated as empty, so null and "" count as the
                     // same placement.
@@ -226,12 +226,12 @@ namespace TabWeaver
                         workbook,
                         savedQueryName,
                         loadTo,
-                        activeWorksheetName,
-                        activeCellAddress,
+                        targetWorksheetName,
+                        targetCellAddress,
                         innerTableName,
                         pivotTableName,
                         pivotChartType,
-                        pivotChartWorksheetName: activeWorksheetName,
+                        pivotChartWorksheetName: targetWorksheetName,
                         pivotChartName: pivotChartName,
                         tableSettings: tableLoadSettings);
                 }

@@ -326,8 +326,8 @@ namespace TabWeaver
             _rowContextMenu = menu;
             // menu.Show with a control expects a point relative to that control, not to the
             // screen.
-            Point formLocation = dgvSelectedFields.PointToClient(screenLocation);
-            menu.Show(dgvSelectedFields, formLocation);
+            Point gridLocation = dgvSelectedFields.PointToClient(screenLocation);
+            menu.Show(dgvSelectedFields, gridLocation);
         }
 
         private void SelectedFieldContextTimer_Tick(object sender, EventArgs e)
@@ -467,13 +467,13 @@ namespace TabWeaver
                 text = f?.FieldCaption ?? string.Empty;
             }
 
-            string type = row.Cells[FilterColumnIndex_Values].Value?.ToString();
-            if (string.IsNullOrWhiteSpace(type))
+            string summary = row.Cells[FilterColumnIndex_Values].Value?.ToString();
+            if (string.IsNullOrWhiteSpace(summary))
             {
-                type = "Edit Filter";
+                summary = "Edit Filter";
             }
 
-            string display = string.IsNullOrWhiteSpace(text) ? type : text + ": " + type;
+            string display = string.IsNullOrWhiteSpace(text) ? summary : text + ": " + summary;
             DrawPill(e.Graphics, e.CellBounds, display, e.CellStyle, row.Selected);
         }
 
@@ -638,29 +638,29 @@ namespace TabWeaver
                 FieldRecord rec = row.Tag as FieldRecord;
                 if (rec != null)
                 {
-                    // Column 3 "Type" is blank until the user configures this filter.
+                    // The summary column is blank until the user configures this filter.
                     // Such a filter carries no real intent yet and must not be
                     // persisted as an empty/default filter.
-                    string configuredType = row.Cells[FilterColumnIndex_Values].Value?.ToString()?.Trim();
+                    string summary = row.Cells[FilterColumnIndex_Values].Value?.ToString()?.Trim();
                     // Because unconfigured filters are skipped, the saved filter count can be
                     // lower than the number of rows in the grid.
-                    if (string.IsNullOrEmpty(configuredType))
+                    if (string.IsNullOrEmpty(summary))
                     {
                         continue;
                     }
 
                     // Column 2 holds the filter type that selects the case below. A type matching
                     // no case is still saved, with only its field and meta.
-                    string ft = row.Cells[FilterColumnIndex_Type].Value?.ToString() ?? string.Empty;
+                    string type = row.Cells[FilterColumnIndex_Type].Value?.ToString() ?? string.Empty;
                     var qf = new QueryFilter 
                     { 
-                        filterType = ft   //"Match", "List", "Top/Bottom N", "Quantitative - Numerical", "Quantitative - Date", "Relative Date"
+                        filterType = type   //"Match", "List", "Top/Bottom N", "Quantitative - Numerical", "Quantitative - Date", "Relative Date"
                     }; 
                     qf.field["fieldCaption"] = rec.FieldCaption;
                     qf.meta["DataType"] = string.IsNullOrWhiteSpace(rec.DataType) ? null : rec.DataType;
                     qf.meta["FieldName"] = string.IsNullOrWhiteSpace(rec.FieldName) ? null : rec.FieldName;
 
-                    switch (ft)
+                    switch (type)
                     {
                         case "List":
                             qf.values = ConvertListValuesByDataType(rec.DataType, rec.FilterListSelected);

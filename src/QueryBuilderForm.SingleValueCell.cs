@@ -212,7 +212,7 @@ namespace TabWeaver
 
             var raw = txtSingleValueCell.Text?.Trim();
 
-            if (!TryResolveSingleValueCellInternal(raw, showErrors, interactive, out var sheetName, out var address))
+            if (!TryResolveSingleValueCell(raw, showErrors, interactive, out var sheetName, out var address))
             {
                 return false;
             }
@@ -249,7 +249,7 @@ namespace TabWeaver
         /// then the overwrite prompt. The outputs stay null unless everything passes. For
         /// non-single-value queries it returns true with null outputs.
         /// </summary>
-        private bool TryResolveSingleValueCellInternal(string input, bool showErrors, bool interactive, out string worksheetName, out string cellAddress)
+        private bool TryResolveSingleValueCell(string input, bool showErrors, bool interactive, out string worksheetName, out string cellAddress)
         {
             worksheetName = null;
             cellAddress = null;
@@ -604,20 +604,20 @@ namespace TabWeaver
 
             // Both the query's original name and the name currently typed are matched, ignoring
             // case, so a rename during editing still recognises the query's own table.
-            var originalNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var queryNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             if (!string.IsNullOrWhiteSpace(_originalQueryName))
             {
-                originalNames.Add(_originalQueryName);
+                queryNames.Add(_originalQueryName);
             }
 
             var fullName = GetFullQueryName();
             if (!string.IsNullOrWhiteSpace(fullName))
             {
-                originalNames.Add(fullName);
+                queryNames.Add(fullName);
             }
 
-            if (originalNames.Count == 0)
+            if (queryNames.Count == 0)
             {
                 return false;
             }
@@ -667,7 +667,7 @@ namespace TabWeaver
 
                             if (!string.IsNullOrEmpty(connection))
                             {
-                                foreach (var name in originalNames)
+                                foreach (var name in queryNames)
                                 {
                                     // Matches on "Location=<name>" in the connection string.
                                     // Failing that, it falls back to a plain substring match in
@@ -691,7 +691,7 @@ namespace TabWeaver
 
                             if (!string.IsNullOrWhiteSpace(commandText))
                             {
-                                foreach (var name in originalNames)
+                                foreach (var name in queryNames)
                                 {
                                     if (commandText.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
                                     {
@@ -755,8 +755,8 @@ namespace TabWeaver
             try
             {
                 // The picker starts at A1 of the active sheet.
-                var initialAddress = ((Excel.Worksheet)app.ActiveSheet).Range["A1"];
-                var defaultAddress = FormatSheetQualifiedAddress(((Excel.Worksheet)app.ActiveSheet).Name, initialAddress.Address[true, true, Excel.XlReferenceStyle.xlA1]);
+                var initialCell = ((Excel.Worksheet)app.ActiveSheet).Range["A1"];
+                var defaultAddress = FormatSheetQualifiedAddress(((Excel.Worksheet)app.ActiveSheet).Name, initialCell.Address[true, true, Excel.XlReferenceStyle.xlA1]);
 
                 object inputResult = app.InputBox(
                     Prompt: "Select a cell",
@@ -772,7 +772,7 @@ namespace TabWeaver
                 switch (inputResult)
                 {
                     // The user cancelled, so the current cell entry is kept.
-                    case bool shouldCancel when shouldCancel == false:
+                    case false:
                         return;
                     case Excel.Range cell:
                         var sheetName = cell.Worksheet?.Name;

@@ -14,8 +14,8 @@ namespace TabWeaver.PowerQuery
             string alternateQueryName)
         {
             const StringComparison c = StringComparison.OrdinalIgnoreCase;
-            string want = "Query - " + queryName;
-            string want2 = string.IsNullOrWhiteSpace(alternateQueryName)
+            string canonicalName = "Query - " + queryName;
+            string alternateConnectionName = string.IsNullOrWhiteSpace(alternateQueryName)
                 ? null
                 : ("Query - " + alternateQueryName);
 
@@ -26,9 +26,9 @@ namespace TabWeaver.PowerQuery
                 try
                 {
                     // A match on connection name wins before any connection string inspection.
-                    if (string.Equals(conn.Name, want, c))
+                    if (string.Equals(conn.Name, canonicalName, c))
                         return conn;
-                    if (!string.IsNullOrWhiteSpace(want2) && string.Equals(conn.Name, want2, c))
+                    if (!string.IsNullOrWhiteSpace(alternateConnectionName) && string.Equals(conn.Name, alternateConnectionName, c))
                         return conn;
                     if (conn.Type == Microsoft.Office.Interop.Excel.XlConnectionType.xlConnectionTypeOLEDB && conn.OLEDBConnection != null)
                     {

@@ -114,15 +114,15 @@ public static partial class PowerQueryLoader
             {
                 try
                 {
-                    Range rr = null;
-                    try { rr = qt.ResultRange; } catch { }
-                    if (rr == null) continue;
+                    Range resultRange = null;
+                    try { resultRange = qt.ResultRange; } catch { }
+                    if (resultRange == null) continue;
 
                     Microsoft.Office.Interop.Excel.Application app = ws.Application;
 
                     // Intersect returns null when the ranges do not overlap, so a null here means
                     // this query table lies outside the table.
-                    Range inter = null; try { inter = app.Intersect(rr, lo.Range); } catch { }
+                    Range inter = null; try { inter = app.Intersect(resultRange, lo.Range); } catch { }
                     if (inter != null) return qt;
                 }
                 catch { }
@@ -163,8 +163,8 @@ public static partial class PowerQueryLoader
         // overlaps the table, then a refresh of everything tied to the query.
         try
         {
-            var qt2 = TryFindOverlappingQueryTable((Microsoft.Office.Interop.Excel.Worksheet)lo.Parent, lo);
-            if (qt2 != null) { qt2.Refresh(false); return; }
+            var overlappingQt = TryFindOverlappingQueryTable((Microsoft.Office.Interop.Excel.Worksheet)lo.Parent, lo);
+            if (overlappingQt != null) { overlappingQt.Refresh(false); return; }
         }
         catch { }
 
