@@ -37,7 +37,7 @@ namespace TabWeaver
         public string FilterQMin { get; set; }
         public string FilterQMax { get; set; }
         public bool? FilterQIncludeNulls { get; set; }
-        public string FilterQType { get; set; }  // no default here
+        public string FilterQType { get; set; }
 
         public string FilterRelPeriodType { get; set; }
         public string FilterRelDateRangeType { get; set; }

@@ -121,7 +121,7 @@ namespace TabWeaver
             try
             {
                 // Ensure auth (pass null,null so AuthorizationService uses saved secrets)
-                var auth = await AuthorizationService.EnsureSignedInAsync(null, null); // null,null => use saved secrets inside
+                var auth = await AuthorizationService.EnsureSignedInAsync(null, null);
                 // Returning here still runs the finally block, which clears the wait cursor.
                 if (auth == null || !auth.Success)
                 {

@@ -222,10 +222,9 @@ namespace TabWeaver
             if (e.Index >= 0 && e.Index < cmbTBAggregation.Items.Count)
             {
                 string text = cmbTBAggregation.Items[e.Index].ToString();
-                Font font = e.Font;
                 using (Brush textBrush = new SolidBrush(e.ForeColor))
                 {
-                    e.Graphics.DrawString(text, font, textBrush, e.Bounds);
+                    e.Graphics.DrawString(text, e.Font, textBrush, e.Bounds);
                 }
             }
 

@@ -553,10 +553,10 @@ namespace TabWeaver
                 if (!string.IsNullOrWhiteSpace(oldName))
                 {
                     string oldExcelName = PowerQueryManager.ApplyExcelQueryPrefix(oldName);
-                    TabWeaver.PowerQuery.PowerQueryLoader.RetargetArtifactsForQueryRename(workbook, oldExcelName, canonicalName);
+                    PowerQuery.PowerQueryLoader.RetargetArtifactsForQueryRename(workbook, oldExcelName, canonicalName);
                 }
 
-                TabWeaver.PowerQuery.PowerQueryLoader.RefreshArtifactsForQuery(workbook, canonicalName);
+                PowerQuery.PowerQueryLoader.RefreshArtifactsForQuery(workbook, canonicalName);
             }
 
             await RefreshList();

@@ -109,8 +109,7 @@ namespace TabWeaver
             string finalName = EnsureUniqueQueryName(workbook, desiredName);
             // Queries is reached through dynamic, so member errors surface at run time as binder
             // or COM exceptions, not at compile time.
-            dynamic newQuery = ((dynamic)workbook).Queries.Add(finalName, mWithId);
-            return newQuery; // WorkbookQuery
+            return ((dynamic)workbook).Queries.Add(finalName, mWithId); // WorkbookQuery
         }
 
         /// <summary>
@@ -231,7 +230,7 @@ namespace TabWeaver
             string finalName = desiredSanitizedName;
             // The same self-collision check as UpdateQuery. A rename to the query's current name,
             // ignoring case, keeps the name without a suffix.
-            if (IsThisQueryNamed(target, desiredSanitizedName) == false && QueryNameExists(workbook, desiredSanitizedName))
+            if (!IsThisQueryNamed(target, desiredSanitizedName) && QueryNameExists(workbook, desiredSanitizedName))
             {
                 finalName = EnsureUniqueQueryName(workbook, desiredSanitizedName);
             }
@@ -312,7 +311,7 @@ namespace TabWeaver
             // Skipping the collision check when the query already has this name keeps it from
             // colliding with itself. Because the match ignores case, a case-only rename such as
             // "TW sales" to "TW Sales" is assigned without a suffix.
-            if (IsThisQueryNamed(query, desiredSanitizedName) == false && QueryNameExists(workbook, desiredSanitizedName))
+            if (!IsThisQueryNamed(query, desiredSanitizedName) && QueryNameExists(workbook, desiredSanitizedName))
             {
                 finalName = EnsureUniqueQueryName(workbook, desiredSanitizedName);
             }

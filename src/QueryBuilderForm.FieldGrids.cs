@@ -9,7 +9,7 @@ using static TabWeaver.FilterExtractor;
 
 namespace TabWeaver
 {
-    public partial class QueryBuilderForm : Form, TabWeaver.ITaskPanePage
+    public partial class QueryBuilderForm : Form, ITaskPanePage
     {
         /// <summary>
         /// Order matters here. Fields must be loaded before an existing query is put into the UI
@@ -127,7 +127,6 @@ namespace TabWeaver
         // PopulateFieldList()
         // ---------------------
         // - Renders available fields list and marks already-selected rows.
-        // - Keeps checkbox sync logic intact.
         // ========================================================
         private void PopulateFieldList(List<FieldRecord> fields)
         {
@@ -576,8 +575,7 @@ namespace TabWeaver
                     dialog.ApplyToField(fieldRecord);
                     // When the dialog returns no type, the row keeps its previous or default type
                     // instead of being blanked.
-                    string selectedType = dialog.SelectedFilterType ?? existingType;
-                    row.Cells[FilterColumnIndex_Type].Value = selectedType ?? string.Empty;
+                    row.Cells[FilterColumnIndex_Type].Value = dialog.SelectedFilterType ?? existingType ?? string.Empty;
                     row.Cells[FilterColumnIndex_Values].Value = dialog.SummaryText ?? string.Empty;
                     UpdateFilterRowDisplay(row);
                 }
@@ -847,7 +845,7 @@ namespace TabWeaver
         // ========================================================
         // AddFieldToSelected(FieldRecord)
         // ---------------------------
-        // - Ensures the field exists as a right-grid row with Name/Type/Notes.
+        // - Ensures the field exists as a right-grid row with its field, data type and aggregation.
         // - Syncs the left grid checkbox and refreshes the row display.
         // - Controls "No Fields" overlay visibility.
         // ========================================================

@@ -25,7 +25,6 @@ namespace TabWeaver
                         span = $"{f.dateRangeType} {f.periodType.TrimEnd('s')}";
                         break;
                     case "LastN":
-                        // Special case for singular "Last 1 Day" -> "Last Day"
                         span = $"Last {f.rangeN} {f.periodType}";
                         // Only the count of 1 is made singular: "Last 1 Days" becomes "Last 1
                         // Day", which keeps its number and so never turns into "Yesterday".
@@ -84,7 +83,7 @@ namespace TabWeaver
 
         private PowerQuery.LoadToOption GetLoadToFromUI()
         {
-            // Map the radio buttons back to the object/enum we need for final step
+            // Map the radio buttons back to the load option
             if (rdoLoadToPivotChart.Checked)
                 return PowerQuery.LoadToOption.PivotChart;
             if (rdoLoadToPivotTable.Checked)

@@ -212,7 +212,7 @@ namespace TabWeaver
                         break;
 
                     case "Quantitative - Numerical":
-                        rec.FilterQNAggregation = DictString(flt.@field, "function");
+                        rec.FilterQNAggregation = DictString(flt.field, "function");
                         rec.FilterQMin = FmtNum(flt.min);
                         rec.FilterQMax = FmtNum(flt.max);
                         rec.FilterQType = string.IsNullOrWhiteSpace(flt.quantitativeFilterType) ? null : flt.quantitativeFilterType;
@@ -244,7 +244,7 @@ namespace TabWeaver
 
                 // The caption falls back in this order: the record's caption, the filter's field
                 // caption, the field name, then "(field)".
-                string caption = rec.FieldCaption ?? DictString(flt.@field, "fieldCaption") ?? rec.FieldName ?? "(field)";
+                string caption = rec.FieldCaption ?? DictString(flt.field, "fieldCaption") ?? rec.FieldName ?? "(field)";
                 string summary = string.Empty;
 
                 switch (flt.filterType)
@@ -591,7 +591,7 @@ namespace TabWeaver
             string fieldName = MetaString(flt.meta, "FieldName");
             string dataType = MetaString(flt.meta, "DataType");
             // The filter's own field caption takes precedence over the caption kept in meta.
-            string caption = DictString(flt.@field, "fieldCaption") ?? MetaString(flt.meta, "FieldCaption");
+            string caption = DictString(flt.field, "fieldCaption") ?? MetaString(flt.meta, "FieldCaption");
 
             FieldRecord rec = allFields.FirstOrDefault(x =>
                 !string.IsNullOrWhiteSpace(fieldName) && string.Equals(x.FieldName, fieldName, StringComparison.OrdinalIgnoreCase));
@@ -632,7 +632,7 @@ namespace TabWeaver
         {
             var parts = new List<string>();
 
-            string function = DictString(f.@field, "function");
+            string function = DictString(f.field, "function");
             // The aggregation part needs both a function and a field name, e.g. "SUM of Sales".
             if (!string.IsNullOrWhiteSpace(function) && !string.IsNullOrWhiteSpace(fr?.FieldName))
                 parts.Add(function + " of " + fr.FieldName);

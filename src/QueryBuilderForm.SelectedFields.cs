@@ -710,14 +710,14 @@ namespace TabWeaver
                             qf.dateRangeType = string.IsNullOrWhiteSpace(rec.FilterRelDateRangeType) ? null : rec.FilterRelDateRangeType;
 
                             // A missing range count is stored as null rather than 0.
-                            qf.rangeN = rec.FilterRelRange.HasValue ? (int?)rec.FilterRelRange.Value : null;
+                            qf.rangeN = rec.FilterRelRange;
 
                             // anchorDate in the filter must be YYYY-MM-DD
                             if (!string.IsNullOrWhiteSpace(rec.FilterRelAnchorDate))
                             {
                                 // accept whatever original string was stored but normalise to yyyy-MM-dd if possible
                                 if (DateTime.TryParse(rec.FilterRelAnchorDate, out DateTime ad))
-                                    qf.anchorDate = ad.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+                                    qf.anchorDate = ad.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                                 else
                                     qf.anchorDate = rec.FilterRelAnchorDate; // fallback, write the original text so it round trips
                             }
@@ -732,7 +732,7 @@ namespace TabWeaver
                         case "Top/Bottom N":
                             qf.fieldToMeasure["fieldCaption"] = string.IsNullOrWhiteSpace(rec.FilterTBFieldToMeasure) ? null : rec.FilterTBFieldToMeasure;
                             qf.fieldToMeasure["function"] = string.IsNullOrWhiteSpace(rec.FilterTBAggregation) ? null : rec.FilterTBAggregation;
-                            qf.howMany = rec.FilterTBHowMany.HasValue ? (int?)rec.FilterTBHowMany.Value : null;
+                            qf.howMany = rec.FilterTBHowMany;
                             qf.direction = string.IsNullOrWhiteSpace(rec.FilterTBDirection) ? null : rec.FilterTBDirection;
                             break;
                     }
@@ -779,7 +779,7 @@ namespace TabWeaver
                 // The Json child element is preferred. When it is missing or blank, the Query
                 // node's own text is used instead.
                 CustomXMLNode jsonNode = WorkbookConfigXml.GetDirectChildElement(n, "Json");
-                if (!string.IsNullOrWhiteSpace(jsonNode != null ? jsonNode.Text : null))
+                if (!string.IsNullOrWhiteSpace(jsonNode?.Text))
                 {
                     json = jsonNode.Text;
                 }

@@ -484,7 +484,7 @@ namespace TabWeaver
                 // Excel resolves full references and names first. The manual parse below runs only
                 // when that fails or yields no worksheet.
                 cell = app.Range[input];
-                worksheet = cell?.Worksheet as Excel.Worksheet;
+                worksheet = cell?.Worksheet;
             }
             catch
             {
@@ -777,9 +777,7 @@ namespace TabWeaver
                     case Excel.Range cell:
                         var sheetName = cell.Worksheet?.Name;
                         var cellAddress = cell.Address[true, true, Excel.XlReferenceStyle.xlA1];
-                        var formatted = FormatSheetQualifiedAddress(sheetName, cellAddress);
-
-                        txtSingleValueCell.Text = formatted;
+                        txtSingleValueCell.Text = FormatSheetQualifiedAddress(sheetName, cellAddress);
 
                         // Run standard validation which will show any relevant error messages
                         if (TryNormalizeSingleValueCellInput(showErrors: true, interactive: true))
@@ -796,7 +794,6 @@ namespace TabWeaver
                 // Focus is restored even when the input box fails with a COM error.
                 Show();
                 Activate();
-                return;
             }
         }
 

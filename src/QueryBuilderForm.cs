@@ -41,7 +41,6 @@ namespace TabWeaver
         private string _refreshOnOpenTooltip;
         private bool _isRefreshOnOpenTooltipVisible;
 
-        // Define your namespace constant  
         private const string TabWeaverXmlNs = "urn:TabWeaver:WorkbookConfig:v1";
         private const string TabWeaverRoot = "TabWeaverConfig"; // Root element name  
         private const string TabWeaverVersion = "1.0"; // Default configuration version  
@@ -744,7 +743,6 @@ namespace TabWeaver
                 return;
             }
 
-            // Legacy fallback when filters were previously interleaved with selected fields.
             if (row.Tag is FieldRecord field)
             {
                 var filterRow = GetFilterRows().FirstOrDefault(r => (r.Tag as FieldRecord)?.FieldName == field.FieldName);

@@ -148,8 +148,7 @@ namespace TabWeaver
             builder.Scheme = Uri.UriSchemeHttps;
             builder.Port = -1;
 
-            var rebuild = builder.Uri;
-            normalizedUrl = rebuild.AbsoluteUri;
+            normalizedUrl = builder.Uri.AbsoluteUri;
             return true;
         }
 

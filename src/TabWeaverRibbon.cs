@@ -54,7 +54,7 @@ namespace TabWeaver
                 return;
             }
 
-            LaunchAuthorization(global::TabWeaver.QueryType.Table);
+            LaunchAuthorization(QueryType.Table);
         }
 
         private async void btnNewQueryList_Click(object sender, RibbonControlEventArgs e)
@@ -79,7 +79,7 @@ namespace TabWeaver
                 return;
             }
 
-            LaunchAuthorization(global::TabWeaver.QueryType.List);
+            LaunchAuthorization(QueryType.List);
         }
 
         private async void btnNewQuerySingle_Click(object sender, RibbonControlEventArgs e)
@@ -104,13 +104,13 @@ namespace TabWeaver
                 return;
             }
 
-            LaunchAuthorization(global::TabWeaver.QueryType.SingleValue);
+            LaunchAuthorization(QueryType.SingleValue);
         }
 
         /// <summary>
         /// Does nothing when no task pane controller exists; the click then ends silently.
         /// </summary>
-        private void LaunchAuthorization(global::TabWeaver.QueryType queryType)
+        private void LaunchAuthorization(QueryType queryType)
         {
             var controller = TaskPaneController.Instance;
             if (controller == null)
@@ -296,7 +296,7 @@ namespace TabWeaver
 
             // Credentials open with the table query type and a false first argument, the same for
             // every caller of this button.
-            controller.ShowRoot(() => new SetCredentialsForm(false, global::TabWeaver.QueryType.Table));
+            controller.ShowRoot(() => new SetCredentialsForm(false, QueryType.Table));
         }
 
         private void btnAbout_Click(object sender, RibbonControlEventArgs e)

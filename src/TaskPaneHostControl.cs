@@ -192,8 +192,7 @@ namespace TabWeaver
             }
 
             _lblTitle.Text = title;
-            var showBack = _history.Count > 0 && (_current?.ShowBackButton ?? false);
-            _btnBack.Visible = showBack;
+            _btnBack.Visible = _history.Count > 0 && (_current?.ShowBackButton ?? false);
         }
 
         private sealed class TaskPaneEntry

@@ -99,7 +99,7 @@ namespace TabWeaver.PowerQuery
         {
             // Always create a *new* unique worksheet when name is not given
             if (string.IsNullOrWhiteSpace(nameOrNull))
-                return (Excel.Worksheet)wb.Worksheets.Add() as Excel.Worksheet;
+                return (Excel.Worksheet)wb.Worksheets.Add();
 
             // If a name IS provided, reuse if it already exists
             foreach (Excel.Worksheet ws in wb.Worksheets)
@@ -109,7 +109,7 @@ namespace TabWeaver.PowerQuery
             }
             // The sheet is added with a default name first and renamed afterwards. A duplicate or
             // invalid name makes the rename throw.
-            var created = (Excel.Worksheet)wb.Worksheets.Add() as Excel.Worksheet; // let Excel assign (e.g., "Sheet2") and then rename
+            var created = (Excel.Worksheet)wb.Worksheets.Add(); // let Excel assign (e.g., "Sheet2") and then rename
             try
             {
                 // On failure the sheet keeps its default name, so callers must not assume ws.Name
@@ -186,10 +186,10 @@ namespace TabWeaver.PowerQuery
             Excel.Worksheet targetWorksheet = null;
             Excel.Application app = null;
 
-            try { targetWorksheet = range.Worksheet as Excel.Worksheet; } catch { targetWorksheet = null; }
+            try { targetWorksheet = range.Worksheet; } catch { targetWorksheet = null; }
             // The sheet's Application is preferred, with the range's Application as a fallback
             // when the sheet could not be read.
-            try { app = (targetWorksheet != null ? targetWorksheet.Application as Excel.Application : null) ?? range.Application as Excel.Application; } catch { app = null; }
+            try { app = (targetWorksheet != null ? targetWorksheet.Application : null) ?? range.Application; } catch { app = null; }
 
             if (targetWorksheet != null)
             {

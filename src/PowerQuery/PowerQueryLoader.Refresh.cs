@@ -86,8 +86,7 @@ public static partial class PowerQueryLoader
         try
         {
             var pl = co.Chart?.PivotLayout;
-            var pt = pl?.PivotTable;
-            return pt;
+            return pl?.PivotTable;
         }
         catch { return null; }
     }

@@ -146,8 +146,7 @@ namespace TabWeaver.PowerQuery
                 {
                     // A pivot table without a cache, or a cache without a string connection, is
                     // skipped.
-                    var pc = pt?.PivotCache();
-                    dynamic pcache = pc;
+                    dynamic pcache = pt?.PivotCache();
                     string conn = pcache?.Connection as string;
                     if (string.IsNullOrEmpty(conn)) continue;
 
